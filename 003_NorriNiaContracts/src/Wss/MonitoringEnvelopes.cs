@@ -47,3 +47,36 @@ public sealed class MetricSamplePayload
     public IReadOnlyList<MetricDiskPayload> Disks { get; set; } = Array.Empty<MetricDiskPayload>();
     public long UptimeSeconds { get; set; }
 }
+
+public sealed class MetricMemoryPayload
+{
+    public long TotalBytes { get; set; }
+    public long AvailableBytes { get; set; }
+    public long UsedBytes { get; set; }
+    public double UsedPercent { get; set; }
+}
+
+public sealed class MetricDiskPayload
+{
+    public string Name { get; set; } = "";
+    public long TotalBytes { get; set; }
+    public long FreeBytes { get; set; }
+    public double FreePercent { get; set; }
+    public bool IsSystem { get; set; }
+}
+
+public sealed class MonitoringServiceStatusPayload
+{
+    public string Name { get; set; } = "";
+    public string Status { get; set; } = "";
+    public string? StartType { get; set; }
+}
+
+public sealed class MonitoringEventPayload
+{
+    public string Provider { get; set; } = "";
+    public int EventId { get; set; }
+    public string Level { get; set; } = "";
+    public DateTimeOffset At { get; set; }
+    public string MessageTruncated { get; set; } = "";
+}

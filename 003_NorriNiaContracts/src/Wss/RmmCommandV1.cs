@@ -52,3 +52,7 @@ public sealed class RmmCommandV1
     [JsonPropertyName("actor")]
     public required RmmCommandActorV1 Actor { get; set; }
 }
+
+public sealed class RmmCommandActorV1
+{
+}
