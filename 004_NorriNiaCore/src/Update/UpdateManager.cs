@@ -125,7 +125,7 @@ public sealed class UpdateManager
         // The signature is checked over the raw manifest bytes before parsing, so no field of the
         // manifest is trusted until both the SHA-256 pinned by the request and the Ed25519
         // signature match.
-        if (!_ed25519.TryVerify(manifestBytes, signatureBytes, verificationKeyId: null, out var sigError))
+        if (!_ed25519.TryVerify(manifestBytes, signatureBytes, kid: null, out var sigError))
         {
             return Rejected(identity, fromVersion, request.TargetVersion, "verify_failed", sigError);
         }
