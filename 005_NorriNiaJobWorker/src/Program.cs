@@ -101,6 +101,7 @@ internal static class Program
              string.Equals(action, "package.deploy", StringComparison.Ordinal)) &&
             parameters.ValueKind == JsonValueKind.Object &&
             parameters.TryGetProperty("timeout_seconds", out var timeoutElement) &&
+            timeoutElement.ValueKind == JsonValueKind.Number &&
             timeoutElement.TryGetInt32(out var seconds) &&
             seconds is >= 30 and <= 3600)
         {

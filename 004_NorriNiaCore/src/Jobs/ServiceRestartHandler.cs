@@ -1,0 +1,17 @@
+namespace NorriNia.Core.Jobs;
+
+/// <summary>
+/// Stops a service if needed, then starts it again.
+/// </summary>
+public sealed class ServiceRestartHandler : IJobActionHandler
+{
+    public string ActionType => "service.restart";
+
+    public int ActionVersion => 1;
+
+    public Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken) =>
+        ServiceControlHandlerCore.ExecuteAsync(
+            ServiceControlHandlerCore.ServiceAction.Restart,
+            context.Dispatch.Parameters,
+            cancellationToken);
+}
