@@ -12,9 +12,16 @@ namespace NorriNia.Core.Ipc;
 public sealed class SupportTicketPipeClient
 {
     private readonly ILogger _logger;
+    private readonly string _pipeName;
 
     public SupportTicketPipeClient(ILogger? logger = null)
+        : this(SupportTicketPipe.PipeName, logger)
     {
+    }
+
+    internal SupportTicketPipeClient(string pipeName, ILogger? logger = null)
+    {
+        _pipeName = pipeName;
         _logger = logger ?? NullLogger.Instance;
     }
 
@@ -159,11 +166,11 @@ public sealed class SupportTicketPipeClient
     {
         var pipe = new NamedPipeClientStream(
             ".",
-            SupportTicketPipe.PipeName,
+            _pipeName,
             PipeDirection.InOut,
             PipeOptions.Asynchronous);
 
-        _logger.LogInformation("Tray connecting to support-ticket pipe {PipeName}.", SupportTicketPipe.PipeName);
+        _logger.LogInformation("Tray connecting to support-ticket pipe {PipeName}.", _pipeName);
 
         try
         {
