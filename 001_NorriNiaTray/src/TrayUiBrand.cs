@@ -6,7 +6,7 @@ namespace NorriNia.Tray;
 public static class TrayUiBrand
 {
     /// <summary>
-    /// The main window's XAML repeats this title as a literal.
+    /// The windows' XAML repeats this title as a literal.
     /// </summary>
     public const string ProductName = "Удалённая помощь";
     public const string MenuOpen = "Открыть";
