@@ -7,8 +7,8 @@ public sealed class SupportTicketClientOptions
 {
     public const string SectionName = "SupportTickets";
 
-    /// <summary>Base address of the gateway, e.g. https://gateway.example/.</summary>
-    public Uri GatewayBaseUrl { get; set; } = new("https://localhost/");
+    /// <summary>Base address of the gateway, ending in a slash, e.g. https://gateway.example/.</summary>
+    public required Uri GatewayBaseUrl { get; set; }
 
     /// <summary>Multipart create, relative to <see cref="GatewayBaseUrl"/>.</summary>
     public string CreatePath { get; set; } = "api/agent/v1/support-tickets";
