@@ -8,6 +8,8 @@ public enum LabVideoCodecKind
     H264,
 
     Auto,
+
+    Mjpeg,
 }
 
 /// <summary>Kopf eines RGB-Kachel-Chunks.</summary>

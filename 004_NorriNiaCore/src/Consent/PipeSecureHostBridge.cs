@@ -392,6 +392,12 @@ internal sealed class PipeSecureHostBridge : ISecureHostBridge, IAsyncDisposable
             }
         }
 
+        await StopCoreAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>The stop itself, without the disposed guard, so DisposeAsync still runs it.</summary>
+    private async Task StopCoreAsync(CancellationToken cancellationToken)
+    {
         try
         {
             // Stop is written at most once per bridge. DisposeAsync and the fail-closed read path
@@ -446,9 +452,8 @@ internal sealed class PipeSecureHostBridge : ISecureHostBridge, IAsyncDisposable
                 return;
             }
 
-            // _disposed is set before StopAsync runs. StopAsync's own disposed guard sits before
-            // this line's effect only for later calls, and WriteAsync still lets securehost.stop
-            // through after disposal.
+            // _disposed is set before the stop runs. StopCoreAsync skips StopAsync's disposed
+            // guard, and WriteAsync still lets securehost.stop through after disposal.
             _disposed = true;
             _alive = false;
             _attached = false;
@@ -457,7 +462,7 @@ internal sealed class PipeSecureHostBridge : ISecureHostBridge, IAsyncDisposable
 
         try
         {
-            await StopAsync(CancellationToken.None).ConfigureAwait(false);
+            await StopCoreAsync(CancellationToken.None).ConfigureAwait(false);
         }
         catch
         {

@@ -1,0 +1,64 @@
+using Microsoft.Extensions.Logging;
+
+namespace NorriNia.Core.Consent;
+
+/// <summary>
+/// Starts SecureHost as SYSTEM in the active console session on the Winlogon (secure) desktop, so it
+/// can capture and drive UAC and the sign-in screen (ADR-034). Needs the agent's SYSTEM service.
+/// </summary>
+public sealed class SecureHostProcessLauncher : ISecureHostProcessLauncher
+{
+    public const string ExecutableName = "NorriNia.SecureHost.exe";
+    private const string SecureDesktop = @"winsta0\Winlogon";
+
+    private readonly ILogger _logger;
+
+    public SecureHostProcessLauncher(ILogger<SecureHostProcessLauncher> logger)
+    {
+        _logger = logger;
+    }
+
+    /// <summary>SecureHost ships next to the agent's binaries.</summary>
+    public static string ResolveSecureHostExecutablePath() =>
+        Path.Combine(AppContext.BaseDirectory, ExecutableName);
+
+    public Task<LaunchedProcess?> LaunchAsync(
+        string pipeName,
+        Guid sessionId,
+        int parentPid,
+        string exePath,
+        CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (WtsNative.TryGetActiveConsoleSessionId() is not { } console)
+        {
+            _logger.LogWarning("SecureHost launch skipped for session_id {SessionId}: no console session.", sessionId);
+            return Task.FromResult<LaunchedProcess?>(null);
+        }
+
+        nint token = 0;
+        try
+        {
+            token = WtsNative.DuplicateOwnTokenIntoSession(console);
+            var launched = WtsNative.CreateProcessAsUser(
+                token,
+                exePath,
+                $"--pipe {pipeName} --session-id {sessionId:D} --parent-pid {parentPid}",
+                SecureDesktop,
+                userEnvironment: false);
+            return Task.FromResult<LaunchedProcess?>(launched);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "SecureHost launch failed for session_id {SessionId}.", sessionId);
+            return Task.FromResult<LaunchedProcess?>(null);
+        }
+        finally
+        {
+            if (token != 0)
+            {
+                WtsNative.CloseToken(token);
+            }
+        }
+    }
+}
