@@ -142,9 +142,10 @@ internal static class SecureHostRuntime
             {
                 reason = "invalid_capture_section";
             }
-            else if ((_writer = SecureHostFrameSectionWriter.TryOpen(attach.CaptureSection!, attach.SlotBytes ?? 0)) is null)
+            else
             {
-                reason = "capture_section_open_failed";
+                _writer = SecureHostFrameSectionWriter.TryOpen(attach.CaptureSection!, attach.SlotBytes ?? 0);
+                reason = _writer is null ? "capture_section_open_failed" : null;
             }
 
             var probe = _writer is null ? default : SecureHostGdiFrameCapture.TryCaptureFrame();
