@@ -85,7 +85,7 @@ internal sealed class AdaptiveRateController
             // which is the return value.
             var before = Snapshot();
             var now = _clockMs();
-            if (sample.Source == FeedbackSource.ViewerReport)
+            if (sample.Source == NetworkFeedbackSource.ViewerReport)
             {
                 _lastViewerFeedbackMs = now;
                 ApplyViewerSample(sample, now);

@@ -6,6 +6,8 @@ using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using WinRT;
 using D3D11Device = SharpDX.Direct3D11.Device;
+using Device3 = SharpDX.DXGI.Device3;
+using MapFlags = SharpDX.Direct3D11.MapFlags;
 
 namespace NorriNia.DesktopHost.Capture;
 

@@ -7,6 +7,7 @@ using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using Device = SharpDX.Direct3D11.Device;
 using Resource = SharpDX.DXGI.Resource;
+using ResultCode = SharpDX.DXGI.ResultCode;
 
 namespace NorriNia.DesktopHost.Capture;
 
@@ -898,7 +899,7 @@ internal sealed class DxgiPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDispos
         using var factory = new Factory1();
         var catalog = _outputs.EnumerateAttached(factory);
         // At most four monitors are offered to clients, in the order SelectOrdered defines.
-        _monitors = LabMonitorCatalog.SelectOrdered(catalog, capClientCount: 4).ToArray();
+        _monitors = LabMonitorCatalog.SelectOrdered(catalog, maxCount: 4).ToArray();
         if (_monitors.Length == 0)
         {
             if (!GdiScreenCapture.TryGetPrimaryDesktopRect(out var left, out var top, out var width, out var height))
@@ -906,7 +907,7 @@ internal sealed class DxgiPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDispos
                     "No attached DXGI outputs available for Desktop Duplication, and GDI primary bounds unavailable.");
             _monitors = LabMonitorCatalog.SelectOrdered(
                 new[] { new LabMonitorBounds(0, left, top, width, height, IsPrimary: true) },
-                capClientCount: 4).ToArray();
+                maxCount: 4).ToArray();
             // With no DXGI outputs, a single primary-monitor entry is synthesized from GDI bounds,
             // and capture runs on BitBlt only.
             _dxgiCatalogEmpty = true;

@@ -3,7 +3,7 @@ namespace NorriNia.DesktopHost.Capture;
 /// <summary>
 /// ReadBackBps is the rate reported back after applying, and it is null when none was read.
 /// </summary>
-internal readonly record struct ApplyRatesResult(ApplyStatus Status, int? ReadBackBps, string? Reason);
+internal readonly record struct ApplyRatesResult(ApplyStatus Status, int? ReadBackBps = null, string? Reason = null);
 
 internal readonly record struct KeyFrameRequestResult(ApplyStatus Status, string? Reason);
 

@@ -1,5 +1,21 @@
 namespace NorriNia.DesktopHost.Capture;
 
+/// <summary>
+/// Notice shown to the local user while the desktop is captured; the user may ask to stop from it.
+/// </summary>
+internal interface ICapturePresenceIndicator : IDisposable
+{
+    event Action? UserStopRequested;
+
+    bool Show();
+
+    void Hide();
+
+    bool OwnsHwnd(nint hwnd);
+
+    void UpdateSessionInfo(PresenceSessionInfo info);
+}
+
 internal readonly record struct PresenceSessionInfo(
     string? OperatorDisplayName,
     string? TicketLabel,

@@ -10,6 +10,8 @@ internal static class LabFFmpegBootstrap
 
     private static bool _initialized;
 
+    public static void EnsureInitialized(ILogger logger) => EnsureInitialized(null, logger);
+
     public static void EnsureInitialized(string? explicitPath, ILogger logger)
     {
         // The lock makes registration happen once per process even with concurrent callers; a

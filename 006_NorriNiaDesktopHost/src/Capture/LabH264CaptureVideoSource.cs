@@ -4,11 +4,9 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using NorriNia.Contracts.Ipc;
-using NorriNia.Core.Hosting;
 using NorriNia.Core.Media;
 using Microsoft.Extensions.Logging;
 using SIPSorceryMedia.Abstractions;
-using NorriNia.DesktopHost.Diagnostics;
 
 namespace NorriNia.DesktopHost.Capture;
 

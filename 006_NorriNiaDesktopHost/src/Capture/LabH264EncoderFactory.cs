@@ -15,13 +15,15 @@ internal static class LabH264EncoderFactory
     public static ILabH264EncoderEndpoint Create(
         ILogger logger,
         string? ffmpegPath = null,
-        LabH264EncoderKind? overrideKind = null,
+        LabH264EncoderKind? defaultKind = null,
         Func<ILogger, ILabH264EncoderEndpoint>? createMfHw = null,
-        Func<ILogger, string?, ILabH264EncoderEndpoint>? createFFmpeg = null)
+        Func<ILogger, string?, ILabH264EncoderEndpoint>? createFFmpeg = null,
+        LabH264EncoderKind? overrideKind = null)
     {
         ArgumentNullException.ThrowIfNull(logger);
 
-        LabH264EncoderKind resolved = LabH264EncoderOptions.Resolve(overrideKind);
+        // A caller's default kind (the auto codec path asks for MfHw) stands in for an override.
+        LabH264EncoderKind resolved = LabH264EncoderOptions.Resolve(overrideKind ?? defaultKind);
         createMfHw ??= static log => MfHwLabH264EncoderEndpoint.CreateInitialized(log);
         createFFmpeg ??= static (log, ffmpeg) => CreateFFmpegEndpoint(log, ffmpeg);
 

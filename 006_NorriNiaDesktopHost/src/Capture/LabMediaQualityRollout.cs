@@ -262,7 +262,8 @@ internal sealed class MediaQualityController
     public ApplyRatesResult? TryApplyCurrentTier(
         ILabEncodedCaptureVideoSource source,
         bool requestKeyframe = true,
-        bool force = false)
+        bool force = false,
+        bool encoderRateControlSupported = true)
     {
         ArgumentNullException.ThrowIfNull(source);
 
@@ -285,7 +286,10 @@ internal sealed class MediaQualityController
         {
             lock (_applyGate)
             {
-                result = source.ApplyRates(rates);
+                // An encoder without tier rate control records the generation as Unsupported.
+                result = encoderRateControlSupported
+                    ? source.ApplyRates(rates)
+                    : new ApplyRatesResult(ApplyStatus.Unsupported, null, "encoder-rate-control-unsupported");
             }
         }
         catch (Exception ex)

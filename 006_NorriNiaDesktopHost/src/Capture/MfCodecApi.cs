@@ -7,6 +7,12 @@ namespace NorriNia.DesktopHost.Capture;
 /// </summary>
 internal static class MfCodecApi
 {
+    /// <summary>eAVEncCommonRateControlMode values of CODECAPI_AVEncCommonRateControlMode.</summary>
+    public enum ERateControlMode : uint
+    {
+        Cbr = 0,
+    }
+
     private static readonly Guid IidICodecApi =
         new("901db4c7-31ce-41dd-95b0-5d07a6c2e4c0");
 

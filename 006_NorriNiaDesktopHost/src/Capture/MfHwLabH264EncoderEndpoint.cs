@@ -30,7 +30,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
 
     private readonly ILogger _logger;
     private readonly object _gate = new();
-    private readonly MfHwAsyncMftPump _pump = new(queueDepth: 2);
+    private readonly MfHwAsyncMftPump _pump = new(capacity: 2);
     private readonly MfHwAsyncEventLifetime _eventLifetime = new();
 
     private Transform? _transform;

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using NorriNia.DesktopHost.Codec;
 using Microsoft.Extensions.Logging;
 using SharpDX.Direct3D11;
 using Windows.Graphics;

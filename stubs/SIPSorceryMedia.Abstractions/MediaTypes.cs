@@ -1,0 +1,47 @@
+// Stand-in for the SIPSorceryMedia.Abstractions package (not served here): only the types the
+// DesktopHost capture code uses.
+namespace SIPSorceryMedia.Abstractions;
+
+/// <summary>Raised with one encoded access unit and its duration in RTP clock units.</summary>
+public delegate void EncodedSampleDelegate(uint durationRtpUnits, byte[] sample);
+
+/// <summary>Raised with one decoded picture.</summary>
+public delegate void VideoSinkSampleDecodedFasterDelegate(RawImage rawImage);
+
+public enum VideoCodecsEnum
+{
+    H264,
+}
+
+public enum VideoPixelFormatsEnum
+{
+    Bgra,
+}
+
+/// <summary>A video format as offered in SDP: codec, payload type, clock rate and fmtp.</summary>
+public struct VideoFormat
+{
+    public VideoFormat(VideoCodecsEnum codec, int formatID, int clockRate, string parameters)
+    {
+        Codec = codec;
+        FormatID = formatID;
+        ClockRate = clockRate;
+        Parameters = parameters;
+    }
+
+    public VideoCodecsEnum Codec { get; }
+
+    public int FormatID { get; }
+
+    public int ClockRate { get; }
+
+    public string Parameters { get; }
+}
+
+/// <summary>A decoded picture.</summary>
+public sealed class RawImage
+{
+    public int Width { get; set; }
+
+    public int Height { get; set; }
+}
