@@ -1,7 +1,8 @@
 // Stand-in for SIPSorceryMedia.FFmpeg's FFmpegVideoEncoder (package not served here). It keeps the
 // private fields the DesktopHost reads and writes by reflection, opens a codec context (an
 // FFmpeg.AutoGen AVCodecContext in unmanaged memory, time base fixed at 1/30) on the first frame and
-// after SetBitrate, and encodes with the stand-in codec of StandInH264.
+// after SetBitrate, and encodes with the stand-in codec of StandInH264. A forced keyframe is an
+// IDR (closed GOP), and x264-params' keyint sets the keyframe interval.
 using FFmpeg.AutoGen;
 
 namespace SIPSorceryMedia.FFmpeg;
@@ -20,7 +21,6 @@ public sealed unsafe class FFmpegVideoEncoder : IDisposable
     private int? _bit_rate_tolerance;
     private long? _rc_max_rate;
     private int _gopSize;
-    private bool _forcedIdr;
     private long _framesSinceKey;
 
     public FFmpegVideoEncoder(Dictionary<string, string>? codecOptions = null)
@@ -67,7 +67,7 @@ public sealed unsafe class FFmpegVideoEncoder : IDisposable
 
             var forced = _forceKeyFrame;
             _forceKeyFrame = false;
-            idr |= (forced && _forcedIdr) || (_gopSize > 0 && _framesSinceKey >= _gopSize);
+            idr |= forced || (_gopSize > 0 && _framesSinceKey >= _gopSize);
             _framesSinceKey = idr ? 1 : _framesSinceKey + 1;
 
             // Bits per frame at the fixed 1/30 time base; without a rate, one bit per pixel.
@@ -109,7 +109,6 @@ public sealed unsafe class FFmpegVideoEncoder : IDisposable
         }
 
         _encoderContext->gop_size = _gopSize;
-        _forcedIdr = _codecOptions.TryGetValue("forced-idr", out var forcedIdr) && forcedIdr == "1";
         _isEncoderInitialised = true;
     }
 
