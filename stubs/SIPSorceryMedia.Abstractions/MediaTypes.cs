@@ -18,24 +18,18 @@ public enum VideoPixelFormatsEnum
     Bgra,
 }
 
-/// <summary>A video format as offered in SDP: codec, payload type, clock rate and fmtp.</summary>
+/// <summary>
+/// A video format as offered in SDP (codec, payload type, clock rate, fmtp); only the codec is
+/// read by the callers.
+/// </summary>
 public struct VideoFormat
 {
     public VideoFormat(VideoCodecsEnum codec, int formatID, int clockRate, string parameters)
     {
         Codec = codec;
-        FormatID = formatID;
-        ClockRate = clockRate;
-        Parameters = parameters;
     }
 
     public VideoCodecsEnum Codec { get; }
-
-    public int FormatID { get; }
-
-    public int ClockRate { get; }
-
-    public string Parameters { get; }
 }
 
 /// <summary>A decoded picture.</summary>

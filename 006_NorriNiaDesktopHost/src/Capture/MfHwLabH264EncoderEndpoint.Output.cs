@@ -8,7 +8,8 @@ internal sealed partial class MfHwLabH264EncoderEndpoint
     /// <summary>
     /// Pulls one encoded sample from the MFT (under _gate). False when the MFT needs more input or
     /// its output type changed (the types are then renegotiated); the payload is the Annex B
-    /// access unit, or null when the sample was empty or over the size bound.
+    /// access unit, or null when the sample was empty or over the size bound. The callers time
+    /// the samples themselves, so durationMs is not needed here.
     /// </summary>
     private bool TryProcessOneOutput(uint durationMs, out byte[]? payload, out bool streamChanged)
     {
@@ -60,7 +61,6 @@ internal sealed partial class MfHwLabH264EncoderEndpoint
             hr.CheckError();
             var sample = produced ?? provided;
             payload = sample is null ? null : ReadSampleAnnexB(sample);
-            _ = durationMs;
             return true;
         }
         finally
