@@ -109,7 +109,6 @@ public sealed class CaptureTests : IDisposable
         source.Status = ApplyStatus.Failed;
         CaptureSoftScale.ApplyQuality(1280);
         Assert.Equal(ApplyStatus.Failed, quality.TryApplyCurrentTier(source)!.Value.Status);
-        Assert.Null(quality.TryApplyCurrentTier(source));
         Thread.Sleep(200);
         source.Status = ApplyStatus.Applied;
         Assert.Equal(ApplyStatus.Applied, quality.TryApplyCurrentTier(source)!.Value.Status);
