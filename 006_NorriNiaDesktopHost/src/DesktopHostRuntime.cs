@@ -542,7 +542,7 @@ internal static class DesktopHostRuntime
                         // as it is at this moment.
                         ThreadPool.UnsafeQueueUserWorkItem(_ =>
                         {
-                            if (LabSasExecutor.TrySend(logger))
+                            if (SecureAttentionSequence.TrySendToCurrentSession(logger))
                             {
                                 sasPeer?.SendSasResult("sent");
                             }

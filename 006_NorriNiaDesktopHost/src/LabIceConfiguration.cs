@@ -6,4 +6,4 @@ namespace NorriNia.DesktopHost;
 /// </summary>
 internal sealed record LabIceCandidate(string Candidate, string SdpMid, int? SdpMLineIndex);
 
-internal sealed record LabIceServerConfig(string Urls, string Username, string Credential);
+internal sealed record LabIceServerConfig(string Urls, string? Username, string? Credential);

@@ -238,8 +238,8 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
         TrySendCaps();
         _logger.LogInformation(
             "RGB refinement DC open label={Label} streamId={StreamId}.",
-            RgbRefinementProtocol.DataChannelLabel,
-            RgbRefinementProtocol.StreamId);
+            RgbRefinementWire.Label,
+            RgbRefinementWire.NegotiatedStreamId);
     }
 
     private void OnChannelClose()
@@ -260,7 +260,7 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
         {
             if (data is null
                 || data.Length == 0
-                || data.Length > RgbRefinementProtocol.MaxDataChannelPayload
+                || data.Length > RgbRefinementWire.MaxAppMessageBytes
                 || !RgbRefinementWire.TryParse(data, out parsed))
             {
                 return;
@@ -268,8 +268,8 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
 
             // Caps are accepted only when the peer's tile edge equals ours, so both sides split
             // tiles the same way.
-            if (parsed.Type == RgbRefinementProtocol.Message.RgbRefinementCaps
-                && parsed.MaxTileEdge == RgbRefinementProtocol.TileCodec.MaxTileEdge)
+            if (parsed.Type == RgbRefinementWire.TypeCaps
+                && parsed.MaxTileEdge == RgbRefinementWire.MaxTileEdge)
             {
                 lock (_gate)
                 {
@@ -280,8 +280,8 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
                 return;
             }
 
-            if (parsed.Type == RgbRefinementProtocol.Message.RgbRefinementCapsAck
-                && parsed.MaxTileEdge == RgbRefinementProtocol.TileCodec.MaxTileEdge)
+            if (parsed.Type == RgbRefinementWire.TypeCapsAck
+                && parsed.MaxTileEdge == RgbRefinementWire.MaxTileEdge)
             {
                 lock (_gate)
                 {
@@ -298,7 +298,7 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
 
     private void TrySendCaps()
     {
-        Span<byte> caps = stackalloc byte[RgbRefinementWire.CapsWireSize];
+        Span<byte> caps = stackalloc byte[RgbRefinementWire.CapsMessageBytes];
         if (!RgbRefinementWire.TryWriteCaps(caps, _tracker.Epoch, _tracker.Revision, out _))
         {
             return;
@@ -308,7 +308,7 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
 
     private void TrySendCapsAck()
     {
-        Span<byte> ack = stackalloc byte[RgbRefinementWire.CapsWireSize];
+        Span<byte> ack = stackalloc byte[RgbRefinementWire.CapsMessageBytes];
         if (!RgbRefinementWire.TryWriteCapsAck(ack, _tracker.Epoch, _tracker.Revision, out _))
         {
             return;
@@ -318,7 +318,7 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
 
     private void TrySendInvalidate()
     {
-        Span<byte> inv = stackalloc byte[RgbRefinementWire.InvalidateWireSize];
+        Span<byte> inv = stackalloc byte[RgbRefinementWire.CommonHeaderBytes];
         if (!RgbRefinementWire.TryWriteInvalidate(inv, _tracker.Epoch, _tracker.Revision, out _))
         {
             return;
@@ -345,7 +345,7 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
 
         if (inflight is uint id)
         {
-            Span<byte> cancel = stackalloc byte[RgbRefinementWire.CancelWireSize];
+            Span<byte> cancel = stackalloc byte[RgbRefinementWire.SnapshotEndBytes];
             if (RgbRefinementWire.TryWriteSnapshotCancel(
                 cancel, _tracker.Epoch, _tracker.Revision, id, out _))
             {
@@ -412,7 +412,7 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
                         }
                         // Waits in 5 ms steps until the estimated buffered bytes plus this message
                         // fit under the watermark.
-                        if (_bufferedApprox + msg.Length <= RgbRefinementProtocol.DataChannelBufferedWatermarkBytes)
+                        if (_bufferedApprox + msg.Length <= RgbRefinementWire.MaxBufferedSendBytes)
                         {
                             break;
                         }
@@ -486,7 +486,7 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
         }
 
         // Payloads over the protocol maximum are refused here rather than handed to the channel.
-        if (channel is null || payload.Length == 0 || payload.Length > RgbRefinementProtocol.MaxDataChannelPayload)
+        if (channel is null || payload.Length == 0 || payload.Length > RgbRefinementWire.MaxAppMessageBytes)
         {
             return false;
         }

@@ -10,7 +10,7 @@ internal static class RgbSnapshotEncoder
     /// </summary>
     public static IReadOnlyList<byte[]> EncodeSnapshot(in RgbSurfaceSnapshot snapshot)
     {
-        var tileCount = RgbTileCodec.CountTiles(snapshot.Width, snapshot.Height, RgbRefinementProtocol.TileCodec.MaxTileEdge);
+        var tileCount = RgbTileCodec.CountTiles(snapshot.Width, snapshot.Height, RgbRefinementWire.MaxTileEdge);
         // Tile ids and the tile count go on the wire as ushort, so more than 65535 tiles cannot be
         // described.
         if (tileCount <= 0 || tileCount > ushort.MaxValue)
@@ -21,7 +21,7 @@ internal static class RgbSnapshotEncoder
         // Capacity guess of two chunks per tile plus begin and end; more chunks simply grow the
         // list.
         var output = new List<byte[]>(tileCount * 2 + 2);
-        Span<byte> begin = stackalloc byte[RgbRefinementWire.SnapshotBeginWireSize];
+        Span<byte> begin = stackalloc byte[RgbRefinementWire.SnapshotBeginBytes];
         if (!RgbRefinementWire.TryWriteSnapshotBegin(
                 begin,
                 snapshot.Epoch,
@@ -42,7 +42,7 @@ internal static class RgbSnapshotEncoder
                     snapshot.Bgra,
                     snapshot.Width,
                     snapshot.Height,
-                    RgbRefinementProtocol.TileCodec.MaxTileEdge,
+                    RgbRefinementWire.MaxTileEdge,
                     tileIndex,
                     out var x,
                     out var y,
@@ -67,8 +67,8 @@ internal static class RgbSnapshotEncoder
                 var chunk = chunks[ci];
                 var header = new RgbTileChunkHeader
                 {
-                    ProtocolVersion = RgbRefinementProtocol.ProtocolVersion,
-                    MessageType = RgbRefinementProtocol.Message.RgbSurfaceTileChunk,
+                    ProtocolVersion = RgbRefinementWire.ProtocolVersion,
+                    MessageType = RgbRefinementWire.TypeTileChunk,
                     Epoch = snapshot.Epoch,
                     Revision = snapshot.Revision,
                     SnapshotId = snapshot.SnapshotId,
@@ -77,7 +77,7 @@ internal static class RgbSnapshotEncoder
                     Y = (ushort)y,
                     Width = (ushort)tw,
                     Height = (ushort)th,
-                    PixelFormat = RgbRefinementProtocol.PixelFormatBgra32,
+                    PixelFormat = RgbRefinementWire.PixelFormatBgra8,
                     RowStride = checked((ushort)(tw * 4)),
                     Compression = compression,
                     UncompressedSize = checked((uint)uncompressed.Length),
@@ -89,18 +89,18 @@ internal static class RgbSnapshotEncoder
                 };
 
                 // Each wire message is the fixed header followed directly by the chunk bytes.
-                var wire = new byte[RgbRefinementWire.TileChunkHeaderSize + chunk.Length];
+                var wire = new byte[RgbRefinementWire.TileChunkHeaderBytes + chunk.Length];
                 if (!RgbRefinementWire.TryWriteTileChunkHeader(wire, in header, out _))
                 {
                     return Array.Empty<byte[]>();
                 }
 
-                chunk.Span.CopyTo(wire.AsSpan(RgbRefinementWire.TileChunkHeaderSize));
+                chunk.Span.CopyTo(wire.AsSpan(RgbRefinementWire.TileChunkHeaderBytes));
                 output.Add(wire);
             }
         }
 
-        Span<byte> end = stackalloc byte[RgbRefinementWire.SnapshotEndWireSize];
+        Span<byte> end = stackalloc byte[RgbRefinementWire.SnapshotEndBytes];
         if (!RgbRefinementWire.TryWriteSnapshotEnd(
                 end,
                 snapshot.Epoch,

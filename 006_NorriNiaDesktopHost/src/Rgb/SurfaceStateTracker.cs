@@ -171,8 +171,9 @@ internal sealed class SurfaceStateTracker
 
             // The pixels are cloned so later frames cannot change a snapshot already being
             // encoded.
+            // The arm stays set, so identical frames do not arm another snapshot of the same
+            // content; a change or ClearArm ends it.
             snapshot = new RgbSurfaceSnapshot(_epoch, _revision, id, _width, _height, (byte[])_lastBgra.Clone());
-            _snapshotArmed = false;
             return true;
         }
     }
