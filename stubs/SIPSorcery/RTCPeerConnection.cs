@@ -70,11 +70,15 @@ public class RTCPeerConnection : IDisposable
 {
     private static readonly ConcurrentDictionary<string, RTCPeerConnection> Reachable = new(StringComparer.Ordinal);
 
+    /// <summary>Held while two connections are linked or their channels paired, so both locks are taken safely.</summary>
+    private static readonly object LinkGate = new();
+
     private readonly object _gate = new();
     private readonly List<RTCDataChannel> _channels = new();
     private readonly List<MediaStreamTrack> _tracks = new();
     private readonly string _ufrag = Guid.NewGuid().ToString("N")[..8];
     private string _localSdp;
+    private string _remoteSdp;
     private string _remoteUfrag;
     private readonly HashSet<string> _candidateUfrags = new(StringComparer.Ordinal);
     private RTCPeerConnection _remote;
@@ -188,6 +192,7 @@ public class RTCPeerConnection : IDisposable
             }
 
             _remoteUfrag = ufrag;
+            _remoteSdp = init.sdp;
         }
 
         TryConnect();
@@ -308,6 +313,7 @@ public class RTCPeerConnection : IDisposable
 
         // Both ends must know each other's description, and one of them a candidate of the other.
         var self = this;
+        lock (LinkGate)
         lock (remote._gate)
         {
             if (remote._remoteUfrag != _ufrag || remote._remote is not null)
@@ -345,6 +351,7 @@ public class RTCPeerConnection : IDisposable
     private static void PairChannels(RTCPeerConnection from, RTCPeerConnection to)
     {
         List<(RTCDataChannel Local, RTCDataChannel Remote, bool Announce)> pairs = new();
+        lock (LinkGate)
         lock (from._gate)
         {
             lock (to._gate)
@@ -391,6 +398,24 @@ public class RTCPeerConnection : IDisposable
         var mid = 0;
         lock (_gate)
         {
+            // An answer takes the offered video, receive-only, when it sends none itself.
+            if (!offer && _tracks.Count == 0 && _remoteSdp is not null)
+            {
+                var offered = _remoteSdp.Split("\r\n");
+                var video = offered.FirstOrDefault(l => l.StartsWith("m=video", StringComparison.Ordinal));
+                if (video is not null)
+                {
+                    sb.Append(video).Append("\r\nc=IN IP4 0.0.0.0\r\n");
+                    AppendIce(sb, mid++);
+                    foreach (var line in offered.Where(l => l.StartsWith("a=rtpmap:", StringComparison.Ordinal)))
+                    {
+                        sb.Append(line).Append("\r\n");
+                    }
+
+                    sb.Append("a=recvonly\r\n");
+                }
+            }
+
             foreach (var track in _tracks)
             {
                 sb.Append("m=video 9 UDP/TLS/RTP/SAVPF ")
