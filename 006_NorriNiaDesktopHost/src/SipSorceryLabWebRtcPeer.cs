@@ -1,6 +1,7 @@
 using System.Text.Json;
 using NorriNia.Contracts.Ipc;
 using NorriNia.Core.Consent;
+using NorriNia.Core.Media;
 using NorriNia.DesktopHost.Capture;
 using NorriNia.DesktopHost.Input;
 using NorriNia.DesktopHost.Rgb;
@@ -37,6 +38,7 @@ internal sealed class SipSorceryLabWebRtcPeer : IAsyncDisposable
     private LabSessionChatWindow? _chat;
     private SecureHostFrameSectionReader? _section;
     private string? _mediaSessionId;
+    private MediaJsonlWriter? _jsonl;
     private int _videoStarted;
     private bool _presenceOk;
     private long _lastKeyframeTicks;
@@ -78,13 +80,15 @@ internal sealed class SipSorceryLabWebRtcPeer : IAsyncDisposable
 
     public event Action? PresenceUserStopRequested;
 
-    /// <summary>Tags the media JSONL of this process with the session.</summary>
+    /// <summary>
+    /// Opens the media JSONL of this process (when the lab switch is on) and tags it with the
+    /// session; the peer closes it again.
+    /// </summary>
     public void SetMediaJsonlSessionId(string sessionId)
     {
         _mediaSessionId = sessionId;
-        NorriNia.Core.Media.MediaJsonlWriter.Current?.Write(
-            "session",
-            new Dictionary<string, object?> { ["session_id"] = sessionId, ["role"] = "host" });
+        _jsonl ??= MediaJsonlWriter.TryAttach("host");
+        _jsonl?.WriteSessionConfig(new Dictionary<string, object?> { ["session_id"] = sessionId });
     }
 
     public Task<string?> CreateAndSetLocalOfferAsync(CancellationToken cancellationToken) =>
@@ -282,6 +286,7 @@ internal sealed class SipSorceryLabWebRtcPeer : IAsyncDisposable
         await _video.DisposeAsync().ConfigureAwait(false);
         section?.Dispose();
         pc?.close();
+        _jsonl?.Dispose();
         _logger.LogInformation("Lab peer disposed session_id={SessionId}.", _mediaSessionId);
     }
 

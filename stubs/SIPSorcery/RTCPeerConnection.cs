@@ -424,7 +424,7 @@ public class RTCPeerConnection : IDisposable
                 AppendIce(sb, mid++);
                 foreach (var format in track.Capabilities)
                 {
-                    sb.Append("a=rtpmap:").Append(format.FormatID).Append(' ').Append(format.Codec).Append("/90000\r\n");
+                    sb.Append("a=rtpmap:").Append(format.FormatID).Append(' ').Append(format.Codec).Append('/').Append(format.ClockRate).Append("\r\n");
                     if (!string.IsNullOrEmpty(format.Parameters))
                     {
                         sb.Append("a=fmtp:").Append(format.FormatID).Append(' ').Append(format.Parameters).Append("\r\n");
