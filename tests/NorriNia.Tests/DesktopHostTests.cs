@@ -50,6 +50,19 @@ public sealed class DesktopHostTests
         Assert.Equal(0, await host.ExitCodeAsync());
     }
 
+    [Theory]
+    [InlineData("av1", 0)]
+    [InlineData("h264", 4)]
+    public async Task Start_WithAnUnknownCodecOrMonitor_EndsTheHostWithoutAnOffer(string codec, int monitorIndex)
+    {
+        await using var host = await HostHarness.StartAsync();
+        await host.Bridge.SendStartAsync(Guid.NewGuid(), [], ["view"], codec, CancellationToken.None, monitorIndex);
+
+        Assert.Equal(0, await host.ExitCodeAsync());
+        Assert.True((await host.NextAsync("desktop.end")).Disconnected);
+        Assert.False(host.Received("desktop.offer"));
+    }
+
     [Fact]
     public async Task SecureHostInput_IsForwardedOverThePipe_AndItsAckCompletesTheWait()
     {
@@ -376,6 +389,8 @@ public sealed class DesktopHostTests
         }
 
         public Task<int> ExitCodeAsync() => _run.WaitAsync(Wait);
+
+        public bool Received(string type) => _inbound.TryGetValue(type, out var queue) && queue.Reader.Count > 0;
 
         public async ValueTask DisposeAsync()
         {
