@@ -418,17 +418,14 @@ public class RTCPeerConnection : IDisposable
 
             foreach (var track in _tracks)
             {
+                // Dynamic payload types from 96 on, one per format, on the 90 kHz video clock.
                 sb.Append("m=video 9 UDP/TLS/RTP/SAVPF ")
-                    .Append(string.Join(' ', track.Capabilities.Select(f => f.FormatID)))
+                    .Append(string.Join(' ', track.Capabilities.Select((_, i) => 96 + i)))
                     .Append("\r\nc=IN IP4 0.0.0.0\r\n");
                 AppendIce(sb, mid++);
-                foreach (var format in track.Capabilities)
+                for (var i = 0; i < track.Capabilities.Count; i++)
                 {
-                    sb.Append("a=rtpmap:").Append(format.FormatID).Append(' ').Append(format.Codec).Append('/').Append(format.ClockRate).Append("\r\n");
-                    if (!string.IsNullOrEmpty(format.Parameters))
-                    {
-                        sb.Append("a=fmtp:").Append(format.FormatID).Append(' ').Append(format.Parameters).Append("\r\n");
-                    }
+                    sb.Append("a=rtpmap:").Append(96 + i).Append(' ').Append(track.Capabilities[i].Codec).Append("/90000\r\n");
                 }
 
                 sb.Append(offer ? "a=sendonly\r\n" : "a=recvonly\r\n");
