@@ -20,7 +20,6 @@ public enum RTCDataChannelState
 
 public class RTCDataChannelInit
 {
-    public bool? ordered;
     public bool? negotiated;
     public ushort? id;
 }

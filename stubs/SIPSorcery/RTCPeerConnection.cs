@@ -428,7 +428,13 @@ public class RTCPeerConnection : IDisposable
                     sb.Append("a=rtpmap:").Append(96 + i).Append(' ').Append(track.Capabilities[i].Codec).Append("/90000\r\n");
                 }
 
-                sb.Append(offer ? "a=sendonly\r\n" : "a=recvonly\r\n");
+                sb.Append(track.StreamStatus switch
+                {
+                    MediaStreamStatusEnum.SendOnly => "a=sendonly\r\n",
+                    MediaStreamStatusEnum.RecvOnly => "a=recvonly\r\n",
+                    MediaStreamStatusEnum.Inactive => "a=inactive\r\n",
+                    _ => "a=sendrecv\r\n",
+                });
             }
 
             if (_channels.Count > 0 || !offer)

@@ -38,6 +38,11 @@ public sealed class DesktopHostTests
         Assert.Contains("m=video", offer.Sdp);
         Assert.Contains("H264/90000", offer.Sdp);
 
+        // A picture loss report from the viewer asks the encoder for a keyframe.
+        var keyframes = host.Logs.Count("Encoder keyframe requested");
+        host.Viewer.Pc.SendRtcpFeedback(SDPMediaTypesEnum.video, new RTCPFeedback(PSFBFeedbackTypesEnum.PLI));
+        Assert.True(await host.Logs.SeenAsync(() => host.Logs.Count("Encoder keyframe requested") > keyframes));
+
         await host.Bridge.SendSwitchMonitorAsync(1, CancellationToken.None);
         await host.NextAsync("desktop.monitors");
         host.Viewer.Send(MonitorSelectWire.BuildQuery());
@@ -448,10 +453,14 @@ public sealed class DesktopHostTests
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>
             _lines.Enqueue(formatter(state, exception));
 
-        public async Task<bool> SeenAsync(params string[] parts)
+        public int Count(string text) => _lines.Count(l => l.Contains(text, StringComparison.Ordinal));
+
+        public Task<bool> SeenAsync(string text) => SeenAsync(() => Count(text) > 0);
+
+        public async Task<bool> SeenAsync(Func<bool> condition)
         {
             var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(3);
-            while (!_lines.Any(l => parts.All(p => l.Contains(p, StringComparison.Ordinal))))
+            while (!condition())
             {
                 if (DateTime.UtcNow > deadline)
                 {
