@@ -19,7 +19,9 @@ namespace NorriNia.Tests;
 /// The DesktopHost's jobs: its pipe session with the service (the real runtime against Core's
 /// bridge), the viewer's data channel, input parsing and RGB refinement. Capture, injection, the
 /// chat window and SAS need Windows; the peer gets a capture pump without a desktop here.
+/// The capture statics (CaptureSoftScale) are shared with CaptureTests, so both run in its collection.
 /// </summary>
+[Collection("Test collection for NorriNia.Tests.CaptureTests")]
 public sealed class DesktopHostTests
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
