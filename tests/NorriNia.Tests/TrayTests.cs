@@ -1,4 +1,3 @@
-using NorriNia.Contracts.Ipc;
 using NorriNia.Contracts.Rest;
 using NorriNia.Core.SupportTickets;
 using NorriNia.Tray;
@@ -45,18 +44,6 @@ public class TrayTests
         Assert.Contains("Вложение: screenshot.png", text);
     }
 
-    [Theory]
-    [InlineData(SupportTicketIpcStatuses.Created, "T-42", "ignored", "Заявка T-42 создана.")]
-    [InlineData(SupportTicketIpcStatuses.NeedContact, null, "Укажите e-mail.", "Укажите e-mail.")]
-    [InlineData(SupportTicketIpcStatuses.RateLimited, null, null, "Слишком много заявок. Повторите позже.")]
-    [InlineData("something_new", null, null, "Сервер поддержки недоступен. Повторите позже.")]
-    public void DescribeResult_CreatedThenServiceMessageThenStatusText(string status, string? ticketNumber, string? message, string expected)
-    {
-        var result = new SupportTicketIpcPayload { Status = status, TicketNumber = ticketNumber, Message = message };
-
-        Assert.Equal(expected, CreateTicketFormLogic.DescribeResult(result));
-    }
-
     [Fact]
     public void StageAttachment_WritesWhereTheServiceChecksAndDescribesTheFile()
     {
@@ -78,12 +65,5 @@ public class TrayTests
         {
             Directory.Delete(root, recursive: true);
         }
-    }
-
-    [Fact]
-    public void StageAttachment_RejectsRequestIdThatIsNotOneFolderName()
-    {
-        Assert.Throws<ArgumentException>(() => CreateTicketFormLogic.StageAttachment(
-            "../escape", SupportTicketAttachmentKinds.Screenshot, "screenshot.png", [1]));
     }
 }

@@ -1,12 +1,10 @@
 namespace NorriNia.Core.SupportTickets;
 
 /// <summary>
-/// Where <see cref="SupportTicketClient"/> sends its requests (section <see cref="SectionName"/>).
+/// Where <see cref="SupportTicketClient"/> sends its requests.
 /// </summary>
 public sealed class SupportTicketClientOptions
 {
-    public const string SectionName = "SupportTickets";
-
     /// <summary>Base address of the gateway, ending in a slash, e.g. https://gateway.example/.</summary>
     public required Uri GatewayBaseUrl { get; set; }
 
