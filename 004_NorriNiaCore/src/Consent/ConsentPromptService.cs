@@ -44,11 +44,10 @@ public sealed class ConsentPromptService
         ConsentIpcPayload prompt,
         SecurityIdentifier? userSid,
         bool lab,
-        CancellationToken cancellationToken,
-        bool allowSystemOnlyAcl = false)
+        CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(prompt);
-        if (!TryBuildPipeSecurity(userSid, lab, out var pipeSecurity, out var refusal, allowSystemOnlyAcl))
+        if (!TryBuildPipeSecurity(userSid, lab, out var pipeSecurity, out var refusal))
         {
             _logger.LogWarning("Consent pipe ACL unavailable for session_id {SessionId}: {Reason}.", prompt.SessionId, refusal);
             return null;
