@@ -17,11 +17,6 @@ public sealed class Ed25519ManifestVerifier : IEd25519ManifestVerifier
         ArgumentNullException.ThrowIfNull(trustedPublicKeys);
         foreach (var (kid, key) in trustedPublicKeys)
         {
-            if (key is not { Length: 32 })
-            {
-                throw new ArgumentException($"Ed25519 public key '{kid}' must be 32 bytes.", nameof(trustedPublicKeys));
-            }
-
             _keys[kid] = new Ed25519PublicKeyParameters(key);
         }
     }
@@ -32,12 +27,6 @@ public sealed class Ed25519ManifestVerifier : IEd25519ManifestVerifier
         string? kid,
         out string? failureReason)
     {
-        if (signature.Length != 64)
-        {
-            failureReason = "Manifest signature must be 64 bytes.";
-            return false;
-        }
-
         IEnumerable<Ed25519PublicKeyParameters> candidates;
         if (kid is null)
         {
