@@ -50,29 +50,13 @@ public sealed class SecureHostFrameSectionOwner : IDisposable
         bool allowSystemOnlyAcl = false)
     {
         reason = string.Empty;
-        if (sessionId == Guid.Empty)
-        {
-            reason = "empty_session_id";
-            return null;
-        }
-
         if (userSid is null && !allowSystemOnlyAcl)
         {
             reason = "no_interactive_user";
             return null;
         }
 
-        long capacity;
-        try
-        {
-            capacity = SecureHostFrameSection.SectionCapacityBytes(slotBytes);
-        }
-        catch (ArgumentOutOfRangeException)
-        {
-            reason = "invalid_slot_bytes";
-            return null;
-        }
-
+        var capacity = SecureHostFrameSection.SectionCapacityBytes(slotBytes);
         var name = SecureHostFrameSection.NameForSession(sessionId);
         MemoryMappedFile? mmf = null;
         try
