@@ -93,8 +93,8 @@ public sealed class DesktopHostTests
         };
         var input = await host.SendUntilAsync("desktop.input", """{"v":1,"type":"mouse.move","x":960,"y":540}""");
         Assert.Equal("mouse.move", input.InputKind);
-        Assert.Equal(LabInputController.ToAbsolute(960, 1920), input.AbsX);
-        Assert.Equal(LabInputController.ToAbsolute(540, 1080), input.AbsY);
+        Assert.Equal(960 * 65535 / 1919, input.AbsX);
+        Assert.Equal(540 * 65535 / 1079, input.AbsY);
         for (var attempt = 1; !await host.Logs.SeenAsync("desktop.input_ack kind=mouse.move ok=True"); attempt++)
         {
             Assert.True(attempt < 5, "No input ack matched.");
@@ -111,6 +111,10 @@ public sealed class DesktopHostTests
         }
 
         Assert.Equal(("mouse.button", "left", true), (button.InputKind, button.Button, button.Down));
+
+        // A Ctrl+Alt+Del request is no injected input: it still reaches the service.
+        host.Viewer.Send(SasWire.BuildRequest());
+        await host.NextAsync("desktop.sas");
     }
 
     [Fact]
@@ -483,8 +487,6 @@ public sealed class DesktopHostTests
     private sealed class FixedGeometry : IPrimaryMonitorGeometry
     {
         public (int Width, int Height) GetSize() => (1920, 1080);
-
-        public (int Left, int Top) GetOrigin() => (0, 0);
 
         public (int Left, int Top, int Width, int Height) GetBounds() => (0, 0, 1920, 1080);
     }

@@ -8,7 +8,5 @@ internal interface IPrimaryMonitorGeometry
 {
     (int Width, int Height) GetSize();
 
-    (int Left, int Top) GetOrigin();
-
     (int Left, int Top, int Width, int Height) GetBounds();
 }

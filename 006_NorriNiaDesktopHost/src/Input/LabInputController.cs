@@ -69,17 +69,6 @@ internal sealed class LabInputController
     /// <summary>The viewer asks for Ctrl+Alt+Del; the service decides.</summary>
     public event Action? SasRequested;
 
-    public bool IsArmed
-    {
-        get
-        {
-            lock (_gate)
-            {
-                return _armed;
-            }
-        }
-    }
-
     public void SetSecureHostForwarder(ILabSecureHostInputForwarder forwarder)
     {
         lock (_gate)
@@ -153,6 +142,20 @@ internal sealed class LabInputController
             forwarder = _forwarder;
         }
 
+        // SAS and elevation are requests to the service, not injected input: they go on while
+        // the secure desktop is shown too.
+        if (evt is LabSasRequestEvent)
+        {
+            SasRequested?.Invoke();
+            return;
+        }
+
+        if (evt is LabElevationRequestEvent elevation)
+        {
+            ElevationRequested?.Invoke(elevation.Username, elevation.Domain, elevation.Password);
+            return;
+        }
+
         if (secureHost)
         {
             ForwardToSecureHost(evt, forwarder);
@@ -182,17 +185,11 @@ internal sealed class LabInputController
             case LabCommandEvent command:
                 RunCommand(command.Name);
                 break;
-            case LabSasRequestEvent:
-                SasRequested?.Invoke();
-                break;
-            case LabElevationRequestEvent elevation:
-                ElevationRequested?.Invoke(elevation.Username, elevation.Domain, elevation.Password);
-                break;
         }
     }
 
     /// <summary>Monitor pixels to the SecureHost's absolute 0..65535 axes.</summary>
-    internal static int ToAbsolute(int pixel, int extent) =>
+    private static int ToAbsolute(int pixel, int extent) =>
         extent <= 1 ? 0 : (int)Math.Clamp(pixel * 65535L / (extent - 1), 0, 65535);
 
     private void ForwardToSecureHost(LabInputEvent evt, ILabSecureHostInputForwarder? forwarder)
