@@ -6,17 +6,13 @@ namespace SIPSorcery.Net;
 
 public enum SDPMediaTypesEnum
 {
-    audio = 1,
     video = 2,
-    application = 3,
 }
 
 public enum MediaStreamStatusEnum
 {
     SendRecv = 0,
     SendOnly = 1,
-    RecvOnly = 2,
-    Inactive = 3,
 }
 
 public class MediaStreamTrack

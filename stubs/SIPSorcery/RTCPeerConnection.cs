@@ -24,8 +24,6 @@ public enum RTCSdpType
 {
     answer = 0,
     offer = 1,
-    pranswer = 2,
-    rollback = 3,
 }
 
 public class RTCSessionDescriptionInit
@@ -62,11 +60,10 @@ public enum RTCPeerConnectionState
     failed,
     disconnected,
     @new,
-    connecting,
     connected,
 }
 
-public class RTCPeerConnection : IDisposable
+public class RTCPeerConnection
 {
     private static readonly ConcurrentDictionary<string, RTCPeerConnection> Reachable = new(StringComparer.Ordinal);
 
@@ -281,8 +278,6 @@ public class RTCPeerConnection : IDisposable
         remote?.OnRemoteClosed();
     }
 
-    public void Dispose() => close();
-
     private void OnRemoteClosed()
     {
         lock (_gate)
@@ -428,13 +423,7 @@ public class RTCPeerConnection : IDisposable
                     sb.Append("a=rtpmap:").Append(96 + i).Append(' ').Append(track.Capabilities[i].Codec).Append("/90000\r\n");
                 }
 
-                sb.Append(track.StreamStatus switch
-                {
-                    MediaStreamStatusEnum.SendOnly => "a=sendonly\r\n",
-                    MediaStreamStatusEnum.RecvOnly => "a=recvonly\r\n",
-                    MediaStreamStatusEnum.Inactive => "a=inactive\r\n",
-                    _ => "a=sendrecv\r\n",
-                });
+                sb.Append(track.StreamStatus == MediaStreamStatusEnum.SendOnly ? "a=sendonly\r\n" : "a=sendrecv\r\n");
             }
 
             if (_channels.Count > 0 || !offer)

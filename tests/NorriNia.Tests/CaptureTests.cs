@@ -195,7 +195,7 @@ public sealed class CaptureTests : IDisposable
     [InlineData(" MediaFoundation ", true, (int)LabH264EncoderKind.MfHw)]
     [InlineData("sw", true, (int)LabH264EncoderKind.FFmpeg)]
     [InlineData("", true, (int)LabH264EncoderKind.FFmpeg)]
-    [InlineData("nvenc", false, (int)LabH264EncoderKind.FFmpeg)]
+    [InlineData("gpu", false, (int)LabH264EncoderKind.FFmpeg)]
     public void EncoderOptionParsingAcceptsOnlyKnownNames(string raw, bool ok, int kind)
     {
         Assert.Equal(ok, LabH264EncoderOptions.TryParse(raw, out var parsed));
