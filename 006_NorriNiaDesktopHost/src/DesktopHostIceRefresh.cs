@@ -25,7 +25,7 @@ internal static class DesktopHostIceRefresh
         CancellationToken cancellationToken)
     {
         var count = iceServers?.Count ?? 0;
-        if (iceServers is null || count == 0 || iceServers.Any(s => string.IsNullOrWhiteSpace(s.Urls)))
+        if (iceServers is null || count == 0)
         {
             logger.LogWarning("desktop.refresh_ice recreate=fail ice_count={IceCount} (no usable ICE servers)", count);
             return new Outcome(false, null, DesktopHostIpcMessageTypes.ReasonIceRecreateFail);

@@ -10,10 +10,6 @@ internal interface ICapturePresenceIndicator : IDisposable
     bool Show();
 
     void Hide();
-
-    bool OwnsHwnd(nint hwnd);
-
-    void UpdateSessionInfo(PresenceSessionInfo info);
 }
 
 internal readonly record struct PresenceSessionInfo(
