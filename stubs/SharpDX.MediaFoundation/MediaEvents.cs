@@ -203,8 +203,8 @@ internal static unsafe class NativeAsyncCallback
     {
         try
         {
-            // The result stays owned by Media Foundation; the wrapper takes its own reference.
-            Marshal.AddRef(asyncResult);
+            // The result stays owned by Media Foundation; the wrapper only borrows it for the call,
+            // as the callers end the event inside Invoke and never dispose the wrapper.
             Target(self).Invoke(new AsyncResult(asyncResult));
             return 0;
         }
