@@ -127,9 +127,10 @@ public sealed class ScriptRunHandler : IJobActionHandler
 
     private static async Task<JobActionResult> RunAsync(ProcessStartInfo startInfo, int timeoutSeconds, CancellationToken cancellationToken)
     {
+        // The job exists before the script starts, so a failure to create it leaves nothing running.
+        using var job = OperatingSystem.IsWindows() ? WindowsJobObject.Create(killOnClose: true) : null;
         using var process = Process.Start(startInfo)
             ?? throw new InvalidOperationException($"Failed to start {startInfo.FileName}.");
-        using var job = OperatingSystem.IsWindows() ? WindowsJobObject.Create(killOnClose: true) : null;
         job?.AssignProcessHandle(process.Handle);
         process.StandardInput.Close();
 
