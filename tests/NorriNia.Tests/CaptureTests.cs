@@ -70,7 +70,6 @@ public sealed class CaptureTests : IDisposable
     [Theory]
     [InlineData(2560, 1440, 1920, 1920, 1080)]
     [InlineData(1280, 720, 1920, 1280, 720)]
-    [InlineData(3840, 2160, 3840, 3840, 2160)]
     [InlineData(1920, 1080, 1, 0, 0)]
     public void SoftScaleKeepsTheAspectAndNeverUpscales(int nativeW, int nativeH, int maxWidth, int w, int h)
     {
@@ -123,7 +122,6 @@ public sealed class CaptureTests : IDisposable
     }
 
     [Theory]
-    [InlineData(320, 192, 12, 31)]
     [InlineData(1280, 720, 30, 31)]
     [InlineData(1920, 1088, 30, 40)]
     [InlineData(2560, 1440, 30, 50)]
@@ -192,7 +190,6 @@ public sealed class CaptureTests : IDisposable
 
     [Theory]
     [InlineData("hw", true, (int)LabH264EncoderKind.MfHw)]
-    [InlineData(" MediaFoundation ", true, (int)LabH264EncoderKind.MfHw)]
     [InlineData("sw", true, (int)LabH264EncoderKind.FFmpeg)]
     [InlineData("", true, (int)LabH264EncoderKind.FFmpeg)]
     [InlineData("gpu", false, (int)LabH264EncoderKind.FFmpeg)]

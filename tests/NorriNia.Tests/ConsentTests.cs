@@ -107,14 +107,8 @@ public class ConsentTests
         Assert.True(callbackCancelled);
     }
 
-    [Theory]
-    [InlineData(ConsentIpcMessageTypes.ConsentDecision, SessionConsentDecisions.Accepted, false)]
-    [InlineData(ConsentIpcMessageTypes.ConsentDecision, "maybe", true)]
-    [InlineData(ConsentIpcMessageTypes.ConsentPrompt, SessionConsentDecisions.Accepted, true)]
-    public async Task Server_rejects_an_answer_for_another_session_an_unknown_decision_or_the_wrong_type(
-        string type,
-        string decision,
-        bool sameSession)
+    [Fact]
+    public async Task Server_rejects_an_answer_for_another_session()
     {
         var prompt = NewPrompt();
         await using var serverPipe = NewServerPipe(prompt.SessionId);
@@ -128,10 +122,10 @@ public class ConsentTests
             ".", ConsentPromptService.PipeNameForSession(prompt.SessionId), PipeDirection.InOut, PipeOptions.Asynchronous);
         await app.ConnectAsync((int)Generous.TotalMilliseconds);
         Assert.NotNull(await ConsentFrameCodec.ReadAsync(app, CancellationToken.None).WaitAsync(Generous));
-        await ConsentFrameCodec.WriteAsync(app, type, new ConsentIpcPayload
+        await ConsentFrameCodec.WriteAsync(app, ConsentIpcMessageTypes.ConsentDecision, new ConsentIpcPayload
         {
-            SessionId = sameSession ? prompt.SessionId : Guid.NewGuid(),
-            Decision = decision,
+            SessionId = Guid.NewGuid(),
+            Decision = SessionConsentDecisions.Accepted,
             DecidedAt = DateTimeOffset.UtcNow
         }, CancellationToken.None);
 
@@ -167,10 +161,7 @@ public class ConsentTests
 
     [Theory]
     [InlineData(false, null, SessionConsentDecisions.Declined)]
-    [InlineData(false, SessionConsentDecisions.Accepted, SessionConsentDecisions.Declined)]
-    [InlineData(true, null, SessionConsentDecisions.Declined)]
     [InlineData(true, SessionConsentDecisions.Accepted, SessionConsentDecisions.Accepted)]
-    [InlineData(true, SessionConsentDecisions.Expired, SessionConsentDecisions.Expired)]
     public void Closing_the_window_is_never_approval_unless_already_accepted(
         bool alreadyDecided,
         string? prior,

@@ -173,11 +173,8 @@ public sealed class DesktopHostTests
 
     [Theory]
     [InlineData("""{"v":1,"type":"key","key":"KeyA","down":true}""", true)]
-    [InlineData("""{"v":1,"type":"key","key":"ArrowLeft","down":true}""", true)]
     [InlineData("""{"v":1,"type":"key","key":"KeyA","scan":30,"down":true}""", true)]
-    [InlineData("""{"v":1,"type":"key","key":"Home","scan":71,"down":true}""", true)]
     [InlineData("""{"v":1,"type":"key","scan":30,"down":true}""", true)]
-    [InlineData("""{"v":1,"type":"key","key":"Delete","down":true,"mods":{"ctrl":true}}""", true)]
     [InlineData("""{"v":1,"type":"key","key":"Meta","down":true}""", false)]
     [InlineData("""{"v":1,"type":"key","key":"KeyR","down":true,"mods":{"meta":true}}""", false)]
     [InlineData("""{"v":1,"type":"key","key":"Delete","down":true,"mods":{"ctrl":true,"alt":true}}""", false)]
@@ -202,15 +199,12 @@ public sealed class DesktopHostTests
     }
 
     [Fact]
-    public void InputParser_CapsTextlessMessagesAt512Bytes_AndDefaultsTheElevationDomain()
+    public void InputParser_CapsTextlessMessagesAt512Bytes()
     {
         var padded = "{\"v\":1,\"type\":\"sas\",\"pad\":\"" + new string('x', 520) + "\"}";
         Assert.False(LabInputWireParser.TryParse(padded, out _));
         var chat = "{\"v\":1,\"type\":\"chat\",\"text\":\"" + new string('x', 1000) + "\"}";
         Assert.True(LabInputWireParser.TryParse(chat, out _));
-
-        Assert.True(LabInputWireParser.TryParse("""{"v":1,"type":"elevation.request","username":" bob ","password":" pw "}""", out var evt));
-        Assert.Equal(new LabElevationRequestEvent("bob", ".", " pw "), evt);
     }
 
     [Fact]

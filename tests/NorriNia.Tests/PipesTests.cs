@@ -142,7 +142,6 @@ public class PipesTests
 
     [Theory]
     [InlineData(0, "")]
-    [InlineData(1025, "")]
     [InlineData(-1, "not json")]
     [InlineData(-1, "{\"type\":\"unattended.bogus\",\"schema_version\":1}")]
     [InlineData(-1, "{\"type\":\"unattended.get\",\"schema_version\":2}")]

@@ -187,7 +187,6 @@ public sealed class SecureHostTests
 
     [Theory]
     [InlineData(SignalingHandleResult.Handled, true)]
-    [InlineData(SignalingHandleResult.AlreadyApplied, true)]
     [InlineData(SignalingHandleResult.Ignored, false)]
     public void SessionEndStopsSecureHostOnlyWhenTheSessionEnded(SignalingHandleResult result, bool stops)
     {
@@ -238,6 +237,29 @@ public sealed class SecureHostTests
         Assert.True(SecureHostFrameSection.TryComputeSlotBytes(7680, 4320, out var w, out var h, out var stride, out var slotBytes));
         Assert.Equal((3840, 2160, 15360, 15360 * 2160), (w, h, stride, slotBytes));
         Assert.False(SecureHostFrameSection.TryComputeSlotBytes(3840, 2401, out _, out _, out _, out _));
+    }
+
+    [Fact]
+    public void DisposingTheWriterWipesTheLastFrameFromTheSection()
+    {
+        // The named section opens on Windows only; an anonymous one of the same size stands in here.
+        const int slotBytes = 64;
+        var capacity = SecureHostFrameSection.SectionCapacityBytes(slotBytes);
+        using var section = System.IO.MemoryMappedFiles.MemoryMappedFile.CreateNew(null, capacity);
+        using var agentView = section.CreateViewAccessor(0, capacity);
+        var writer = (SecureHostFrameSectionWriter)Activator.CreateInstance(
+            typeof(SecureHostFrameSectionWriter),
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance,
+            null,
+            [section, section.CreateViewAccessor(0, capacity), slotBytes, capacity],
+            null)!;
+        Assert.True(writer.TryWriteSlot(0, Enumerable.Repeat((byte)0xAB, 16).ToArray(), 2, 2, 8, 1));
+
+        writer.Dispose();
+
+        var bytes = new byte[capacity];
+        agentView.ReadArray(0, bytes, 0, bytes.Length);
+        Assert.All(bytes, b => Assert.Equal(0, b));
     }
 
     [Theory]

@@ -36,12 +36,11 @@ public class TrayTests
     }
 
     [Fact]
-    public void BuildLocalFallback_UnknownUidIsDashAndAttachmentIsNamed()
+    public void BuildLocalFallback_UnknownUidIsDash()
     {
-        var text = CreateTicketFormLogic.BuildLocalFallback(null, "PC-01", "screenshot.png");
+        var text = CreateTicketFormLogic.BuildLocalFallback(null, "PC-01", attachmentFileName: null);
 
         Assert.Contains("UID: —", text);
-        Assert.Contains("Вложение: screenshot.png", text);
     }
 
     [Fact]

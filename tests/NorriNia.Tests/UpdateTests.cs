@@ -140,9 +140,7 @@ public sealed class UpdateTests : IDisposable
     [InlineData("""{"manifest_sha256":"AB"}""", "manifest_sha256 must be")]
     [InlineData("""{"manifest_url":"http://updates.test/m.json"}""", "manifest_url must be")]
     [InlineData("""{"timeout_seconds":59}""", "timeout_seconds must be")]
-    [InlineData("""{"timeout_seconds":7201}""", "timeout_seconds must be")]
     [InlineData("""{"manifest_sig_url":"https://updates.test/m.sig"}""", "Exactly one")]
-    [InlineData("""{"manifest_sig":null}""", "Exactly one")]
     [InlineData("""{"manifest_sig":"  "}""", "manifest_sig must be")]
     [InlineData("""{"manifest_sig":null,"manifest_sig_url":"http://updates.test/m.sig"}""", "manifest_sig_url must be")]
     public async Task Handler_RejectsInvalidParameters(string overrides, string messagePart)

@@ -330,16 +330,17 @@ internal sealed class SecureHostFrameSectionWriter : IDisposable
         {
             return;
         }
-        // Set first so a failing Wipe or inner dispose never runs twice.
-        _disposed = true;
         try
         {
             // Each step is guarded separately so a failure in one still lets the rest be released.
+            // Wipe runs before the flag is set, since it does nothing once disposed.
             Wipe();
         }
         catch
         {
         }
+        // Set before the inner disposes so a failing Wipe or inner dispose never runs twice.
+        _disposed = true;
         try
         {
             _view.Dispose();
