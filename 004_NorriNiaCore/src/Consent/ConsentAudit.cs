@@ -14,8 +14,8 @@ public static class ConsentAudit
     private static readonly object Gate = new();
 
     /// <summary>
-    /// Overrides the default log directory for tests. Null restores the production default
-    /// (CommonApplicationData/OBVAZA/RemoteAssist/logs).
+    /// Overrides the default log directory for tests. Null restores the production default,
+    /// the directory of <see cref="SessionStopAudit.ResolveDefaultLogPath"/>.
     /// </summary>
     internal static string? OverrideLogDirectory { get; set; }
 
@@ -24,8 +24,7 @@ public static class ConsentAudit
         var directory = OverrideLogDirectory;
         if (string.IsNullOrWhiteSpace(directory))
         {
-            directory = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "OBVAZA", "RemoteAssist", "logs");
+            directory = Path.GetDirectoryName(SessionStopAudit.ResolveDefaultLogPath())!;
         }
 
         return Path.Combine(directory, "consent-audit.log");
