@@ -29,35 +29,14 @@ public sealed class DesktopHostProcessLauncher : IDesktopHostProcessLauncher
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (WtsNative.TryGetActiveConsoleSessionId() is not { } console)
-        {
-            _logger.LogWarning("DesktopHost launch skipped for session_id {SessionId}: no console session.", sessionId);
-            return Task.FromResult<LaunchedProcess?>(null);
-        }
-
-        nint token = 0;
-        try
-        {
-            token = WtsNative.QueryUserPrimaryToken(console);
-            var launched = WtsNative.CreateProcessAsUser(
-                token,
-                exePath,
-                $"--pipe {pipeName} --session-id {sessionId:D}",
-                UserDesktop,
-                userEnvironment: true);
-            return Task.FromResult<LaunchedProcess?>(launched);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, "DesktopHost launch failed for session_id {SessionId}.", sessionId);
-            return Task.FromResult<LaunchedProcess?>(null);
-        }
-        finally
-        {
-            if (token != 0)
-            {
-                WtsNative.CloseToken(token);
-            }
-        }
+        return Task.FromResult(WtsNative.TryLaunchInConsoleSession(
+            WtsNative.QueryUserPrimaryToken,
+            exePath,
+            $"--pipe {pipeName} --session-id {sessionId:D}",
+            UserDesktop,
+            userEnvironment: true,
+            _logger,
+            "DesktopHost",
+            sessionId));
     }
 }

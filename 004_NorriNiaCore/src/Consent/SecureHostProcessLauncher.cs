@@ -30,35 +30,14 @@ public sealed class SecureHostProcessLauncher : ISecureHostProcessLauncher
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (WtsNative.TryGetActiveConsoleSessionId() is not { } console)
-        {
-            _logger.LogWarning("SecureHost launch skipped for session_id {SessionId}: no console session.", sessionId);
-            return Task.FromResult<LaunchedProcess?>(null);
-        }
-
-        nint token = 0;
-        try
-        {
-            token = WtsNative.DuplicateOwnTokenIntoSession(console);
-            var launched = WtsNative.CreateProcessAsUser(
-                token,
-                exePath,
-                $"--pipe {pipeName} --session-id {sessionId:D} --parent-pid {parentPid}",
-                SecureDesktop,
-                userEnvironment: false);
-            return Task.FromResult<LaunchedProcess?>(launched);
-        }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, "SecureHost launch failed for session_id {SessionId}.", sessionId);
-            return Task.FromResult<LaunchedProcess?>(null);
-        }
-        finally
-        {
-            if (token != 0)
-            {
-                WtsNative.CloseToken(token);
-            }
-        }
+        return Task.FromResult(WtsNative.TryLaunchInConsoleSession(
+            WtsNative.DuplicateOwnTokenIntoSession,
+            exePath,
+            $"--pipe {pipeName} --session-id {sessionId:D} --parent-pid {parentPid}",
+            SecureDesktop,
+            userEnvironment: false,
+            _logger,
+            "SecureHost",
+            sessionId));
     }
 }

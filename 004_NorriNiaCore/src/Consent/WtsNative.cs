@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text;
+using Microsoft.Extensions.Logging;
 
 namespace NorriNia.Core.Consent;
 
@@ -62,11 +63,47 @@ public static class WtsNative
         }
     }
 
-    /// <summary>Active console session id, or null when no session is attached to the console.</summary>
-    internal static uint? TryGetActiveConsoleSessionId()
+    /// <summary>
+    /// Starts a helper in the active console session with the token
+    /// <paramref name="tokenForSession"/> gives for that session (see
+    /// <see cref="CreateProcessAsUser"/>), and closes the token. Null, with a warning, when no session
+    /// is attached to the console or the start fails.
+    /// </summary>
+    internal static LaunchedProcess? TryLaunchInConsoleSession(
+        Func<uint, nint> tokenForSession,
+        string exePath,
+        string arguments,
+        string desktop,
+        bool userEnvironment,
+        ILogger logger,
+        string helperName,
+        Guid sessionId)
     {
-        var session = WTSGetActiveConsoleSessionId();
-        return session == NoConsoleSession ? null : session;
+        var console = WTSGetActiveConsoleSessionId();
+        if (console == NoConsoleSession)
+        {
+            logger.LogWarning("{Helper} launch skipped for session_id {SessionId}: no console session.", helperName, sessionId);
+            return null;
+        }
+
+        nint token = 0;
+        try
+        {
+            token = tokenForSession(console);
+            return CreateProcessAsUser(token, exePath, arguments, desktop, userEnvironment);
+        }
+        catch (Exception ex)
+        {
+            logger.LogWarning(ex, "{Helper} launch failed for session_id {SessionId}.", helperName, sessionId);
+            return null;
+        }
+        finally
+        {
+            if (token != 0)
+            {
+                CloseHandle(token);
+            }
+        }
     }
 
     /// <summary>Primary token of the user logged on in <paramref name="session"/> (needs SYSTEM).</summary>
@@ -121,7 +158,7 @@ public static class WtsNative
     /// <paramref name="desktop"/> (e.g. <c>winsta0\default</c>) and ties it to a kill-on-close job,
     /// so the helper cannot outlive the agent. The token stays owned by the caller.
     /// </summary>
-    internal static LaunchedProcess CreateProcessAsUser(
+    private static LaunchedProcess CreateProcessAsUser(
         nint primaryToken,
         string exePath,
         string arguments,
@@ -169,8 +206,6 @@ public static class WtsNative
             }
         }
     }
-
-    internal static void CloseToken(nint token) => CloseHandle(token);
 
     private static nint DuplicatePrimary(nint token)
     {
