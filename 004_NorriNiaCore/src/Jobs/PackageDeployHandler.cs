@@ -44,8 +44,7 @@ public sealed class PackageDeployHandler(HttpMessageHandler? httpHandler = null,
         }
 
         if (!JobParameters.TryGetRequiredString(parameters, "sha256", out var sha256)
-            || sha256!.Length != 64
-            || !sha256.All(static c => c is >= '0' and <= '9' or >= 'a' and <= 'f'))
+            || !UpdateCryptoHelpers.IsLowercaseSha256Hex(sha256!))
         {
             return JobActionResult.Fail("invalid_parameters", "parameters.sha256 must be 64 lowercase hex characters.");
         }
@@ -137,6 +136,6 @@ public sealed class PackageDeployHandler(HttpMessageHandler? httpHandler = null,
             await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
         }
 
-        return Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
+        return Convert.ToHexStringLower(hash.GetHashAndReset());
     }
 }

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using NorriNia.Contracts.Ipc;
 
 namespace NorriNia.Core.Media;
 
@@ -37,8 +38,8 @@ public sealed class MediaJsonlWriter : IDisposable
     /// <summary>Opens the log for this process role and makes it current; null when the log is off or cannot be opened.</summary>
     public static MediaJsonlWriter? TryAttach(string role)
     {
-        if (!IsTruthy(Environment.GetEnvironmentVariable(EnvObvazaRa))
-            && !IsTruthy(Environment.GetEnvironmentVariable(EnvRemoteAssist)))
+        if (!RgbRefinementFeature.IsTruthy(Environment.GetEnvironmentVariable(EnvObvazaRa))
+            && !RgbRefinementFeature.IsTruthy(Environment.GetEnvironmentVariable(EnvRemoteAssist)))
         {
             return null;
         }
@@ -96,7 +97,4 @@ public sealed class MediaJsonlWriter : IDisposable
             _writer = null;
         }
     }
-
-    private static bool IsTruthy(string? value) =>
-        value?.Trim().ToLowerInvariant() is "1" or "true" or "yes" or "on";
 }
