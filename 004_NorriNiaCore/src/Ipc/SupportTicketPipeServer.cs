@@ -2,7 +2,6 @@ using System.Runtime.Versioning;
 using System.Security.Principal;
 using Microsoft.Extensions.Logging;
 using NorriNia.Contracts.Ipc;
-using NorriNia.Contracts.Rest;
 using NorriNia.Core.SupportTickets;
 
 namespace NorriNia.Core.Ipc;
@@ -101,7 +100,7 @@ public sealed class SupportTicketPipeServer
             clientRequestId,
             payload!.Body!.Trim(),
             string.IsNullOrWhiteSpace(payload.Contact) ? null : payload.Contact.Trim(),
-            SupportTicketRequestKinds.NormalizeOrDefault(payload.RequestKind ?? string.Empty),
+            payload.RequestKind ?? string.Empty,
             deviceSnapshot: null,
             attachments,
             ct).ConfigureAwait(false);
