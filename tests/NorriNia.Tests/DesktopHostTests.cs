@@ -477,8 +477,6 @@ public sealed class DesktopHostTests
 
     private sealed class FixedGeometry : IPrimaryMonitorGeometry
     {
-        public (int Width, int Height) GetSize() => (1920, 1080);
-
         public (int Left, int Top, int Width, int Height) GetBounds() => (0, 0, 1920, 1080);
     }
 

@@ -6,7 +6,5 @@ namespace NorriNia.DesktopHost.Input;
 /// </summary>
 internal interface IPrimaryMonitorGeometry
 {
-    (int Width, int Height) GetSize();
-
     (int Left, int Top, int Width, int Height) GetBounds();
 }

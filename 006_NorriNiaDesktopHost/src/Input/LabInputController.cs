@@ -199,7 +199,7 @@ internal sealed class LabInputController
             return;
         }
 
-        var (width, height) = _geometry.GetSize();
+        var (_, _, width, height) = _geometry.GetBounds();
         switch (evt)
         {
             case LabMouseMoveEvent move:
