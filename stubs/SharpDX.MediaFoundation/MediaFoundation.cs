@@ -47,9 +47,6 @@ internal static class MfNative
     [DllImport("mfplat.dll", ExactSpelling = true)]
     public static extern int MFCreateMemoryBuffer(int maxLength, out IntPtr buffer);
 
-    [DllImport("ole32.dll", ExactSpelling = true)]
-    public static extern int PropVariantClear(ref Win32.Variant value);
-
     /// <summary>The function in a COM object's vtable slot.</summary>
     public static unsafe void* Slot(IntPtr comObject, int slot) => (*(void***)comObject)[slot];
 }

@@ -13,11 +13,10 @@ using NorriNia.Contracts.Rest;
 namespace NorriNia.Stubs.SupportTicketGateway;
 
 /// <summary>One multipart part as it arrived.</summary>
-public sealed record ReceivedPart(string Name, string? FileName, string? ContentType, byte[] Content);
+public sealed record ReceivedPart(string Name, string? FileName, byte[] Content);
 
 /// <summary>One ticket the stand-in accepted.</summary>
 public sealed record ReceivedTicket(
-    string TicketNumber,
     string AgentToken,
     string? IdempotencyKey,
     SupportTicketCreateRequest Metadata,
@@ -183,7 +182,7 @@ public sealed class GatewayServer : IDisposable
 
             string prefix = metadata.RequestKind == SupportTicketRequestKinds.ServiceRequest ? "SR" : "INC";
             string number = $"{prefix}-{_tickets.Count + 1:D6}";
-            _tickets.Add(new ReceivedTicket(number, token, idempotencyKey, metadata, parts));
+            _tickets.Add(new ReceivedTicket(token, idempotencyKey, metadata, parts));
             string json = JsonSerializer.Serialize(
                 new SupportTicketCreateResponse
                 {

@@ -60,7 +60,6 @@ internal static class MultipartParser
     {
         string name = string.Empty;
         string? fileName = null;
-        string? contentType = null;
         foreach (string line in headers.Split("\r\n"))
         {
             int colon = line.IndexOf(':');
@@ -71,11 +70,7 @@ internal static class MultipartParser
 
             string key = line[..colon].Trim();
             string value = line[(colon + 1)..].Trim();
-            if (key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase))
-            {
-                contentType = value;
-            }
-            else if (key.Equals("Content-Disposition", StringComparison.OrdinalIgnoreCase)
+            if (key.Equals("Content-Disposition", StringComparison.OrdinalIgnoreCase)
                      && ContentDispositionHeaderValue.TryParse(value, out var disposition))
             {
                 name = disposition.Name?.Trim('"') ?? string.Empty;
@@ -83,7 +78,7 @@ internal static class MultipartParser
             }
         }
 
-        return new ReceivedPart(name, fileName, contentType, content);
+        return new ReceivedPart(name, fileName, content);
     }
 
     private static int IndexOf(byte[] haystack, byte[] needle, int from)
