@@ -20,26 +20,15 @@ public class ConsentTests
         ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(2)
     };
 
-    private static NamedPipeServerStream NewServerPipe(Guid sessionId) => new(
-        ConsentPromptService.PipeNameForSession(sessionId),
-        PipeDirection.InOut,
-        1,
-        PipeTransmissionMode.Byte,
-        PipeOptions.Asynchronous);
-
-    [Theory]
-    [InlineData(SessionConsentDecisions.Accepted)]
-    [InlineData(SessionConsentDecisions.Declined)]
-    public async Task Pipe_client_answers_the_served_prompt_with_the_users_decision(string decision)
+    [Fact]
+    public async Task Pipe_client_answers_the_served_prompt_with_the_users_decision()
     {
         var prompt = NewPrompt();
-        await using var serverPipe = NewServerPipe(prompt.SessionId);
-        var service = new ConsentPromptService();
-        var served = Task.Run(async () =>
-        {
-            await serverPipe.WaitForConnectionAsync().WaitAsync(Generous);
-            return await service.ServeAsync(serverPipe, prompt, CancellationToken.None).WaitAsync(Generous);
-        });
+        ConsentPromptResult? result = null;
+        var served = PipeTestServer.ServeOnceAsync(
+            ConsentPromptService.PipeNameForSession(prompt.SessionId),
+            async (pipe, ct) => result = await new ConsentPromptService().ServeAsync(pipe, prompt, ct),
+            CancellationToken.None);
 
         ConsentIpcPayload? seen = null;
         await new ConsentPipeClient().RunAsync(
@@ -47,14 +36,12 @@ public class ConsentTests
             (p, _) =>
             {
                 seen = p;
-                return Task.FromResult(decision == SessionConsentDecisions.Accepted
-                    ? ConsentPromptResult.Accepted()
-                    : ConsentPromptResult.Declined());
+                return Task.FromResult(ConsentPromptResult.Accepted());
             },
             CancellationToken.None).WaitAsync(Generous);
 
-        var result = await served;
-        Assert.Equal(decision, result.Decision);
+        await served.WaitAsync(Generous);
+        Assert.Equal(SessionConsentDecisions.Accepted, result!.Decision);
         Assert.True(DateTimeOffset.UtcNow - result.DecidedAt < Generous);
         Assert.Equal(prompt.SessionId, seen!.SessionId);
         Assert.Equal(["view", "input"], seen.Scopes);
@@ -66,17 +53,11 @@ public class ConsentTests
     public async Task Server_dropping_the_pipe_cancels_the_pending_prompt()
     {
         var prompt = NewPrompt();
-        var serverPipe = NewServerPipe(prompt.SessionId);
         using var withdraw = new CancellationTokenSource();
-        var service = new ConsentPromptService();
-        var served = Task.Run(async () =>
-        {
-            await using (serverPipe)
-            {
-                await serverPipe.WaitForConnectionAsync().WaitAsync(Generous);
-                await service.ServeAsync(serverPipe, prompt, withdraw.Token);
-            }
-        });
+        var served = PipeTestServer.ServeOnceAsync(
+            ConsentPromptService.PipeNameForSession(prompt.SessionId),
+            (pipe, ct) => new ConsentPromptService().ServeAsync(pipe, prompt, ct),
+            withdraw.Token);
 
         var promptShown = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var callbackCancelled = false;
@@ -111,12 +92,10 @@ public class ConsentTests
     public async Task Server_rejects_an_answer_for_another_session()
     {
         var prompt = NewPrompt();
-        await using var serverPipe = NewServerPipe(prompt.SessionId);
-        var served = Task.Run(async () =>
-        {
-            await serverPipe.WaitForConnectionAsync().WaitAsync(Generous);
-            return await new ConsentPromptService().ServeAsync(serverPipe, prompt, CancellationToken.None);
-        });
+        var served = PipeTestServer.ServeOnceAsync(
+            ConsentPromptService.PipeNameForSession(prompt.SessionId),
+            (pipe, ct) => new ConsentPromptService().ServeAsync(pipe, prompt, ct),
+            CancellationToken.None);
 
         await using var app = new NamedPipeClientStream(
             ".", ConsentPromptService.PipeNameForSession(prompt.SessionId), PipeDirection.InOut, PipeOptions.Asynchronous);

@@ -120,16 +120,7 @@ public sealed class JobsTests
             () => new DeviceInventoryCollector("1.2.3").Collect(Guid.NewGuid(), "job", cts.Token));
     }
 
-    private static JobActionContext Context(string parameters)
-    {
-        using var doc = JsonDocument.Parse(parameters);
-        return new JobActionContext
-        {
-            Dispatch = new JobDispatchPayload { ActionType = "device.reboot", ActionVersion = 1, Parameters = doc.RootElement.Clone() },
-            Identity = new DeviceIdentity(),
-            AgentVersion = "1.0.0.0",
-        };
-    }
+    private static JobActionContext Context(string parameters) => JobWorkerTests.Context("device.reboot", parameters);
 
     private sealed class RecordingPower(bool privilegeOk) : ISystemPowerOperations
     {

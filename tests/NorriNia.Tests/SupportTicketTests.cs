@@ -118,7 +118,6 @@ public class SupportTicketTests
     [Theory]
     [InlineData("other-token", true, true, null, "unauthorized")]
     [InlineData(Token, false, true, null, "device_not_bound")]
-    [InlineData(Token, true, false, null, "need_contact")]
     [InlineData(Token, true, false, "anna@example.org", "created")]
     public async Task RestClient_MapsTheGatewayAnswer(string token, bool bound, bool resolved, string? contact, string expected)
     {

@@ -286,7 +286,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     /// <summary>Stands in for msiexec: records what it was asked to install; fails for FailPath.</summary>
-    private sealed class StandInInstaller : IAgentPackageInstaller
+    internal sealed class StandInInstaller : IAgentPackageInstaller
     {
         public List<(string Path, byte[] Content, TimeSpan Timeout)> Calls { get; } = [];
 
