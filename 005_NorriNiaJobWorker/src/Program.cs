@@ -40,7 +40,19 @@ internal static class Program
             }
 
             var parameters = string.IsNullOrWhiteSpace(parametersJson) ? "{}" : parametersJson;
-            using var parametersDoc = JsonDocument.Parse(parameters);
+            JsonDocument parsedParameters;
+            try
+            {
+                parsedParameters = JsonDocument.Parse(parameters);
+            }
+            catch (JsonException)
+            {
+                // Parameters that are not JSON are bad arguments, like a broken command line.
+                WriteFail("invalid_parameters", "--parameters is not valid JSON.");
+                return 2;
+            }
+
+            using var parametersDoc = parsedParameters;
             var context = new JobActionContext
             {
                 Dispatch = new JobDispatchPayload

@@ -75,10 +75,10 @@ public static class SecureHostFrameCodec
 
         var body = new byte[n];
         // A body that ends early throws inside ReadExactAsync, because offset is nonzero only
-        // after a partial read; false is returned only when no body byte arrives at all.
+        // after a partial read; a body with no byte at all is just as truncated after its prefix.
         if (!await ReadExactAsync(stream, body, ct).ConfigureAwait(false))
         {
-            return null;
+            throw new EndOfStreamException("Truncated secure host IPC frame.");
         }
 
         SecureHostIpcEnvelope? envelope;

@@ -54,12 +54,10 @@ public class RTCDataChannel
     public void send(string message) =>
         Deliver(DataChannelPayloadProtocols.WebRTC_String, System.Text.Encoding.UTF8.GetBytes(message ?? string.Empty));
 
-    /// <summary>A count of -1 sends the rest of the buffer from the offset.</summary>
-    public void send(byte[] data, int offset = 0, int count = -1)
+    public void send(byte[] data, int offset, int count)
     {
         ArgumentNullException.ThrowIfNull(data);
-        var length = count < 0 ? data.Length - offset : count;
-        Deliver(DataChannelPayloadProtocols.WebRTC_Binary, data.AsSpan(offset, length).ToArray());
+        Deliver(DataChannelPayloadProtocols.WebRTC_Binary, data.AsSpan(offset, count).ToArray());
     }
 
     public void close()

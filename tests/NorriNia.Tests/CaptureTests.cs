@@ -141,6 +141,18 @@ public sealed class CaptureTests : IDisposable
     }
 
     [Fact]
+    public void MaskedColourCursorReplacesWhereTheMaskIsZeroAndXorsWhereItIsFull()
+    {
+        // A 2x1 cursor: the first pixel's mask is 0 (replace), the second's 0xFF (XOR).
+        var shape = new CachedPointerShape(DxgiCursorOverlay.ShapeTypeMaskedColor, 2, 1, 8, 0, 0, [0x10, 0x20, 0x30, 0x00, 0x0F, 0x0F, 0x0F, 0xFF]);
+        var frame = Enumerable.Repeat((byte)0xF0, 2 * 2 * 4).ToArray();
+
+        DxgiCursorOverlay.Blit(frame, 2, 2, 2, 2, 0, 0, true, in shape);
+
+        Assert.Equal([0x10, 0x20, 0x30, 0xFF, 0xFF, 0xFF, 0xFF, 0xF0], frame[..8]);
+    }
+
+    [Fact]
     public void KeyframeGateLetsOneRecoveryThroughPerInterval()
     {
         long last = 0;

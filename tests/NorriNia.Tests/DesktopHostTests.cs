@@ -222,10 +222,10 @@ public sealed class DesktopHostTests
         Assert.Equal(RgbRefinementWire.TypeCaps, (await ReadRgbAsync(received)).Type);
         var caps = new byte[RgbRefinementWire.CapsMessageBytes];
         Assert.True(RgbRefinementWire.TryWriteCaps(caps, 1, 0, out _));
-        viewer.send(caps);
+        viewer.send(caps, 0, caps.Length);
         Assert.Equal(RgbRefinementWire.TypeCapsAck, (await ReadRgbAsync(received)).Type);
         Assert.True(RgbRefinementWire.TryWriteCapsAck(caps, 1, 0, out _));
-        viewer.send(caps);
+        viewer.send(caps, 0, caps.Length);
 
         var pixels = new byte[300 * 200 * 4];
         new Random(7).NextBytes(pixels);

@@ -120,6 +120,14 @@ public sealed class JobsTests
             () => new DeviceInventoryCollector("1.2.3").Collect(Guid.NewGuid(), "job", cts.Token));
     }
 
+    [Fact]
+    public void Antivirus_realtime_protection_follows_the_scanner_byte_not_signature_freshness()
+    {
+        // On with signatures up to date, then off with signatures out of date.
+        Assert.True(WindowsSecurityCollector.MapAntivirusProductState(0x061000).RealTimeProtection);
+        Assert.False(WindowsSecurityCollector.MapAntivirusProductState(0x060010).RealTimeProtection);
+    }
+
     private static JobActionContext Context(string parameters) => JobWorkerTests.Context("device.reboot", parameters);
 
     private sealed class RecordingPower(bool privilegeOk) : ISystemPowerOperations

@@ -103,6 +103,36 @@ public sealed class SecureHostTests
     }
 
     [Fact]
+    public async Task AnAttachAckWithNoAttachWaitingLeavesTheBridgeDetached()
+    {
+        using var cts = new CancellationTokenSource(Budget);
+        var sessionId = Guid.NewGuid();
+        var (server, client) = await ConnectAsync(SecureHostPipe.PipeNameForSession(sessionId), cts.Token);
+        using var _ = client;
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        SessionStopAudit.OverrideLogDirectory = directory;
+        try
+        {
+            await using var bridge = new PipeSecureHostBridge(sessionId, server, LaunchedProcess.CreateTestDouble(4242), NullLogger.Instance, () => null);
+            var userStop = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            bridge.LocalUserStopRequested += () => userStop.TrySetResult();
+            bridge.StartReadLoop();
+
+            // A late ack, as after an attach that timed out; the user_stop behind it shows it was read.
+            await SecureHostFrameCodec.WriteAsync(client, "securehost.attach_ack", new SecureHostIpcPayload { SessionId = sessionId, Attached = true }, cts.Token);
+            await SecureHostFrameCodec.WriteAsync(client, "securehost.user_stop", new SecureHostIpcPayload { SessionId = sessionId }, cts.Token);
+            await userStop.Task.WaitAsync(cts.Token);
+
+            Assert.False(bridge.IsAttached);
+        }
+        finally
+        {
+            SessionStopAudit.OverrideLogDirectory = null;
+            Directory.Delete(directory, true);
+        }
+    }
+
+    [Fact]
     public async Task DesktopHostBridgeSendsFramesAndRaisesTheHelpersMessages()
     {
         using var cts = new CancellationTokenSource(Budget);

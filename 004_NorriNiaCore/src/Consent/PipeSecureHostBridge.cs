@@ -222,8 +222,6 @@ internal sealed class PipeSecureHostBridge : ISecureHostBridge, IAsyncDisposable
         {
             lock (_gate)
             {
-                _attached = false;
-                _captureProbeOk = null;
                 // The pending source is cleared only if it is still this call's own. A newer
                 // SendAttachAsync may already have installed its own source, which must be left
                 // intact.
@@ -231,9 +229,17 @@ internal sealed class PipeSecureHostBridge : ISecureHostBridge, IAsyncDisposable
                 {
                     _attachAckTcs = null;
                 }
+
+                // Likewise the attach state and the section are cleared only while the section is
+                // still this call's own; a newer attach's are left intact.
+                if (ReferenceEquals(_frameSection, section))
+                {
+                    _attached = false;
+                    _captureProbeOk = null;
+                    DisposeFrameSectionUnlocked();
+                }
             }
 
-            WipeFrameSection();
             _logger.LogWarning(
                 "SecureHost attach_ack timeout for session_id {SessionId}; IsAttached=false.",
                 SessionId);
@@ -627,13 +633,18 @@ internal sealed class PipeSecureHostBridge : ISecureHostBridge, IAsyncDisposable
                         TaskCompletionSource<bool>? pending;
                         lock (_gate)
                         {
-                            _attached = attached;
-                            // The probe result is kept only for a positive ack. A negative ack
-                            // clears it, matching the null CaptureProbeOk reports when not
-                            // attached.
-                            _captureProbeOk = attached ? envelope.Payload.CaptureProbeOk : null;
                             pending = _attachAckTcs;
                             _attachAckTcs = null;
+                            // An ack with no attach waiting for it (one that arrives after its
+                            // attach timed out) changes no attach state.
+                            if (pending is not null)
+                            {
+                                _attached = attached;
+                                // The probe result is kept only for a positive ack. A negative ack
+                                // clears it, matching the null CaptureProbeOk reports when not
+                                // attached.
+                                _captureProbeOk = attached ? envelope.Payload.CaptureProbeOk : null;
+                            }
                         }
 
                         pending?.TrySetResult(attached);

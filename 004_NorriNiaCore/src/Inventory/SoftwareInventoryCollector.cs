@@ -165,11 +165,13 @@ public sealed class SoftwareInventoryCollector
         // Machine-wide providers:
         //   - HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall  (Registry64 and Registry32)
         //   - HKLM\SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall (Registry64)
+        // On 32-bit Windows the 64-bit view is the 32-bit one, so its entries are x86 and the
+        // second walk repeats them.
         EnumerateHive(
             RegistryHive.LocalMachine,
             RegistryView.Registry64,
             @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall",
-            "x64",
+            Environment.Is64BitOperatingSystem ? "x64" : "x86",
             items,
             seen,
             cancellationToken);

@@ -573,7 +573,8 @@ public static class WindowsActivationCollector
                         return null;
                     }
 
-                    return new DateTimeOffset(DateTime.SpecifyKind(converted, DateTimeKind.Utc));
+                    // The converter returns local time; it is shifted to UTC.
+                    return new DateTimeOffset(converted.ToUniversalTime());
                 }
                 catch
                 {

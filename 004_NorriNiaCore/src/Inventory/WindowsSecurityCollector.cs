@@ -157,16 +157,17 @@ public static class WindowsSecurityCollector
 
     /// <summary>
     /// Mappt AntiVirusProduct.productState (Windows Security Center) auf enabled/realtime_protection.
-    /// Hohes Byte (Bit 8–15): 00 = aus, 01 = pausiert, 16 = aktiv → enabled.
-    /// Niedriges Byte (Bit 0–7): 00 → false, 16 → true → realtime_protection.
+    /// Scanner-Byte (Bit 8–15): 00 = aus, 01 = pausiert, 16 = aktiv → enabled; 00 → false,
+    /// 16 → true → realtime_protection. Das niedrige Byte (Bit 0–7) gibt nur an, ob die
+    /// Signaturen aktuell sind.
     /// </summary>
     internal static (bool? Enabled, bool? RealTimeProtection) MapAntivirusProductState(uint productState)
     {
-        // Example: productState 0x00011010 gives enabledByte 0x10 (16, enabled true) and
-        // realtimeByte 0x10 (16, realtime true); 0x00010100 gives enabledByte 1 (false) and
+        // Example: productState 0x00061000 gives enabledByte 0x10 (16, enabled true) and
+        // realtimeByte 0x10 (16, realtime true); 0x00060010 gives enabledByte 0 (false) and
         // realtimeByte 0 (false).
         var enabledByte = (productState >> 8) & 0xFF;
-        var realtimeByte = productState & 0xFF;
+        var realtimeByte = (productState >> 8) & 0xFF;
 
         // Byte values other than those listed stay null rather than guessing a state.
         bool? enabled = enabledByte switch
@@ -735,9 +736,8 @@ public static class WindowsSecurityCollector
                         return null;
                     }
 
-                    // ToDateTime returns local time; SpecifyKind labels it UTC without shifting
-                    // its clock time.
-                    return new DateTimeOffset(DateTime.SpecifyKind(dateTime, DateTimeKind.Utc));
+                    // ToDateTime returns local time; it is shifted to UTC.
+                    return new DateTimeOffset(dateTime.ToUniversalTime());
                 }
                 catch
                 {

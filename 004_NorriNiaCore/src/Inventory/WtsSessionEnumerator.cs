@@ -110,9 +110,9 @@ internal static class WtsSessionEnumerator
                 });
             }
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            // Optional section — truthful empty list on failure
+            // Optional section — truthful empty list on failure; a cancel still propagates
         }
         finally
         {

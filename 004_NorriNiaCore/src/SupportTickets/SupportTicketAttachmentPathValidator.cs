@@ -439,9 +439,9 @@ public static class SupportTicketAttachmentPathValidator
             if (!IsStrictlyUnderDirectory(finalPath, expectedRoot, requireDirectChild: true))
                 return false;
 
-            var attrs = File.GetAttributes(finalPath);
+            var attrs = File.GetAttributes(fullPath);
             // A file that is itself a reparse point is refused even when its final path is inside
-            // the folder.
+            // the folder; the attributes are read from the path as given, not from the target.
             if ((attrs & FileAttributes.ReparsePoint) != 0)
                 return false;
 

@@ -52,6 +52,8 @@ internal sealed class CaptureDispatcherQueue : IDisposable
                 }
 
                 controller = DispatcherQueueController.FromAbi(controllerAbi);
+                // FromAbi holds its own reference, so the one the factory returned is released.
+                Marshal.Release(controllerAbi);
                 var queue = controller.DispatcherQueue
                     ?? throw new InvalidOperationException("DispatcherQueueController.DispatcherQueue is null.");
                 // If the result was already set the caller never gets this queue, so it is shut
@@ -62,6 +64,12 @@ internal sealed class CaptureDispatcherQueue : IDisposable
                     return;
                 }
 
+                RunMessagePump();
+                // A queue of this thread shuts down only while the thread pumps, so the pump runs
+                // again until the shutdown completes and posts its own quit.
+                var shutdown = controller.ShutdownQueueAsync();
+                controller = null;
+                shutdown.Completed = static (_, _) => PostQuitMessage(0);
                 RunMessagePump();
             }
             catch (Exception ex)
@@ -123,12 +131,13 @@ internal sealed class CaptureDispatcherQueue : IDisposable
         }
 
         var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        // The registration is disposed when this method returns, so cancellation only takes effect
-        // before that.
-        using var registration = cancellationToken.Register(static state =>
+        // The registration is disposed once the task completes, so a cancel while the action
+        // still waits on the dispatcher cancels the task and the action is skipped.
+        var registration = cancellationToken.Register(static state =>
         {
             ((TaskCompletionSource)state!).TrySetCanceled();
         }, tcs);
+        tcs.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
 
         var enqueued = _queue.TryEnqueue(() =>
         {
@@ -151,6 +160,7 @@ internal sealed class CaptureDispatcherQueue : IDisposable
 
         if (!enqueued)
         {
+            registration.Dispose();
             return Task.FromException(new InvalidOperationException(
                 "DispatcherQueue.TryEnqueue failed; capture dispatcher is not pumping."));
         }

@@ -61,6 +61,9 @@ internal static class Direct3D11CaptureHelpers
             throw;
         }
 
+        // FromAbi holds its own reference, so the one the factory returned is released.
+        Marshal.Release(graphicsDevice);
+
         return (device, winRt);
     }
 

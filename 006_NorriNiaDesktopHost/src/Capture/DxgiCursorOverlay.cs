@@ -144,9 +144,9 @@ internal static class DxgiCursorOverlay
                 int dstIdx = (py * destW + px) * 4;
                 if (xorMode)
                 {
-                    // In masked-colour mode, alpha 0 means XOR the colour onto the screen, and any
-                    // other alpha means replace the pixel outright.
-                    if (pa == 0)
+                    // In masked-colour mode, a mask (alpha) of 0xFF means XOR the colour onto the
+                    // screen, and a mask of 0 means replace the pixel outright.
+                    if (pa != 0)
                     {
                         dest[dstIdx] ^= pb;
                         dest[dstIdx + 1] ^= pg;

@@ -28,6 +28,12 @@ internal sealed class DxgiPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDispos
     private readonly IDxgiOutputEnumerator _outputs;
 
     private readonly object _lifecycleGate = new();
+    // Held by the capture loop while it uses its snapshot of the duplication, device, staging
+    // texture and frame cache, and by a monitor switch while it replaces them; always taken
+    // before _lifecycleGate.
+    private readonly object _frameGate = new();
+    // Set when recreating the duplication after access was lost failed, so the loop retries it.
+    private bool _recreatePending;
     private Device? _d3dDevice;
     private DeviceContext? _d3dContext;
     private OutputDuplication? _duplication;
@@ -124,6 +130,7 @@ internal sealed class DxgiPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDispos
 
     public bool TrySwitchMonitor(int monitorIndex)
     {
+        lock (_frameGate)
         lock (_lifecycleGate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
@@ -291,13 +298,24 @@ internal sealed class DxgiPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDispos
         {
             try
             {
-                if (!TryAcquireAndEmit(token))
+                bool emitted;
+                lock (_frameGate)
+                {
+                    emitted = TryAcquireAndEmit(token);
+                }
+
+                if (!emitted)
                 {
                     bool noDuplication;
                     lock (_lifecycleGate)
                     {
                         noDuplication = _duplication == null;
                     }
+
+                    // A recreate that failed after access was lost is retried through the
+                    // access-lost path below until it succeeds.
+                    if (noDuplication && _recreatePending)
+                        throw new SharpDX.SharpDXException(ResultCode.AccessLost);
 
                     // Sleeping happens only when there is no duplication. With duplication
                     // present, the acquire timeout already paces the loop, so no extra delay is
@@ -336,6 +354,7 @@ internal sealed class DxgiPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDispos
                 }
                 catch (Exception recreate)
                 {
+                    _recreatePending = true;
                     _logger.LogWarning(recreate,
                         "DXGI duplication recreate failed; retrying (UAC/Winlogon may recover).");
                     RaiseDesktopCaptureAccessLost();
@@ -360,7 +379,8 @@ internal sealed class DxgiPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDispos
         LabMonitorBounds bounds;
         bool gdiOnly;
         // The resources are snapshotted under the lock, and the lock is released before the
-        // blocking acquire so switch and stop calls are not held for up to AcquireTimeoutMs.
+        // blocking acquire so stop calls are not held for up to AcquireTimeoutMs; a monitor
+        // switch waits on _frameGate, which the loop holds around this call.
         lock (_lifecycleGate)
         {
             if (_disposed || !_started || !LabMonitorCatalog.IsValidIndex(_selectedIndex, _monitors.Length))
@@ -850,6 +870,7 @@ internal sealed class DxgiPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDispos
 
     private void RecreateDuplicationUnlocked()
     {
+        _recreatePending = false;
         DisposeDuplicationUnlocked();
         ClearFrameCacheUnlocked();
         RefreshMonitorCatalogUnlocked();

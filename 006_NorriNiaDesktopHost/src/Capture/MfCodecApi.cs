@@ -159,8 +159,8 @@ internal static class MfCodecApi
     private delegate int SetValueBoolDelegate(nint self, ref Guid api, ref VariantBool value);
 
     /// <summary>
-    /// Matches the 16-byte VARIANT layout on x86 and x64: an 8-byte header and an 8-byte value
-    /// area.
+    /// Covers the VARIANT layout: an 8-byte header and a value area of two pointers, so the
+    /// native 16 bytes on x86 (with 4 spare) and 24 bytes on x64.
     /// </summary>
     private struct VariantUInt32
     {
@@ -170,6 +170,7 @@ internal static class MfCodecApi
         public ushort wReserved3;
         public uint value;
         public uint padding;
+        public nint recordInfo;
     }
 
     private struct VariantBool
@@ -181,5 +182,6 @@ internal static class MfCodecApi
         public short value;
         public ushort pad;
         public uint padding;
+        public nint recordInfo;
     }
 }

@@ -420,11 +420,11 @@ internal sealed class WgcPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDisposa
                     var elapsed = now - _lastEmittedUtc;
                     if (elapsed < MinFrameInterval) {
                         Interlocked.Increment(ref _skippedThrottle);
-                        // Throttled frames are put back rather than dropped. Any other queued
-                        // frames are cleared first so only one stays pending. The wait lasts for
-                        // the rest of the interval, but a new arrival setting _workSignal ends it
-                        // early, and the throttle check then runs again.
-                        while (_pending.TryDequeue(out _)) { }
+                        // Throttled frames are put back rather than dropped. Any newer queued
+                        // frame replaces this one first so only the newest stays pending. The wait
+                        // lasts for the rest of the interval, but a new arrival setting
+                        // _workSignal ends it early, and the throttle check then runs again.
+                        while (_pending.TryDequeue(out var newer)) { pending = newer; }
                         _pending.Enqueue(pending);
                         _workSignal.WaitOne(MinFrameInterval - elapsed);
                         continue;
@@ -567,7 +567,15 @@ internal sealed class WgcPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDisposa
             throw new InvalidOperationException("IGraphicsCaptureItemInterop.CreateForMonitor returned null.");
         }
 
-        return GraphicsCaptureItem.FromAbi(abi);
+        try
+        {
+            return GraphicsCaptureItem.FromAbi(abi);
+        }
+        finally
+        {
+            // FromAbi holds its own reference, so the one the interop call returned is released.
+            Marshal.Release(abi);
+        }
     }
 
     private readonly struct PendingBgra {

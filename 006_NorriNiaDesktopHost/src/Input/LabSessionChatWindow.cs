@@ -72,6 +72,13 @@ internal sealed class LabSessionChatWindow : IDisposable
             _uiThread = null;
         }
 
+        // A UI thread still starting publishes its context before it signals ready, so that is
+        // awaited first (bounded like EnsureUiThread).
+        if (thread is not null)
+        {
+            _ready?.Wait(TimeSpan.FromSeconds(5));
+        }
+
         // Closing runs on the UI thread because the form may only be touched there; ExitThread
         // ends Application.Run so the thread can be joined.
         if (_uiContext is not null)

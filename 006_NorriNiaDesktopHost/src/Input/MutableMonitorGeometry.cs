@@ -73,9 +73,10 @@ internal sealed class MutableMonitorGeometry : IPrimaryMonitorGeometry
         {
             left = _left;
             top = _top;
+            // Written under the same lock (SetBounds takes it again), so no update of the origin
+            // lands between the read and the write.
+            SetBounds(left, top, nativeWidth, nativeHeight);
         }
-
-        SetBounds(left, top, nativeWidth, nativeHeight);
     }
 
     public (int Width, int Height) GetSize()

@@ -493,8 +493,7 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
 
         try
         {
-            // -1 is passed as the length argument.
-            channel.send(payload, 0, -1);
+            channel.send(payload, 0, payload.Length);
             return true;
         }
         catch (Exception ex)

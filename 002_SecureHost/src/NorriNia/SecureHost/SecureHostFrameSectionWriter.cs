@@ -62,17 +62,19 @@ internal sealed class SecureHostFrameSectionWriter : IDisposable
         {
             return null;
         }
+        MemoryMappedFile? mmf = null;
         try
         {
             // The section must already exist; this side never creates it, and any open or map
             // failure yields null.
-            var mmf = MemoryMappedFile.OpenExisting(sectionName, MemoryMappedFileRights.ReadWrite);
+            mmf = MemoryMappedFile.OpenExisting(sectionName, MemoryMappedFileRights.ReadWrite);
             var view = mmf.CreateViewAccessor(0, capacity, MemoryMappedFileAccess.ReadWrite);
             var writer = new SecureHostFrameSectionWriter(mmf, view, slotBytes, capacity);
             return writer;
         }
         catch
         {
+            mmf?.Dispose();
             return null;
         }
     }

@@ -45,13 +45,14 @@ public static class SecureHostMain
                 return 4;
             }
             using var cts = new CancellationTokenSource();
-            Console.CancelKeyPress += (_, e) =>
+            ConsoleCancelEventHandler onCancelKey = (_, e) =>
             {
                 // Ctrl+C is turned into cancellation so the runtime can finish cleanly and return
                 // 0.
                 e.Cancel = true;
                 cts.Cancel();
             };
+            Console.CancelKeyPress += onCancelKey;
             try
             {
                 return await SecureHostRuntime
@@ -66,6 +67,12 @@ public static class SecureHostMain
             {
                 logger.LogError(ex, "SecureHost failed.");
                 return 1;
+            }
+            finally
+            {
+                // Unsubscribed before the token source is disposed, so a later Ctrl+C in an
+                // embedding host is not turned into a cancel of a disposed source.
+                Console.CancelKeyPress -= onCancelKey;
             }
         }
         finally
