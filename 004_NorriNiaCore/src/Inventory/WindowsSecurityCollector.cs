@@ -163,14 +163,12 @@ public static class WindowsSecurityCollector
     /// </summary>
     internal static (bool? Enabled, bool? RealTimeProtection) MapAntivirusProductState(uint productState)
     {
-        // Example: productState 0x00061000 gives enabledByte 0x10 (16, enabled true) and
-        // realtimeByte 0x10 (16, realtime true); 0x00060010 gives enabledByte 0 (false) and
-        // realtimeByte 0 (false).
-        var enabledByte = (productState >> 8) & 0xFF;
-        var realtimeByte = (productState >> 8) & 0xFF;
+        // Example: productState 0x00061000 gives scannerByte 0x10 (16, enabled and realtime
+        // true); 0x00060010 gives scannerByte 0 (both false).
+        var scannerByte = (productState >> 8) & 0xFF;
 
         // Byte values other than those listed stay null rather than guessing a state.
-        bool? enabled = enabledByte switch
+        bool? enabled = scannerByte switch
         {
             0 => false,
             1 => false,
@@ -178,7 +176,7 @@ public static class WindowsSecurityCollector
             _ => null
         };
 
-        bool? realtime = realtimeByte switch
+        bool? realtime = scannerByte switch
         {
             0 => false,
             16 => true,
