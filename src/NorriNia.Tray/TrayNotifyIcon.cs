@@ -18,7 +18,7 @@ internal sealed class TrayNotifyIcon : IDisposable
     {
         // The art is a blank placeholder, the same for every state; the tooltip carries the state.
         var resource = System.Windows.Application.GetResourceStream(
-            new Uri("pack://application:,,,/src/Assets/tray.ico", UriKind.Absolute));
+            new Uri("pack://application:,,,/Assets/tray.ico", UriKind.Absolute));
         using (var stream = resource.Stream)
         {
             _icon = new Icon(stream);
