@@ -115,7 +115,7 @@ internal static class Program
             parameters.TryGetProperty("timeout_seconds", out var timeoutElement) &&
             timeoutElement.ValueKind == JsonValueKind.Number &&
             timeoutElement.TryGetInt32(out var seconds) &&
-            seconds is >= 30 and <= 3600)
+            seconds is >= ScriptRunHandler.MinTimeoutSeconds and <= ScriptRunHandler.MaxTimeoutSeconds)
         {
             return TimeSpan.FromSeconds(seconds + 30);
         }
