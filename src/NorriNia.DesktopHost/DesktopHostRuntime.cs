@@ -88,7 +88,7 @@ internal static class DesktopHostRuntime
                     if (!LabVideoCodecWire.TryParse(payload.VideoCodec, out var codecKind))
                     {
                         logger.LogError(
-                            "Rejecting desktop.start: unknown video_codec (OD-13 fail-closed).");
+                            "Rejecting desktop.start: unknown video_codec (fail-closed).");
                         ended = true;
                         break;
                     }

@@ -403,7 +403,7 @@ internal sealed class SipSorceryLabWebRtcPeer : IAsyncDisposable
             }
         }
 
-        // Input follows the presence notice: without it the user is not told, so nothing is injected (OD-10).
+        // Input follows the presence notice: without it the user is not told, so nothing is injected.
         if (_presenceOk)
         {
             InputController.Arm("video_started");

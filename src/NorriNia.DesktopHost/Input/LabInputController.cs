@@ -7,7 +7,7 @@ namespace NorriNia.DesktopHost.Input;
 
 /// <summary>
 /// Injects the viewer's input into the user's desktop through <c>SendInput</c>, the clipboard and
-/// curated key commands. Input stays disarmed until the capture presence notice is shown (OD-10) and
+/// curated key commands. Input stays disarmed until the capture presence notice is shown and
 /// needs the <c>input</c> scope. While the SecureHost owns the secure desktop, only a mouse move and
 /// the left button go on through the secure-host forwarder; everything else is dropped.
 /// Mouse coordinates are pixels of the captured monitor, placed through its geometry.
