@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using NorriNia.Contracts;
 using NorriNia.Contracts.Ipc;
+using NorriNia.Contracts.Wss;
 using NorriNia.Core.Consent;
 using NorriNia.DesktopHost.Capture;
 using NorriNia.DesktopHost.Input;
@@ -205,7 +206,7 @@ internal static class DesktopHostRuntime
                         var sdp = await peer.CreateAndSetLocalOfferAsync(cancellationToken).ConfigureAwait(false);
                         // Outgoing and incoming SDP are both capped at 65536 characters. An empty
                         // or oversized local offer ends the host rather than being sent.
-                        if (string.IsNullOrWhiteSpace(sdp) || sdp.Length > 65536)
+                        if (string.IsNullOrWhiteSpace(sdp) || sdp.Length > WebrtcSignalingLimits.MaxSdpChars)
                         {
                             logger.LogWarning("Offer SDP missing or over size cap; exiting.");
                             ended = true;
@@ -272,7 +273,7 @@ internal static class DesktopHostRuntime
                     }
 
                     var offerSdp = refreshOutcome.OfferSdp!;
-                    if (offerSdp.Length > 65536)
+                    if (offerSdp.Length > WebrtcSignalingLimits.MaxSdpChars)
                     {
                         logger.LogWarning(
                             "desktop.refresh_ice recreate=fail ice_count={IceCount} (offer over size cap)",
@@ -436,7 +437,7 @@ internal static class DesktopHostRuntime
                         continue;
                     }
 
-                    if (string.IsNullOrWhiteSpace(payload.Sdp) || payload.Sdp!.Length > 65536)
+                    if (string.IsNullOrWhiteSpace(payload.Sdp) || payload.Sdp!.Length > WebrtcSignalingLimits.MaxSdpChars)
                     {
                         logger.LogWarning("Rejecting desktop.answer: sdp missing or over size cap.");
                         continue;
@@ -479,7 +480,7 @@ internal static class DesktopHostRuntime
                     // Remote candidates use the same 4096-character cap as local ones. Anything
                     // empty, oversized, or arriving before the peer exists is dropped silently.
                     if (peer is null || string.IsNullOrWhiteSpace(payload.Candidate) ||
-                        payload.Candidate.Length > 4096)
+                        payload.Candidate.Length > WebrtcSignalingLimits.MaxCandidateChars)
                     {
                         continue;
                     }
@@ -655,7 +656,7 @@ internal static class DesktopHostRuntime
         ILogger logger,
         CancellationToken cancellationToken)
     {
-        if (string.IsNullOrWhiteSpace(candidate.Candidate) || candidate.Candidate.Length > 4096)
+        if (string.IsNullOrWhiteSpace(candidate.Candidate) || candidate.Candidate.Length > WebrtcSignalingLimits.MaxCandidateChars)
         {
             return;
         }

@@ -172,7 +172,7 @@ internal static class LabInputWireParser
 
                 case "monitor.select":
                 {
-                    if (!TryGetInt(root, "index", out int mi) || mi < 0 || mi >= 4)
+                    if (!TryGetInt(root, "index", out int mi) || mi < 0 || mi >= MonitorSelectWire.MaxMonitors)
                     {
                         return false;
                     }

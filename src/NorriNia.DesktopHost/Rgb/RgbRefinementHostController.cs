@@ -534,7 +534,7 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
     {
         // Native eligibility requires the soft-scale cap to be 3840; any other cap always disables
         // refinement.
-        if (CaptureSoftScale.EffectiveMaxWidth != 3840)
+        if (CaptureSoftScale.EffectiveMaxWidth != CaptureSoftScale.AbsoluteMaxWidth)
         {
             return false;
         }
