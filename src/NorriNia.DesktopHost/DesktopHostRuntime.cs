@@ -133,25 +133,25 @@ internal static class DesktopHostRuntime
 
                     // The secure-host state may arrive before desktop.start. It is cached below
                     // and replayed here once, then cleared so it is not applied twice.
-                    if (pendingSecureHostAttached is { } sh)
+                    if (pendingSecureHostAttached is { } attached)
                     {
-                        peer.InputController.SetSecureHostAttached(sh);
+                        peer.InputController.SetSecureHostAttached(attached);
                         // Not awaited. The read loop keeps draining the pipe while capture state
                         // is being applied.
                         peer.ApplySecureHostCaptureStateAsync(
-                            sh,
-                            sh ? pendingCaptureSection : null,
-                            sh ? pendingSlotBytes : null,
+                            attached,
+                            attached ? pendingCaptureSection : null,
+                            attached ? pendingSlotBytes : null,
                             expectedSessionId,
                             CancellationToken.None,
-                            sh ? pendingCaptureProbeOk : null);
+                            attached ? pendingCaptureProbeOk : null);
                         pendingSecureHostAttached = null;
                         pendingCaptureSection = null;
                         pendingSlotBytes = null;
                         pendingCaptureProbeOk = null;
                         logger.LogInformation(
                             "Applied pending desktop.securehost_state attached={Attached}.",
-                            sh);
+                            attached);
                     }
 
                     // The handlers fire on peer threads and write through writeLock. Their result

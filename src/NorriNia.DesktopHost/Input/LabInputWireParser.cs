@@ -148,18 +148,18 @@ internal static class LabInputWireParser
 
                 case "quality.set":
                 {
-                    if (!TryGetInt(root, "max_width", out int mw))
+                    if (!TryGetInt(root, "max_width", out int maxWidth))
                     {
                         return false;
                     }
 
                     // Fester Tier-Katalog — kein beliebiger Breiten-Textwert am IPC/Encoder.
-                    if (mw is not (1280 or 1920 or 2560 or 3840))
+                    if (maxWidth is not (1280 or 1920 or 2560 or 3840))
                     {
                         return false;
                     }
 
-                    evt = new LabQualitySetEvent(mw);
+                    evt = new LabQualitySetEvent(maxWidth);
                     return true;
                 }
 
@@ -172,12 +172,12 @@ internal static class LabInputWireParser
 
                 case "monitor.select":
                 {
-                    if (!TryGetInt(root, "index", out int mi) || mi < 0 || mi >= MonitorSelectWire.MaxMonitors)
+                    if (!TryGetInt(root, "index", out int monitorIndex) || monitorIndex < 0 || monitorIndex >= MonitorSelectWire.MaxMonitors)
                     {
                         return false;
                     }
 
-                    evt = new LabMonitorSelectEvent(mi);
+                    evt = new LabMonitorSelectEvent(monitorIndex);
                     return true;
                 }
 

@@ -123,7 +123,7 @@ internal sealed class LabSessionChatWindow : IDisposable
     /// </summary>
     private void EnsureUiThread()
     {
-        ManualResetEventSlim? gate;
+        ManualResetEventSlim? ready;
         lock (_gate)
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
@@ -131,12 +131,12 @@ internal sealed class LabSessionChatWindow : IDisposable
             // another.
             if (_uiThread is not null)
             {
-                gate = _ready;
+                ready = _ready;
             }
             else
             {
-                gate = new ManualResetEventSlim(false);
-                _ready = gate;
+                ready = new ManualResetEventSlim(false);
+                _ready = ready;
                 _uiThread = new Thread(UiThreadMain)
                 {
                     IsBackground = true,
@@ -150,7 +150,7 @@ internal sealed class LabSessionChatWindow : IDisposable
 
         // The context is checked as well because UiThreadMain also signals ready on failure,
         // leaving _uiContext null.
-        if (!gate!.Wait(TimeSpan.FromSeconds(5)) || _uiContext is null)
+        if (!ready!.Wait(TimeSpan.FromSeconds(5)) || _uiContext is null)
         {
             throw new TimeoutException("Session chat UI thread did not become ready.");
         }
