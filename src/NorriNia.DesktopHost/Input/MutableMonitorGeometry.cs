@@ -67,15 +67,11 @@ internal sealed class MutableMonitorGeometry : IPrimaryMonitorGeometry
             return;
         }
 
-        int left;
-        int top;
         lock (_gate)
         {
-            left = _left;
-            top = _top;
             // Written under the same lock (SetBounds takes it again), so no update of the origin
             // lands between the read and the write.
-            SetBounds(left, top, nativeWidth, nativeHeight);
+            SetBounds(_left, _top, nativeWidth, nativeHeight);
         }
     }
 

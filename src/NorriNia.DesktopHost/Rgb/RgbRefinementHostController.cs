@@ -512,7 +512,6 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
         lock (_gate)
         {
             cts = _sendCts;
-            _ = _sendTask;
             _sendCts = null;
             _sendTask = null;
             _inflightSnapshotId = null;
