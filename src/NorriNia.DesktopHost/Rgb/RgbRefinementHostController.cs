@@ -512,7 +512,6 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
         lock (_gate)
         {
             cts = _sendCts;
-            _ = _sendTask;
             _sendCts = null;
             _sendTask = null;
             _inflightSnapshotId = null;
@@ -534,7 +533,7 @@ internal sealed class RgbRefinementHostController : IAsyncDisposable
     {
         // Native eligibility requires the soft-scale cap to be 3840; any other cap always disables
         // refinement.
-        if (CaptureSoftScale.EffectiveMaxWidth != 3840)
+        if (CaptureSoftScale.EffectiveMaxWidth != CaptureSoftScale.AbsoluteMaxWidth)
         {
             return false;
         }
