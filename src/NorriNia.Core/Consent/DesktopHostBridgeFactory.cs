@@ -8,7 +8,7 @@ namespace NorriNia.Core.Consent;
 /// Creates a per‑consent-session named pipe, waits for the signed
 /// UserDesktopHost to connect, and validates the connecting PID.
 ///
-/// Per ADR 0021 v3.7: the cross-process boundary is one named pipe per
+/// The cross-process boundary is one named pipe per
 /// <c>session_id</c>. The pipe is created with a
 /// <see cref="PipeSecurity"/> restricted to SYSTEM + the consent user's
 /// SID. The host is launched via <see cref="IDesktopHostProcessLauncher"/>;

@@ -1,7 +1,7 @@
 namespace NorriNia.Core.Consent;
 
 /// <summary>
-/// Subset of the ADR 0021 v3.7 host→gateway vocabulary the Stage 2 / 2b
+/// Subset of the host→gateway vocabulary the
 /// bridge acts on. Verdicts (<c>allow</c>/<c>deny</c>/<c>timeout</c>) and WebRTC
 /// pass-through frames (<c>answer</c>/<c>ice_candidate</c>/<c>terminate</c>)
 /// share the same pipe; non-WebRTC variants are parsed but not generated locally.

@@ -3,7 +3,7 @@ using NorriNia.Contracts.Ipc;
 namespace NorriNia.Core.Consent;
 
 /// <summary>
-/// The agent's end of one session's pipe to the SecureHost process (ADR-034): attach, input and
+/// The agent's end of one session's pipe to the SecureHost process: attach, input and
 /// stop go out; capture notices, a local stop and the loss of the pipe come back as events.
 /// </summary>
 public interface ISecureHostBridge

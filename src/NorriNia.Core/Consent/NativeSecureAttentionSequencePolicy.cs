@@ -4,7 +4,7 @@ using Microsoft.Win32;
 namespace NorriNia.Core.Consent;
 
 /// <summary>
-/// Управление DWORD <c>HKLM\...\Policies\System\SoftwareSASGeneration</c> (ADR-034 §10).
+/// Управление DWORD <c>HKLM\...\Policies\System\SoftwareSASGeneration</c>.
 /// Бит <c>0x1</c> разрешает генерацию SAS службами; остальные биты сохраняются.
 /// </summary>
 public sealed class NativeSecureAttentionSequencePolicy : ISecureAttentionSequencePolicy

@@ -2,7 +2,7 @@ namespace NorriNia.Core.Consent
 {
     /// <summary>
     /// Настройки удалённой помощи (секция <see cref="SectionName"/>): лабораторная WebRTC-передача,
-    /// SecureHost (ADR-034) и политика Ctrl+Alt+Del.
+    /// SecureHost и политика Ctrl+Alt+Del.
     /// </summary>
     public sealed class RemoteAssistOptions
     {
@@ -24,12 +24,12 @@ namespace NorriNia.Core.Consent
         public System.Collections.Generic.List<LabIceServerOptions> LabIceServers { get; set; } = [];
 
         /// <summary>
-        /// SecureHost для сессии (ADR-034): ввод/захват в отдельном процессе.
+        /// SecureHost для сессии: ввод/захват в отдельном процессе.
         /// </summary>
         public bool SecureHostEnabled { get; set; } = true;
 
         /// <summary>
-        /// Включить политику Ctrl+Alt+Del (<c>SoftwareSASGeneration</c>) для SecureHost (ADR-034 §10).
+        /// Включить политику Ctrl+Alt+Del (<c>SoftwareSASGeneration</c>) для SecureHost.
         /// </summary>
         public bool SasEnabled { get; set; } = true;
 

@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace NorriNia.Core.Consent;
 
 /// <summary>
-/// Вызов <c>sas!SendSAS</c> (ADR-034 §10). <c>asUser=FALSE</c> — политика должна разрешать software SAS;
+/// Вызов <c>sas!SendSAS</c>. <c>asUser=FALSE</c> — политика должна разрешать software SAS;
 /// иначе SendSAS молча не действует.
 /// </summary>
 public static class SecureAttentionSequence

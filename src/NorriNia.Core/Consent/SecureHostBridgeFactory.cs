@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace NorriNia.Core.Consent;
 
 /// <summary>
-/// Реализация <see cref="ISecureHostBridgeFactory"/> через named pipe + ACL + PID-bind (ADR-034 §5, §6).
+/// Реализация <see cref="ISecureHostBridgeFactory"/> через named pipe + ACL + PID-bind.
 ///
 /// Порядок:
 /// <list type="number">

@@ -4,7 +4,7 @@ namespace NorriNia.Core.Consent;
 
 /// <summary>
 /// Starts SecureHost as SYSTEM in the active console session on the Winlogon (secure) desktop, so it
-/// can capture and drive UAC and the sign-in screen (ADR-034). Needs the agent's SYSTEM service.
+/// can capture and drive UAC and the sign-in screen. Needs the agent's SYSTEM service.
 /// </summary>
 public sealed class SecureHostProcessLauncher : ISecureHostProcessLauncher
 {

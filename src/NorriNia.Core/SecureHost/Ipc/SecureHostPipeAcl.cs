@@ -4,7 +4,7 @@ using System.Security.Principal;
 
 namespace NorriNia.SecureHost.Ipc;
 
-/// <summary>ACL of the per-session SecureHost pipe (ADR-034 §5).</summary>
+/// <summary>ACL of the per-session SecureHost pipe.</summary>
 public static class SecureHostPipeAcl
 {
     /// <summary>
