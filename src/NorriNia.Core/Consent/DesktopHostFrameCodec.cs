@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.IO;
 using System.Text.Json;
+using NorriNia.Contracts;
 using NorriNia.Contracts.Ipc;
 using NorriNia.Contracts.Json;
 
@@ -24,7 +25,7 @@ public static class DesktopHostFrameCodec
         if (!DesktopHostIpcMessageTypes.IsAllowed(type))
             throw new InvalidOperationException($"Rejected unknown DesktopHost IPC type '{type}'.");
 
-        var envelope = new DesktopHostIpcEnvelope { SchemaVersion = 1, Type = type, Payload = payload };
+        var envelope = new DesktopHostIpcEnvelope { SchemaVersion = ContractVersions.DesktopHostIpcSchemaVersion, Type = type, Payload = payload };
         var json = JsonSerializer.SerializeToUtf8Bytes(envelope, AgentJson.Options);
         // The limit applies to the JSON only, so the largest frame is 98,304 + 4 bytes.
         if (json.Length > DesktopHostPipe.MaxFrameBytes)
@@ -77,7 +78,7 @@ public static class DesktopHostFrameCodec
         if (envelope is null)
             throw new InvalidDataException("desktop host IPC envelope deserialized to null.");
 
-        if (envelope.SchemaVersion != 1)
+        if (envelope.SchemaVersion != ContractVersions.DesktopHostIpcSchemaVersion)
             throw new InvalidDataException($"Unsupported desktop host IPC schema_version {envelope.SchemaVersion}.");
 
         if (string.IsNullOrWhiteSpace(envelope.Type))

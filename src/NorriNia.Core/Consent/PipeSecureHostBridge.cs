@@ -159,7 +159,7 @@ internal sealed class PipeSecureHostBridge : ISecureHostBridge, IAsyncDisposable
             var sessionSid = _interactiveUserSid();
             var section0 = SecureHostFrameSectionOwner.TryCreate(
                 SessionId,
-                36864000,
+                SecureHostFrameSection.MaxSlotBytes,
                 sessionSid,
                 out var createReason,
                 UnattendedConsoleSession.AllowSystemOnlyAcl(sessionSid, _unattended));
@@ -193,7 +193,7 @@ internal sealed class PipeSecureHostBridge : ISecureHostBridge, IAsyncDisposable
                 SessionId = SessionId,
                 CaptureSection = section.Name,
                 SlotBytes = section.SlotBytes,
-                CaptureFpsCap = 12,
+                CaptureFpsCap = SecureHostFrameSection.TargetFps,
             },
             cancellationToken).ConfigureAwait(false);
 

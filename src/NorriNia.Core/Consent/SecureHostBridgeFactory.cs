@@ -84,8 +84,8 @@ public sealed class SecureHostBridgeFactory : ISecureHostBridgeFactory
                 maxNumberOfServerInstances: 1,
                 PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous,
-                inBufferSize: 16388,
-                outBufferSize: 16388,
+                inBufferSize: 4 + SecureHostPipe.MaxFrameBytes,
+                outBufferSize: 4 + SecureHostPipe.MaxFrameBytes,
                 pipeSecurity,
                 HandleInheritability.None);
 

@@ -24,7 +24,7 @@ public static class SupportTicketFrameCodec
 
         var envelope = new SupportTicketIpcEnvelope
         {
-            SchemaVersion = 1,
+            SchemaVersion = Contracts.ContractVersions.SupportTicketIpcSchemaVersion,
             Type = type,
             Payload = payload
         };
@@ -32,10 +32,10 @@ public static class SupportTicketFrameCodec
         byte[] json = JsonSerializer.SerializeToUtf8Bytes(envelope, AgentJson.Options);
         // The cap applies to the JSON alone, so a full frame can reach 49156 bytes; ReadAsync
         // rejects any declared length above the same 49152.
-        if (json.Length > 49152)
+        if (json.Length > SupportTicketPipe.MaxFrameBytes)
         {
             throw new InvalidOperationException(
-                $"support-ticket IPC frame exceeds {49152} bytes.");
+                $"support-ticket IPC frame exceeds {SupportTicketPipe.MaxFrameBytes} bytes.");
         }
 
         byte[] frame = new byte[4 + json.Length];
@@ -70,10 +70,10 @@ public static class SupportTicketFrameCodec
         uint declared = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(lenBuf);
         // Zero and oversized lengths are rejected before allocating, so a bad prefix cannot force
         // a large buffer.
-        if (declared == 0 || declared > 49152)
+        if (declared == 0 || declared > SupportTicketPipe.MaxFrameBytes)
         {
             throw new InvalidDataException(
-                $"Rejected support-ticket IPC frame length {declared} (max {49152}).");
+                $"Rejected support-ticket IPC frame length {declared} (max {SupportTicketPipe.MaxFrameBytes}).");
         }
 
         var body = new byte[(int)declared];
@@ -95,7 +95,7 @@ public static class SupportTicketFrameCodec
         }
 
         // Only schema_version 1 is accepted, matching what Encode writes.
-        if (envelope.SchemaVersion != 1)
+        if (envelope.SchemaVersion != Contracts.ContractVersions.SupportTicketIpcSchemaVersion)
         {
             throw new InvalidDataException(
                 $"Unsupported support-ticket IPC schema_version {envelope.SchemaVersion}.");
@@ -126,14 +126,14 @@ public static class SupportTicketFrameCodec
         // Length limits apply to the trimmed body, so "  abc  " has length 3 and fails the
         // 5-character minimum.
         string body = (payload.Body ?? string.Empty).Trim();
-        if (body.Length is < 5 or > 10_000) return "validation_error";
+        if (body.Length is < SupportTicketIpcBounds.BodyMinLength or > SupportTicketIpcBounds.BodyMaxLength) return "validation_error";
 
         // A null contact is allowed; a present one must be 1 to 64 characters after trimming, so
         // whitespace-only fails.
         if (payload.Contact is not null)
         {
             string c = payload.Contact.Trim();
-            if (c.Length == 0 || c.Length > 64) return "validation_error";
+            if (c.Length == 0 || c.Length > SupportTicketIpcBounds.ContactMaxLength) return "validation_error";
         }
 
         // An empty or whitespace request kind passes here; only a non-blank unknown kind fails.
@@ -164,7 +164,7 @@ public static class SupportTicketFrameCodec
     {
         var envelope = new SupportTicketIpcEnvelope
         {
-            SchemaVersion = 1,
+            SchemaVersion = Contracts.ContractVersions.SupportTicketIpcSchemaVersion,
             Type = type,
             Payload = payload
         };

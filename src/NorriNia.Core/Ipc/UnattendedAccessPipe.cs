@@ -4,7 +4,7 @@ namespace NorriNia.Core.Ipc;
 public static class UnattendedAccessPipe
 {
     /// <summary>
-    /// Both ends must use this exact name (UnattendedAccessPipeServer spells it out too).
+    /// Both ends must use this exact name.
     /// </summary>
     public const string PipeName = "NorriNia.UnattendedAccess";
     /// <summary>

@@ -53,7 +53,7 @@ public sealed class UnattendedAccessPipeServer
                 next = null;
                 if (!listeningLogged)
                 {
-                    _logger.LogInformation("Unattended access pipe listening on {PipeName}.", "NorriNia.UnattendedAccess");
+                    _logger.LogInformation("Unattended access pipe listening on {PipeName}.", UnattendedAccessPipe.PipeName);
                     listeningLogged = true;
                 }
 
@@ -233,15 +233,15 @@ public sealed class UnattendedAccessPipeServer
     private static NamedPipeServerStream CreateServerStream(bool firstInstance)
     {
         return NamedPipeServerStreamAcl.Create(
-            "NorriNia.UnattendedAccess",
+            UnattendedAccessPipe.PipeName,
             PipeDirection.InOut,
             MaxInstances,
             PipeTransmissionMode.Byte,
             // FirstPipeInstance squats the name: a second create while an instance
             // exists fails — no spoofed server can be stood up later.
             firstInstance ? PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance : PipeOptions.Asynchronous,
-            1028,
-            1028,
+            4 + UnattendedAccessPipe.MaxFrameBytes,
+            4 + UnattendedAccessPipe.MaxFrameBytes,
             BuildPipeSecurity(),
             HandleInheritability.None);
     }

@@ -296,7 +296,7 @@ public static class SupportTicketAttachmentPathValidator
         var v = clientRequestId?.Trim() ?? string.Empty;
         // "." and ".." are rejected because, as a folder name, they would resolve to
         // SupportTickets itself or its parent.
-        if (v.Length is 0 or > 128 || v == "." || v == "..")
+        if (v.Length is 0 or > SupportTicketIpcBounds.ClientRequestIdMaxLength || v == "." || v == "..")
             return false;
         foreach (var ch in v)
         {
