@@ -117,8 +117,8 @@ public sealed class LaunchedProcess : IDisposable
         var ms = timeout.TotalMilliseconds;
         // Clamped into 0..int.MaxValue, so a negative timeout polls once and a huge one never
         // becomes the infinite wait value; e.g. 2.5 s waits 2500 ms.
-        var uint0 = (uint)Math.Clamp(ms, 0, int.MaxValue);
-        return WaitForSingleObject(_handle, uint0) == WAIT_OBJECT_0;
+        var waitMs = (uint)Math.Clamp(ms, 0, int.MaxValue);
+        return WaitForSingleObject(_handle, waitMs) == WAIT_OBJECT_0;
     }
 
     public void EnableKillOnCloseJob()

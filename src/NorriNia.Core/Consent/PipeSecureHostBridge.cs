@@ -157,13 +157,13 @@ internal sealed class PipeSecureHostBridge : ISecureHostBridge, IAsyncDisposable
             // first, so at most one CaptureSection exists per bridge.
             DisposeFrameSectionUnlocked();
             var sessionSid = _interactiveUserSid();
-            var section0 = SecureHostFrameSectionOwner.TryCreate(
+            var created = SecureHostFrameSectionOwner.TryCreate(
                 SessionId,
                 SecureHostFrameSection.MaxSlotBytes,
                 sessionSid,
                 out var createReason,
                 UnattendedConsoleSession.AllowSystemOnlyAcl(sessionSid, _unattended));
-            if (section0 is null)
+            if (created is null)
             {
                 _logger.LogWarning(
                     "SecureHost frame section create failed for session_id {SessionId} reason={Reason} (fail-closed).",
@@ -172,7 +172,7 @@ internal sealed class PipeSecureHostBridge : ISecureHostBridge, IAsyncDisposable
                 throw new InvalidOperationException("securehost_frame_section_create_failed:" + createReason);
             }
 
-            section = section0;
+            section = created;
             _frameSection = section;
             // RunContinuationsAsynchronously keeps the awaiting caller's continuation off the read
             // loop thread that completes this source. Without it, the caller's code would run

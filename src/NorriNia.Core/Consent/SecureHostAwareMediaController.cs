@@ -46,10 +46,10 @@ public sealed class SecureHostAwareMediaController
 
     public SignalingHandleResult HandleSessionEnd(SessionEndPayload payload, Guid localDeviceId)
     {
-        var r = _inner.HandleSessionEnd(payload, localDeviceId);
+        var result = _inner.HandleSessionEnd(payload, localDeviceId);
         // Stops the helper also for AlreadyApplied so a repeated session end still tears down a
         // helper left running.
-        if (r is SignalingHandleResult.Handled or SignalingHandleResult.AlreadyApplied)
+        if (result is SignalingHandleResult.Handled or SignalingHandleResult.AlreadyApplied)
         {
             try
             {
@@ -63,7 +63,7 @@ public sealed class SecureHostAwareMediaController
             }
         }
 
-        return r;
+        return result;
     }
 
     public async Task<LocalSessionEndResult> TryLocalEndAsync(Guid sessionId, CancellationToken cancellationToken)
@@ -85,15 +85,15 @@ public sealed class SecureHostAwareMediaController
         // serves.
         await _secureHost.StopAsync(null, CancellationToken.None).ConfigureAwait(false);
         // Prefers async disposal; an inner type with both interfaces is disposed only once.
-        if (_inner is IAsyncDisposable allocator)
+        if (_inner is IAsyncDisposable asyncDisposable)
         {
-            await allocator.DisposeAsync().ConfigureAwait(false);
+            await asyncDisposable.DisposeAsync().ConfigureAwait(false);
             return;
         }
 
-        if (_inner is IDisposable d)
+        if (_inner is IDisposable disposable)
         {
-            d.Dispose();
+            disposable.Dispose();
         }
     }
 

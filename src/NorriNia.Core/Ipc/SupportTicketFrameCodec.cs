@@ -132,8 +132,8 @@ public static class SupportTicketFrameCodec
         // whitespace-only fails.
         if (payload.Contact is not null)
         {
-            string c = payload.Contact.Trim();
-            if (c.Length == 0 || c.Length > SupportTicketIpcBounds.ContactMaxLength) return "validation_error";
+            string contact = payload.Contact.Trim();
+            if (contact.Length == 0 || contact.Length > SupportTicketIpcBounds.ContactMaxLength) return "validation_error";
         }
 
         // An empty or whitespace request kind passes here; only a non-blank unknown kind fails.

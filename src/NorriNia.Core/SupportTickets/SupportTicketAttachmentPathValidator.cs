@@ -293,12 +293,12 @@ public static class SupportTicketAttachmentPathValidator
     public static bool TryNormalizeClientRequestId(string? clientRequestId, out string normalized)
     {
         normalized = string.Empty;
-        var v = clientRequestId?.Trim() ?? string.Empty;
+        var trimmed = clientRequestId?.Trim() ?? string.Empty;
         // "." and ".." are rejected because, as a folder name, they would resolve to
         // SupportTickets itself or its parent.
-        if (v.Length is 0 or > SupportTicketIpcBounds.ClientRequestIdMaxLength || v == "." || v == "..")
+        if (trimmed.Length is 0 or > SupportTicketIpcBounds.ClientRequestIdMaxLength || trimmed == "." || trimmed == "..")
             return false;
-        foreach (var ch in v)
+        foreach (var ch in trimmed)
         {
             // Only ASCII letters, digits, '-', '.' and '_' may appear, so the id is always a
             // single plain path segment.
@@ -306,7 +306,7 @@ public static class SupportTicketAttachmentPathValidator
                 return false;
         }
 
-        normalized = v;
+        normalized = trimmed;
         return true;
     }
 
@@ -342,8 +342,7 @@ public static class SupportTicketAttachmentPathValidator
     {
         expectedRoot = string.Empty;
         errorStatus = ValidationErrorStatus;
-        var crid = clientRequestId;
-        if (!TryNormalizeClientRequestId(crid, out var normalizedCrid))
+        if (!TryNormalizeClientRequestId(clientRequestId, out var normalizedCrid))
             return false;
 
         string? localAppData = null;
