@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 namespace NorriNia.Core.Consent;
 
 /// <summary>
-/// Реализация <see cref="ISecureHostBridgeFactory"/> через named pipe + ACL + PID-bind (ADR-034 §5, §6).
+/// Реализация <see cref="ISecureHostBridgeFactory"/> через named pipe + ACL + PID-bind.
 ///
 /// Порядок:
 /// <list type="number">
@@ -84,8 +84,8 @@ public sealed class SecureHostBridgeFactory : ISecureHostBridgeFactory
                 maxNumberOfServerInstances: 1,
                 PipeTransmissionMode.Byte,
                 PipeOptions.Asynchronous,
-                inBufferSize: 16388,
-                outBufferSize: 16388,
+                inBufferSize: 4 + SecureHostPipe.MaxFrameBytes,
+                outBufferSize: 4 + SecureHostPipe.MaxFrameBytes,
                 pipeSecurity,
                 HandleInheritability.None);
 
