@@ -279,9 +279,9 @@ public partial class MainWindow : Window
             // Continuation stays on the UI thread because the finally block updates controls.
             var result = await _unattendedClient.GetAsync().ConfigureAwait(true);
             _unattendedEnabled = result.Enabled;
-            // Enabled is stored whatever the result, but line 391 shows it only when the read
-            // returned "ok".
-            _unattendedKnown = string.Equals(result.Result, "ok", StringComparison.Ordinal);
+            // Enabled is stored whatever the result, but ApplyUnattendedUi shows it only when the
+            // read returned "ok".
+            _unattendedKnown = string.Equals(result.Result, UnattendedAccessIpcResults.Ok, StringComparison.Ordinal);
         }
         catch (Exception)
         {
@@ -336,8 +336,8 @@ public partial class MainWindow : Window
             _unattendedEnabled = result.Enabled;
             HintText.Text = result.Result switch
             {
-                "rejected_session_active" => "Нельзя включить во время удалённого подключения.",
-                "ok" => HintText.Text,
+                UnattendedAccessIpcResults.RejectedSessionActive => "Нельзя включить во время удалённого подключения.",
+                UnattendedAccessIpcResults.Ok => HintText.Text,
                 _ => "Не удалось изменить настройку.",
             };
         }
@@ -419,7 +419,7 @@ public partial class MainWindow : Window
         try
         {
             var result = await _stopClient.RequestStopAsync(stopSessionId).ConfigureAwait(true);
-            if (string.Equals(result, "ended", StringComparison.Ordinal))
+            if (string.Equals(result, SessionStopIpcResults.Ended, StringComparison.Ordinal))
             {
                 // If a different session became active during the await, leave its panel and
                 // button alone.
