@@ -172,8 +172,7 @@ internal sealed class ScreenshotRedactWindow : Form
 
     private void ApplyOpaqueRect(PictureBox canvas, Rectangle clientRect)
     {
-        var img = _bitmap;
-        var disp = GetImageDisplayRectangle(canvas, img);
+        var disp = GetImageDisplayRectangle(canvas, _bitmap);
         if (disp.Width <= 0 || disp.Height <= 0)
         {
             return;
@@ -189,8 +188,8 @@ internal sealed class ScreenshotRedactWindow : Form
 
         // Example: a 1920×1080 image in a 960×600 canvas shows at (0,30,960,540), so sx = sy = 2.
         // A drag at (100,50) sized 40×20 fills source (200,40,80,40).
-        var sx = img.Width / (double)disp.Width;
-        var sy = img.Height / (double)disp.Height;
+        var sx = _bitmap.Width / (double)disp.Width;
+        var sy = _bitmap.Height / (double)disp.Height;
         // Start is rounded down and size up. Max(1, …) keeps at least one pixel.
         var src = new Rectangle(
             (int)Math.Floor((inset.Left - disp.Left) * sx),
@@ -198,16 +197,16 @@ internal sealed class ScreenshotRedactWindow : Form
             Math.Max(1, (int)Math.Ceiling(inset.Width * sx)),
             Math.Max(1, (int)Math.Ceiling(inset.Height * sy)));
         // Clamp to the bitmap so rounding cannot reach past its edges.
-        src.Intersect(new Rectangle(0, 0, img.Width, img.Height));
+        src.Intersect(new Rectangle(0, 0, _bitmap.Width, _bitmap.Height));
         if (src.Width < 1 || src.Height < 1)
         {
             return;
         }
 
-        using var g = Graphics.FromImage(img);
+        using var g = Graphics.FromImage(_bitmap);
         using var fill = new SolidBrush(Color.FromArgb(31, 41, 51));
         g.FillRectangle(fill, src);
-        canvas.Image = img;
+        canvas.Image = _bitmap;
     }
 
     private static Rectangle GetImageDisplayRectangle(PictureBox box, System.Drawing.Image img)
