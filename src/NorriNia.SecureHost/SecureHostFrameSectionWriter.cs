@@ -13,9 +13,9 @@ internal sealed class SecureHostFrameSectionWriter : IDisposable
     /// Upper bound on one slot's pixel bytes; larger requests are refused before the section is
     /// opened.
     /// </summary>
-    private const int MaxSlotBytes = 36864000;
-    private const int SlotMagic = 826689619;
-    private const int SlotLayoutVersion = 1;
+    private const int MaxSlotBytes = SecureHostFrameSection.MaxSlotBytes;
+    private const int SlotMagic = SecureHostFrameSection.SlotMagic;
+    private const int SlotLayoutVersion = SecureHostFrameSection.LayoutVersion;
 
     private readonly MemoryMappedFile _mmf;
     private readonly MemoryMappedViewAccessor _view;
@@ -69,8 +69,7 @@ internal sealed class SecureHostFrameSectionWriter : IDisposable
             // failure yields null.
             mmf = MemoryMappedFile.OpenExisting(sectionName, MemoryMappedFileRights.ReadWrite);
             var view = mmf.CreateViewAccessor(0, capacity, MemoryMappedFileAccess.ReadWrite);
-            var writer = new SecureHostFrameSectionWriter(mmf, view, slotBytes, capacity);
-            return writer;
+            return new SecureHostFrameSectionWriter(mmf, view, slotBytes, capacity);
         }
         catch
         {
@@ -101,7 +100,7 @@ internal sealed class SecureHostFrameSectionWriter : IDisposable
                 width,
                 height,
                 stride,
-                "bgra32",
+                SecureHostFrameSection.FormatBgra32,
                 out _))
         {
             return false;

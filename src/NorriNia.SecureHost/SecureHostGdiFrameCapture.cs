@@ -113,7 +113,7 @@ internal static class SecureHostGdiFrameCapture
                 return default;
             }
             // 32 bits per pixel with no row padding, so stride is width times four.
-            var stride = w * 4;
+            var stride = w * SecureHostFrameSection.BytesPerPixel;
             var memDc = CreateCompatibleDC(hdcScreen);
             if (memDc == 0)
             {

@@ -6,7 +6,7 @@ using NorriNia.Core.Consent;
 namespace NorriNia.SecureHost;
 
 /// <summary>
-/// SecureHost's pipe session with the agent (ADR-034): connect, check the server is the parent
+/// SecureHost's pipe session with the agent: connect, check the server is the parent
 /// agent, hello, then attach / input / stop until the agent stops it or closes the pipe.
 /// </summary>
 internal static class SecureHostRuntime
@@ -187,8 +187,7 @@ internal static class SecureHostRuntime
         {
             string? reason = null;
             var ok = SecureHostInputValidator.TryValidate(input, out var rejectReason)
-                ? SecureHostInputInjector.TryInject(input, out reason)
-                : false;
+                && SecureHostInputInjector.TryInject(input, out reason);
             await WriteAsync(
                 SecureHostIpcMessageTypes.InputAck,
                 new SecureHostIpcPayload
