@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.IO;
 using System.Text.Json;
+using NorriNia.Contracts;
 using NorriNia.Contracts.Ipc;
 using NorriNia.Contracts.Json;
 
@@ -25,7 +26,7 @@ public static class SecureHostFrameCodec
             throw new InvalidOperationException($"Rejected unknown SecureHost IPC type '{type}'.");
         }
 
-        var envelope = new SecureHostIpcEnvelope { SchemaVersion = 1, Type = type, Payload = payload };
+        var envelope = new SecureHostIpcEnvelope { SchemaVersion = ContractVersions.SecureHostIpcSchemaVersion, Type = type, Payload = payload };
         var body = JsonSerializer.SerializeToUtf8Bytes(envelope, AgentJson.Options);
         // The size cap is checked against the serialized body, not the whole frame; a body of
         // exactly MaxFrameBytes gives a 16388-byte frame.
@@ -97,7 +98,7 @@ public static class SecureHostFrameCodec
             throw new InvalidDataException("secure host IPC envelope deserialized to null.");
         }
 
-        if (envelope.SchemaVersion != 1)
+        if (envelope.SchemaVersion != ContractVersions.SecureHostIpcSchemaVersion)
         {
             throw new InvalidDataException($"Unsupported secure host IPC schema_version {envelope.SchemaVersion}.");
         }

@@ -205,7 +205,7 @@ public static class SecureHostFrameSection
         }
 
         // Area is capped at 3840 * 2400, the same pixel budget as MaxSlotBytes.
-        if (area > (long)MaxWidth * 2400)
+        if (area > (long)MaxWidth * MaxHeight)
         {
             rejectReason = "area_over_cap";
             return false;
