@@ -6,8 +6,8 @@ namespace NorriNia.Contracts.Ipc;
 /// </summary>
 public sealed class AgentStatusEnvelope
 {
-    public int SchemaVersion { get; set; } = 1;
-    public string Type { get; set; } = "agent.status";
+    public int SchemaVersion { get; set; } = ContractVersions.AgentStatusSchemaVersion;
+    public string Type { get; set; } = AgentStatusMessageTypes.AgentStatus;
     public AgentStatusSnapshot Payload { get; set; } = new();
 }
 

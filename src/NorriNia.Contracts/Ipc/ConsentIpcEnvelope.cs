@@ -5,7 +5,7 @@ namespace NorriNia.Contracts.Ipc;
 /// </summary>
 public sealed class ConsentIpcEnvelope
 {
-    public int SchemaVersion { get; set; } = 1;
+    public int SchemaVersion { get; set; } = ContractVersions.ConsentIpcSchemaVersion;
     public string Type { get; set; } = string.Empty;
     public ConsentIpcPayload? Payload { get; set; }
 }

@@ -8,7 +8,7 @@ namespace NorriNia.Contracts.Ipc;
 /// </summary>
 public sealed class DesktopHostIpcEnvelope
 {
-    public int SchemaVersion { get; set; } = 1;
+    public int SchemaVersion { get; set; } = ContractVersions.DesktopHostIpcSchemaVersion;
     public string Type { get; set; } = string.Empty;
     public DesktopHostIpcPayload? Payload { get; set; }
 }

@@ -11,7 +11,7 @@ public sealed class LabMonitorSwitchIpcEnvelope
     /// The lab envelope uses its own type strings and allow-list, so these messages never pass the
     /// desktop host checker.
     /// </summary>
-    public int SchemaVersion { get; set; } = 1;
+    public int SchemaVersion { get; set; } = ContractVersions.LabMonitorSwitchIpcSchemaVersion;
     public string Type { get; set; } = string.Empty;
     public LabMonitorSwitchIpcPayload? Payload { get; set; }
 }

@@ -38,7 +38,7 @@ public static class SecureHostInputValidator
 
         // A move must carry both coordinates and no button state, so a move cannot also press or
         // release.
-        if (string.Equals(payload.InputKind, "mouse.move", StringComparison.Ordinal))
+        if (string.Equals(payload.InputKind, SecureHostInputKinds.MouseMove, StringComparison.Ordinal))
         {
             if (!IsAbsAxis(payload.AbsX) || !IsAbsAxis(payload.AbsY))
             {

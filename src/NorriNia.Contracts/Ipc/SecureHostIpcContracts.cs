@@ -8,7 +8,7 @@ namespace NorriNia.Contracts.Ipc;
 public sealed class SecureHostIpcEnvelope
 {
     [JsonPropertyName("schemaVersion")]
-    public int SchemaVersion { get; set; } = 1;
+    public int SchemaVersion { get; set; } = ContractVersions.SecureHostIpcSchemaVersion;
 
     [JsonPropertyName("type")]
     public string Type { get; set; } = string.Empty;

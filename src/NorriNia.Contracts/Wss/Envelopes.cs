@@ -41,7 +41,7 @@ public sealed class InventorySnapshotPayload
     /// Defaults to 2 when the sender leaves it unset, so receivers should read the value instead of
     /// assuming a schema.
     /// </summary>
-    public int SchemaVersion { get; set; } = 2;
+    public int SchemaVersion { get; set; } = ContractVersions.InventorySchemaVersion;
     /// <summary>
     /// Left as raw JSON so the inventory shape can vary by schema version without changing this
     /// type.

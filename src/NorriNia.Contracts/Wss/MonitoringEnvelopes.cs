@@ -31,9 +31,9 @@ public sealed class MonitoringBatchHealthPayload
     /// <summary>
     /// Defaults are used when the health object is present but omits these fields.
     /// </summary>
-    public string Agent { get; set; } = "healthy";
+    public string Agent { get; set; } = MonitoringHealthStates.Healthy;
     public bool PendingReboot { get; set; }
-    public string Security { get; set; } = "unknown";
+    public string Security { get; set; } = MonitoringHealthStates.Unknown;
 }
 
 public sealed class MetricSamplePayload
