@@ -1,7 +1,7 @@
 namespace NorriNia.Contracts.Ipc;
 
 /// <summary>
-/// SECURE_PIPE_1100 multi-monitor lab path (Service ↔ SecureHost child, stdio JSONL).
+/// Multi-monitor lab path (Service ↔ SecureHost child, stdio JSONL).
 /// Separate from <see cref="DesktopHostIpcEnvelope"/> so the lab spike does not require
 /// changes to the shipped desktop host IPC handlers.
 /// </summary>

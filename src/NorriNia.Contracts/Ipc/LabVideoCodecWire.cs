@@ -2,7 +2,7 @@ namespace NorriNia.Contracts.Ipc;
 
 /// <summary>
 /// Video codec preference string on the <c>video.setup</c> wire (<c>v</c> = 2).
-/// Service → Host on LabTrack1; optional Host → Controller ACK later.
+/// Service → Host; optional Host → Controller ACK later.
 /// </summary>
 public static class LabVideoCodecWire
 {

@@ -19,7 +19,7 @@ public static class MonitorSelectWire
     /// <summary>Host → Controller list response.</summary>
     public const string ListType = "monitors";
 
-    /// <summary>Maximum monitors accepted on the wire; SPEC §1100 lab scope is 4.</summary>
+    /// <summary>Maximum monitors accepted on the wire; the lab scope is 4.</summary>
     public const int MaxMonitors = 4;
 
     /// <summary>Largest acceptable width/height; matches existing mouse-input normalization assumptions.</summary>

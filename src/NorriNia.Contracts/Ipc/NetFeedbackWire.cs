@@ -3,7 +3,7 @@ using System.Globalization;
 namespace NorriNia.Contracts.Ipc;
 
 /// <summary>
-/// DataChannel wire helpers for network-adaptive feedback (SPEC_NETWORK_ADAPTIVE_1300).
+/// DataChannel wire helpers for network-adaptive feedback.
 /// Shared by C#, embedded JS in video.html, and unit tests.
 /// </summary>
 public static class NetFeedbackWire
@@ -14,13 +14,13 @@ public static class NetFeedbackWire
     /// <summary>Host → Client echo for RTT / queue estimation.</summary>
     public const string EchoType = "net.echo";
 
-    /// <summary>Default feedback interval (SPEC §7).</summary>
+    /// <summary>Default feedback interval.</summary>
     public const int IntervalMs = 500;
 
     /// <summary>Largest interval accepted on the wire.</summary>
     public const int MaxIntervalMs = 10000;
 
-    /// <summary>Largest recv_kbps accepted (SPEC: bounded metadata).</summary>
+    /// <summary>Largest recv_kbps accepted (bounded metadata).</summary>
     public const int MaxRecvKbps = 1000000;
 
     /// <summary>Largest loss_pm accepted.</summary>
