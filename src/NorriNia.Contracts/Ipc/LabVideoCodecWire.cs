@@ -41,27 +41,27 @@ public static class LabVideoCodecWire
             return true;
         }
 
-        var t = value.Trim();
+        var trimmed = value.Trim();
         // The vp8 spellings map to VP9 because the legacy value is treated as VP9. Comparison
         // already ignores case, so the capitalised variants are redundant but harmless.
-        if (t.Equals(Vp9, StringComparison.OrdinalIgnoreCase)
-            || t.Equals("Vp9", StringComparison.OrdinalIgnoreCase)
-            || t.Equals(Vp8Legacy, StringComparison.OrdinalIgnoreCase)
-            || t.Equals("Vp8", StringComparison.OrdinalIgnoreCase))
+        if (trimmed.Equals(Vp9, StringComparison.OrdinalIgnoreCase)
+            || trimmed.Equals("Vp9", StringComparison.OrdinalIgnoreCase)
+            || trimmed.Equals(Vp8Legacy, StringComparison.OrdinalIgnoreCase)
+            || trimmed.Equals("Vp8", StringComparison.OrdinalIgnoreCase))
         {
             codec = LabVideoCodecKind.Vp9;
             return true;
         }
 
-        if (t.Equals(H264, StringComparison.OrdinalIgnoreCase)
-            || t.Equals("H264", StringComparison.OrdinalIgnoreCase)
-            || t.Equals("H.264", StringComparison.OrdinalIgnoreCase))
+        if (trimmed.Equals(H264, StringComparison.OrdinalIgnoreCase)
+            || trimmed.Equals("H264", StringComparison.OrdinalIgnoreCase)
+            || trimmed.Equals("H.264", StringComparison.OrdinalIgnoreCase))
         {
             codec = LabVideoCodecKind.H264;
             return true;
         }
 
-        if (t.Equals(Auto, StringComparison.OrdinalIgnoreCase))
+        if (trimmed.Equals(Auto, StringComparison.OrdinalIgnoreCase))
         {
             codec = LabVideoCodecKind.Auto;
             return true;
@@ -77,6 +77,6 @@ public static class LabVideoCodecWire
     public static LabVideoCodecKind ParseConfigOrDefault(string? value)
     {
         // Same result as TryParse's out value. This only drops the success flag.
-        return TryParse(value, out var k) ? k : LabVideoCodecKind.Vp9;
+        return TryParse(value, out var parsed) ? parsed : LabVideoCodecKind.Vp9;
     }
 }

@@ -50,12 +50,12 @@ public static class SessionTextWire
             return false;
         }
 
-        if (!root.TryGetProperty("text", out var t) || t.ValueKind != JsonValueKind.String)
+        if (!root.TryGetProperty("text", out var textElement) || textElement.ValueKind != JsonValueKind.String)
         {
             return false;
         }
 
-        var value = t.GetString();
+        var value = textElement.GetString();
         // Receiving rejects oversize text instead of clipping it, unlike the Build methods on the
         // sending side.
         if (string.IsNullOrEmpty(value) || value.Length > cap)
