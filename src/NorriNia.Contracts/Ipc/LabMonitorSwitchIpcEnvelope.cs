@@ -1,7 +1,7 @@
 namespace NorriNia.Contracts.Ipc;
 
 /// <summary>
-/// SECURE_PIPE_1100 multi-monitor lab path (Service ↔ SecureHost child, stdio JSONL).
+/// Multi-monitor lab path (Service ↔ SecureHost child, stdio JSONL).
 /// Separate from <see cref="DesktopHostIpcEnvelope"/> so the lab spike does not require
 /// changes to the shipped desktop host IPC handlers.
 /// </summary>
@@ -11,7 +11,7 @@ public sealed class LabMonitorSwitchIpcEnvelope
     /// The lab envelope uses its own type strings and allow-list, so these messages never pass the
     /// desktop host checker.
     /// </summary>
-    public int SchemaVersion { get; set; } = 1;
+    public int SchemaVersion { get; set; } = ContractVersions.LabMonitorSwitchIpcSchemaVersion;
     public string Type { get; set; } = string.Empty;
     public LabMonitorSwitchIpcPayload? Payload { get; set; }
 }
