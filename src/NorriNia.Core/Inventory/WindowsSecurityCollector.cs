@@ -5,8 +5,8 @@ using Microsoft.Win32;
 namespace NorriNia.Core.Inventory;
 
 /// <summary>
-/// Sammelt Windows-Sicherheitszustand für SEC-202: Secure Boot, TPM, BitLocker (Status ohne
-/// Recovery-Key-Materie), Firewall-Profile und registrierte Antivirus-Produkte (SEC-102 u.a.).
+/// Sammelt Windows-Sicherheitszustand: Secure Boot, TPM, BitLocker (Status ohne
+/// Recovery-Key-Materie), Firewall-Profile und registrierte Antivirus-Produkte.
 /// </summary>
 public static class WindowsSecurityCollector
 {
@@ -32,7 +32,7 @@ public static class WindowsSecurityCollector
         "UnlockKey",
         "unlock_key"
         ,
-        // Inventory C.4 secret exclusions
+        // Inventory secret exclusions
         "product_key",
         "ProductKey",
         "PartialProductKey",
@@ -121,7 +121,7 @@ public static class WindowsSecurityCollector
             ["public_profile"] = publicProfile
         };
 
-    /// <summary>Volume-Schutzstatus 0=off, 1=on, 2=unknown (ARCH SEC-202).</summary>
+    /// <summary>Volume-Schutzstatus 0=off, 1=on, 2=unknown.</summary>
     internal static string MapBitLockerProtectionStatus(uint? protectionStatus)
     {
         // A missing status maps to "unknown", the same as the explicit value 2 and any unlisted

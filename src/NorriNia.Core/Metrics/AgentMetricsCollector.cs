@@ -23,7 +23,7 @@ public sealed class AgentMetricsCollector : IAgentMetricsCollector
 
     public AgentMetricsBuffer Buffer => _buffer;
 
-    /// <summary>Current MONITORING-07 agent health label (healthy | degraded | unhealthy).</summary>
+    /// <summary>Current agent health label (healthy | degraded | unhealthy).</summary>
     public string AgentHealth { get; private set; } = "healthy";
 
     public AgentMetricsCollector(

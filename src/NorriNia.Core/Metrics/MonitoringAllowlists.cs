@@ -1,8 +1,8 @@
 namespace NorriNia.Core.Metrics;
 
 /// <summary>
-/// MONITORING-07 — endast godkända tjänster, eventprovider/ID och storlekstak.
-/// Inga fria query-strängar från server i v1.
+/// Endast godkända tjänster, eventprovider/ID och storlekstak.
+/// Inga fria query-strängar från server.
 /// </summary>
 public static class MonitoringAllowlists
 {
@@ -35,7 +35,7 @@ public static class MonitoringAllowlists
     }
 
     /// <summary>
-    /// Conservative redaction for event messages (VG9/R10 best-effort).
+    /// Conservative, best-effort redaction for event messages.
     /// </summary>
     internal static string RedactSecrets(string message)
     {
@@ -60,7 +60,7 @@ public static class MonitoringAllowlists
         return t;
     }
 
-    /// <summary>VG7/R8 — required + optional service names only (case-insensitive on wire).</summary>
+    /// <summary>Required + optional service names only (case-insensitive on wire).</summary>
     public static readonly string[] RequiredServices =
     [
         "WinDefend",
@@ -78,7 +78,7 @@ public static class MonitoringAllowlists
         "MphSvc",
     ];
 
-    /// <summary>VG8/R9 — event channel + provider + ID allowlist (max <see cref="MaxEventRules"/>).</summary>
+    /// <summary>Event channel + provider + ID allowlist (max <see cref="MaxEventRules"/>).</summary>
     public static readonly MonitoringEventRule[] EventRules =
     [
         new("System", "EventLog", 6008),

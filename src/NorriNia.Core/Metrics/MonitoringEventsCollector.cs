@@ -6,7 +6,7 @@ namespace NorriNia.Core.Metrics;
 
 /// <summary>
 /// Reads allowlisted Windows event log records (read-only, last hour by default,
-/// newest first, capped per batch). MONITORING-07 VG8/R9.
+/// newest first, capped per batch).
 /// </summary>
 public static class MonitoringEventsCollector
 {
@@ -41,7 +41,7 @@ public static class MonitoringEventsCollector
             }
             catch
             {
-                // Per-channel failure graceful — continue other channels per R10.
+                // Per-channel failure graceful — continue other channels.
             }
         }
 

@@ -5,7 +5,7 @@ using NorriNia.Core.Jobs;
 namespace NorriNia.Core.Metrics;
 
 /// <summary>
-/// Reads allowlisted Windows service status (read-only). MONITORING-07 VG7/R8.
+/// Reads allowlisted Windows service status (read-only).
 /// </summary>
 public static class MonitoringServicesCollector
 {
@@ -68,7 +68,7 @@ public static class MonitoringServicesCollector
             }
             catch
             {
-                // Keep status-only row on start type read failure (R10).
+                // Keep status-only row on start type read failure.
             }
 
             // Name uses the controller's ServiceName, which may differ in casing from the

@@ -8,7 +8,7 @@ namespace NorriNia.Core.Metrics;
 
 /// <summary>
 /// Windows/cross-platform sampler using GetSystemTimes (CPU), GlobalMemoryStatusEx (RAM),
-/// and DriveInfo (disks). MONITORING-05.
+/// and DriveInfo (disks).
 /// </summary>
 public sealed class SystemMetricsSampler : ISystemMetricsSampler
 {
