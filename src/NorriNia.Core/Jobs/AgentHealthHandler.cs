@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
 using NorriNia.Contracts.Json;
+using NorriNia.Contracts.Wss;
 using NorriNia.Core.Identity;
 
 namespace NorriNia.Core.Jobs;
@@ -13,9 +14,9 @@ namespace NorriNia.Core.Jobs;
 /// </summary>
 public sealed class AgentHealthHandler : IJobActionHandler
 {
-    public string ActionType => "agent.health";
+    public string ActionType => JobActions.AgentHealth;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.AgentHealthVersion;
 
     public Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken)
     {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using NorriNia.Core.Update;
+using NorriNia.Contracts.Wss;
 
 namespace NorriNia.Core.Jobs;
 
@@ -47,9 +48,9 @@ public sealed class AgentUpdateHandler(
     private readonly UpdateManager _updateManager = updateManager
         ?? throw new ArgumentNullException(nameof(updateManager));
 
-    public string ActionType => "agent.update";
+    public string ActionType => JobActions.AgentUpdate;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.AgentUpdateVersion;
 
     public async Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken)
     {

@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using NorriNia.Contracts.Wss;
 
 namespace NorriNia.Core.Jobs;
 
@@ -10,9 +11,9 @@ public sealed class DeviceRebootHandler(ISystemPowerOperations? power = null) : 
 {
     private readonly ISystemPowerOperations _power = power ?? new NativeSystemPowerOperations();
 
-    public string ActionType => "device.reboot";
+    public string ActionType => JobActions.DeviceReboot;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.DeviceRebootVersion;
 
     public Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken)
     {

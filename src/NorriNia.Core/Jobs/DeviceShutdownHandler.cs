@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using NorriNia.Contracts.Wss;
 
 namespace NorriNia.Core.Jobs;
 
@@ -10,9 +11,9 @@ public sealed class DeviceShutdownHandler(ISystemPowerOperations? power = null) 
 {
     private readonly ISystemPowerOperations _power = power ?? new NativeSystemPowerOperations();
 
-    public string ActionType => "device.shutdown";
+    public string ActionType => JobActions.DeviceShutdown;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.DeviceShutdownVersion;
 
     public Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken)
     {

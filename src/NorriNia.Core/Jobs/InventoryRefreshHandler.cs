@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
 using NorriNia.Contracts.Json;
+using NorriNia.Contracts.Wss;
 using NorriNia.Core.Identity;
 using NorriNia.Core.Inventory;
 
@@ -36,9 +37,9 @@ public sealed class InventoryRefreshHandler : IJobActionHandler
     {
     }
 
-    public string ActionType => "inventory.refresh";
+    public string ActionType => JobActions.InventoryRefresh;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.InventoryRefreshVersion;
 
     public Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken)
     {

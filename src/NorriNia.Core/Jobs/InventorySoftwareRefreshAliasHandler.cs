@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using NorriNia.Contracts.Wss;
 
 namespace NorriNia.Core.Jobs;
 
@@ -24,9 +25,9 @@ public sealed class InventorySoftwareRefreshAliasHandler : IJobActionHandler
     /// <summary>
     /// Differs from the inner handler's "inventory.software.refresh" only in the underscore.
     /// </summary>
-    public string ActionType => "inventory.software_refresh";
+    public string ActionType => JobActions.InventorySoftwareRefresh;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.InventorySoftwareRefreshVersion;
 
     public Task<JobActionResult> ExecuteAsync(
         JobActionContext context,

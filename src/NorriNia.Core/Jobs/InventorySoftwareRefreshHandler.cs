@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using NorriNia.Core.Inventory;
+using NorriNia.Contracts.Wss;
 
 namespace NorriNia.Core.Jobs;
 
@@ -26,9 +27,9 @@ public sealed class InventorySoftwareRefreshHandler : IJobActionHandler
     {
     }
 
-    public string ActionType => "inventory.software.refresh";
+    public string ActionType => JobActions.InventorySoftwareRefreshCanonical;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.InventorySoftwareRefreshVersion;
 
     public Task<JobActionResult> ExecuteAsync(
         JobActionContext context,

@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 using NorriNia.Contracts.Json;
+using NorriNia.Contracts.Wss;
 using NorriNia.Core.Update;
 
 namespace NorriNia.Core.Jobs;
@@ -18,9 +19,9 @@ public sealed class PackageDeployHandler(HttpMessageHandler? httpHandler = null,
 
     private readonly IAgentPackageInstaller _installer = installer ?? new MsiPackageInstaller();
 
-    public string ActionType => "package.deploy";
+    public string ActionType => JobActions.PackageDeploy;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.PackageDeployVersion;
 
     public async Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken)
     {

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using NorriNia.Contracts.Json;
+using NorriNia.Contracts.Wss;
 
 namespace NorriNia.Core.Jobs;
 
@@ -10,9 +11,9 @@ namespace NorriNia.Core.Jobs;
 /// </summary>
 public sealed class ProcessListHandler : IJobActionHandler
 {
-    public string ActionType => "process.list";
+    public string ActionType => JobActions.ProcessList;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.ProcessListVersion;
 
     public Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken)
     {

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using NorriNia.Contracts.Json;
+using NorriNia.Contracts.Wss;
 
 namespace NorriNia.Core.Jobs;
 
@@ -15,9 +16,9 @@ public sealed class ProcessTerminateHandler : IJobActionHandler
     /// <summary>The exit wait stays well inside the worker's 55 seconds.</summary>
     private static readonly TimeSpan ExitWait = TimeSpan.FromSeconds(30);
 
-    public string ActionType => "process.terminate";
+    public string ActionType => JobActions.ProcessTerminate;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.ProcessTerminateVersion;
 
     public async Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken)
     {

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using NorriNia.Contracts.Json;
+using NorriNia.Contracts.Wss;
 
 namespace NorriNia.Core.Jobs;
 
@@ -20,9 +21,9 @@ public sealed class ScriptRunHandler : IJobActionHandler
 
     private static readonly string[] AllowedKeys = ["script", "interpreter", "timeout_seconds"];
 
-    public string ActionType => "script.run";
+    public string ActionType => JobActions.ScriptRun;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.ScriptRunVersion;
 
     public async Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken)
     {

@@ -1,3 +1,5 @@
+using NorriNia.Contracts.Wss;
+
 namespace NorriNia.Core.Jobs;
 
 /// <summary>
@@ -5,9 +7,9 @@ namespace NorriNia.Core.Jobs;
 /// </summary>
 public sealed class ServiceQueryHandler : IJobActionHandler
 {
-    public string ActionType => "service.query";
+    public string ActionType => JobActions.ServiceQuery;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.ServiceQueryVersion;
 
     public Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken) =>
         ServiceControlHandlerCore.ExecuteAsync(

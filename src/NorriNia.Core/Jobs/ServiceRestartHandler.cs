@@ -1,3 +1,5 @@
+using NorriNia.Contracts.Wss;
+
 namespace NorriNia.Core.Jobs;
 
 /// <summary>
@@ -5,9 +7,9 @@ namespace NorriNia.Core.Jobs;
 /// </summary>
 public sealed class ServiceRestartHandler : IJobActionHandler
 {
-    public string ActionType => "service.restart";
+    public string ActionType => JobActions.ServiceRestart;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.ServiceRestartVersion;
 
     public Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken) =>
         ServiceControlHandlerCore.ExecuteAsync(

@@ -1,3 +1,5 @@
+using NorriNia.Contracts.Wss;
+
 namespace NorriNia.Core.Jobs;
 
 /// <summary>
@@ -5,9 +7,9 @@ namespace NorriNia.Core.Jobs;
 /// </summary>
 public sealed class ServiceStartHandler : IJobActionHandler
 {
-    public string ActionType => "service.start";
+    public string ActionType => JobActions.ServiceStart;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.ServiceStartVersion;
 
     public Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken) =>
         ServiceControlHandlerCore.ExecuteAsync(
