@@ -1,5 +1,7 @@
+using NorriNia.Contracts;
 using NorriNia.Contracts.Inventory;
 using NorriNia.Contracts.Json;
+using NorriNia.Contracts.Wss;
 using Microsoft.Win32;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -83,8 +85,8 @@ public sealed class SoftwareInventoryCollector
         // `{ schema, schema_version, snapshot_id, content_hash, count, item_count, chunk_count, status }`.
         var summary = JsonSerializer.SerializeToElement(new Dictionary<string, object?>
         {
-            ["schema"] = "obvaza.rmm.software-inventory",
-            ["schema_version"] = "1.0",
+            ["schema"] = InventoryV1Schemas.SoftwareInventory,
+            ["schema_version"] = ContractVersions.SoftwareInventoryV1SchemaVersion,
             ["snapshot_id"] = snapshotId,
             ["content_hash"] = contentHash,
             ["count"] = items.Count,
@@ -136,8 +138,8 @@ public sealed class SoftwareInventoryCollector
         // present.
         var summary = JsonSerializer.SerializeToElement(new Dictionary<string, object?>
         {
-            ["schema"] = "obvaza.rmm.software-inventory",
-            ["schema_version"] = "1.0",
+            ["schema"] = InventoryV1Schemas.SoftwareInventory,
+            ["schema_version"] = ContractVersions.SoftwareInventoryV1SchemaVersion,
             ["snapshot_id"] = snapshotId,
             ["content_hash"] = contentHash,
             ["item_count"] = allItems.Count,
@@ -334,7 +336,7 @@ public sealed class SoftwareInventoryCollector
         CancellationToken cancellationToken)
     {
         // With 1,201 items: chunkCount = (1201 + 499) / 500 = 3, holding 500, 500 and 201 items.
-        var maxPerChunk = 500;
+        var maxPerChunk = InventorySoftwareChunkLimits.MaxItemsPerChunk;
         var chunkCount = items.Count == 0
             ? 1
             : (items.Count + maxPerChunk - 1) / maxPerChunk;
@@ -360,8 +362,8 @@ public sealed class SoftwareInventoryCollector
             // are also identical across the chunks of one snapshot.
             var payload = new Dictionary<string, object?>
             {
-                ["schema"] = "obvaza.rmm.software-inventory",
-                ["schema_version"] = "1.0",
+                ["schema"] = InventoryV1Schemas.SoftwareInventory,
+                ["schema_version"] = ContractVersions.SoftwareInventoryV1SchemaVersion,
                 ["snapshot_id"] = snapshotId,
                 ["device_id"] = deviceId,
                 ["collected_at"] = collectedAt,

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
+using NorriNia.Contracts;
 using NorriNia.Contracts.Json;
 using NorriNia.Contracts.Wss;
 using NorriNia.Core.Identity;
@@ -28,7 +29,7 @@ public sealed class AgentHealthHandler : IJobActionHandler
             ["utc_now"] = DateTimeOffset.UtcNow,
             ["queue_depth"] = context.QueueDepth,
             ["identity_present"] = IsIdentityPresent(context.Identity),
-            ["contract_version"] = "0.4.0",
+            ["contract_version"] = ContractVersions.Gateway,
         };
 
         // last_inventory_at appears only once an inventory has been recorded; consumers must treat

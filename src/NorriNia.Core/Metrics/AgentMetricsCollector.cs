@@ -1,3 +1,4 @@
+using NorriNia.Contracts;
 using NorriNia.Contracts.Wss;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -24,7 +25,7 @@ public sealed class AgentMetricsCollector : IAgentMetricsCollector
     public AgentMetricsBuffer Buffer => _buffer;
 
     /// <summary>Current agent health label (healthy | degraded | unhealthy).</summary>
-    public string AgentHealth { get; private set; } = "healthy";
+    public string AgentHealth { get; private set; } = MonitoringHealthStates.Healthy;
 
     public AgentMetricsCollector(
         ISystemMetricsSampler? sampler = null,
@@ -129,8 +130,8 @@ public sealed class AgentMetricsCollector : IAgentMetricsCollector
 
         batch = new MetricsBatchPayload
         {
-            Schema = "obvaza.rmm.monitoring-batch",
-            SchemaVersion = "1.0",
+            Schema = MonitoringBatchSchemas.MonitoringBatch,
+            SchemaVersion = ContractVersions.MonitoringBatchV1SchemaVersion,
             DeviceId = deviceId,
             From = from,
             To = to,
@@ -151,7 +152,7 @@ public sealed class AgentMetricsCollector : IAgentMetricsCollector
     private void NoteSampleSuccess()
     {
         _consecutiveSampleFailures = 0;
-        AgentHealth = "healthy";
+        AgentHealth = MonitoringHealthStates.Healthy;
     }
 
     private void NoteSampleFailure()
@@ -160,9 +161,9 @@ public sealed class AgentMetricsCollector : IAgentMetricsCollector
         // drops back to degraded.
         _consecutiveSampleFailures++;
         if (_consecutiveSampleFailures >= UnhealthyFailureThreshold)
-            AgentHealth = "unhealthy";
+            AgentHealth = MonitoringHealthStates.Unhealthy;
         else if (_consecutiveSampleFailures >= DegradedFailureThreshold)
-            AgentHealth = "degraded";
+            AgentHealth = MonitoringHealthStates.Degraded;
     }
 
     /// <summary>Test hook — simulates consecutive sampler failures.</summary>

@@ -41,17 +41,17 @@ public static class MonitoringServicesCollector
 
         // No WinDefend row, which happens off Windows, gives an unknown security health.
         if (defender == null)
-            return "unknown";
+            return MonitoringHealthStates.Unknown;
 
         if (string.Equals(defender.Status, "running", StringComparison.OrdinalIgnoreCase))
-            return "healthy";
+            return MonitoringHealthStates.Healthy;
 
         if (string.Equals(defender.Status, "stopped", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(defender.Status, "paused", StringComparison.OrdinalIgnoreCase))
-            return "unhealthy";
+            return MonitoringHealthStates.Unhealthy;
 
         // Pending states and not_found or unknown fall through to degraded.
-        return "degraded";
+        return MonitoringHealthStates.Degraded;
     }
 
     private static void TryAdd(
