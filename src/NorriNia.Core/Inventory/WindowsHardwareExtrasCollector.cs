@@ -364,7 +364,7 @@ internal static class WindowsHardwareExtrasCollector
                     // or unhealthy.
                     var health = string.Equals(status, "OK", StringComparison.OrdinalIgnoreCase)
                         ? "healthy"
-                        : string.IsNullOrWhiteSpace(status) ? "unknown" : "unknown";
+                        : "unknown";
 
                     var map = new Dictionary<string, object?>
                     {

@@ -44,9 +44,8 @@ internal static class DevicePowerHandlerCore
         // queued.
         cancellationToken.ThrowIfCancellationRequested();
 
-        var result = JobActionResult.Ok(
+        return JobActionResult.Ok(
             DevicePowerParameters.BuildSuccessResult(request, reboot),
             postAction: () => power.TryInitiateSystemShutdown(request, out _, out _));
-        return result;
     }
 }
