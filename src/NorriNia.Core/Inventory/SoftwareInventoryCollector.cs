@@ -3,7 +3,6 @@ using NorriNia.Contracts.Inventory;
 using NorriNia.Contracts.Json;
 using NorriNia.Contracts.Wss;
 using Microsoft.Win32;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace NorriNia.Core.Inventory;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Management;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 

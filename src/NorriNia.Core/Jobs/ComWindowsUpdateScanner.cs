@@ -1,4 +1,3 @@
-using System.Runtime;
 using System.Runtime.Versioning;
 using NorriNia.Core.Metrics;
 

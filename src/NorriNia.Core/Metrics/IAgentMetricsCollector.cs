@@ -1,8 +1,5 @@
 using System;
-using System.Buffers.Binary;
-using System.Security.Principal;
 using NorriNia.Contracts.Wss;
-using Microsoft.Extensions.Logging;
 
 namespace NorriNia.Core.Metrics;
 

@@ -1,5 +1,3 @@
-using Microsoft.Win32;
-
 namespace NorriNia.Core.Update;
 
 public interface IAgentPackageInstaller

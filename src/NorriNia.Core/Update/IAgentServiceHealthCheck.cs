@@ -1,5 +1,3 @@
-using System.ServiceProcess;
-
 namespace NorriNia.Core.Update;
 
 public interface IAgentServiceHealthCheck

@@ -1,5 +1,3 @@
-using System.Runtime.Versioning;
-
 namespace NorriNia.Core.Update;
 
 public interface IAuthenticodeVerifier

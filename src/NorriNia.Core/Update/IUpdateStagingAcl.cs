@@ -1,6 +1,3 @@
-using System.Security.AccessControl;
-using System.Security.Principal;
-
 namespace NorriNia.Core.Update;
 
 public interface IUpdateStagingAcl
