@@ -66,7 +66,7 @@ public sealed class AgentMetricsCollector : IAgentMetricsCollector
     }
 
     /// <inheritdoc />
-    public bool TryDrainBatch(Guid deviceId, out MetricsBatchPayload? batch, int maxCount = 1, bool discardExcess = false, string? agentVersion = null)
+    public bool TryDrainBatch(Guid deviceId, out MetricsBatchPayload? batch, int maxCount = MonitoringAllowlists.HeartbeatMaxSamples, bool discardExcess = false, string? agentVersion = null)
     {
         batch = null;
         // An empty buffer yields no batch, so no services, events or reboot probe are collected

@@ -19,5 +19,5 @@ public interface IAgentMetricsCollector
     /// maxCount caps the batch size; with discardExcess, samples beyond the cap are dropped rather
     /// than kept for later.
     /// </summary>
-    bool TryDrainBatch(Guid deviceId, out MetricsBatchPayload batch, int maxCount = 1, bool discardExcess = false, string? agentVersion = null);
+    bool TryDrainBatch(Guid deviceId, out MetricsBatchPayload batch, int maxCount = MonitoringAllowlists.HeartbeatMaxSamples, bool discardExcess = false, string? agentVersion = null);
 }
