@@ -108,7 +108,7 @@ internal static class DevicePowerParameters
     /// </summary>
     public static JsonElement BuildSuccessResult(SystemPowerRequest request, bool reboot)
     {
-        var obj = new Dictionary<string, object?>
+        var result = new Dictionary<string, object?>
         {
             ["scheduled"] = true,
             ["reboot"] = reboot,
@@ -119,11 +119,11 @@ internal static class DevicePowerParameters
         // string.
         if (!string.IsNullOrEmpty(request.Message))
         {
-            obj["message"] = request.Message;
+            result["message"] = request.Message;
         }
 
         using var doc = JsonDocument.Parse(
-            JsonSerializer.Serialize(obj, AgentJson.Options));
+            JsonSerializer.Serialize(result, AgentJson.Options));
         // Clone is required because the document is disposed when this method returns.
         return doc.RootElement.Clone();
     }

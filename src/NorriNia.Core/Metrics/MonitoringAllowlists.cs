@@ -41,23 +41,23 @@ public static class MonitoringAllowlists
     {
         // Matches key-value forms such as "password: abc" or "api-key=abc" and rewrites them to
         // "password=***", keeping the original key word.
-        var t = System.Text.RegularExpressions.Regex.Replace(
+        var redacted = System.Text.RegularExpressions.Regex.Replace(
             message,
             @"(?i)(password|passwd|pwd|token|secret|api[_-]?key|bearer)\s*[:=]\s*\S+",
             "$1=***",
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         // Masks the profile name in drive paths: "C:\Users\alice\x" becomes "C:\Users\***\x".
-        t = System.Text.RegularExpressions.Regex.Replace(
-            t,
+        redacted = System.Text.RegularExpressions.Regex.Replace(
+            redacted,
             @"(?i)([a-z]:\\users\\)[^\\\s]+",
             "$1***",
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
-        t = System.Text.RegularExpressions.Regex.Replace(
-            t,
+        redacted = System.Text.RegularExpressions.Regex.Replace(
+            redacted,
             @"(?i)(\\\\users\\)[^\\\s]+",
             "$1***",
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
-        return t;
+        return redacted;
     }
 
     /// <summary>Required + optional service names only (case-insensitive on wire).</summary>
