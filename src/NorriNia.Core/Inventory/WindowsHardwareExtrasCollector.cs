@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Management;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
@@ -364,7 +363,7 @@ internal static class WindowsHardwareExtrasCollector
                     // or unhealthy.
                     var health = string.Equals(status, "OK", StringComparison.OrdinalIgnoreCase)
                         ? "healthy"
-                        : string.IsNullOrWhiteSpace(status) ? "unknown" : "unknown";
+                        : "unknown";
 
                     var map = new Dictionary<string, object?>
                     {

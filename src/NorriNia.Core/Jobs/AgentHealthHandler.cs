@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Text.Json;
+using NorriNia.Contracts;
 using NorriNia.Contracts.Json;
+using NorriNia.Contracts.Wss;
 using NorriNia.Core.Identity;
 
 namespace NorriNia.Core.Jobs;
@@ -13,9 +15,9 @@ namespace NorriNia.Core.Jobs;
 /// </summary>
 public sealed class AgentHealthHandler : IJobActionHandler
 {
-    public string ActionType => "agent.health";
+    public string ActionType => JobActions.AgentHealth;
 
-    public int ActionVersion => 1;
+    public int ActionVersion => JobActions.AgentHealthVersion;
 
     public Task<JobActionResult> ExecuteAsync(JobActionContext context, CancellationToken cancellationToken)
     {
@@ -27,7 +29,7 @@ public sealed class AgentHealthHandler : IJobActionHandler
             ["utc_now"] = DateTimeOffset.UtcNow,
             ["queue_depth"] = context.QueueDepth,
             ["identity_present"] = IsIdentityPresent(context.Identity),
-            ["contract_version"] = "0.4.0",
+            ["contract_version"] = ContractVersions.Gateway,
         };
 
         // last_inventory_at appears only once an inventory has been recorded; consumers must treat

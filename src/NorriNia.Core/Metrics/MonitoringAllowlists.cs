@@ -1,8 +1,8 @@
 namespace NorriNia.Core.Metrics;
 
 /// <summary>
-/// MONITORING-07 — endast godkända tjänster, eventprovider/ID och storlekstak.
-/// Inga fria query-strängar från server i v1.
+/// Endast godkända tjänster, eventprovider/ID och storlekstak.
+/// Inga fria query-strängar från server.
 /// </summary>
 public static class MonitoringAllowlists
 {
@@ -35,32 +35,32 @@ public static class MonitoringAllowlists
     }
 
     /// <summary>
-    /// Conservative redaction for event messages (VG9/R10 best-effort).
+    /// Conservative, best-effort redaction for event messages.
     /// </summary>
     internal static string RedactSecrets(string message)
     {
         // Matches key-value forms such as "password: abc" or "api-key=abc" and rewrites them to
         // "password=***", keeping the original key word.
-        var t = System.Text.RegularExpressions.Regex.Replace(
+        var redacted = System.Text.RegularExpressions.Regex.Replace(
             message,
             @"(?i)(password|passwd|pwd|token|secret|api[_-]?key|bearer)\s*[:=]\s*\S+",
             "$1=***",
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         // Masks the profile name in drive paths: "C:\Users\alice\x" becomes "C:\Users\***\x".
-        t = System.Text.RegularExpressions.Regex.Replace(
-            t,
+        redacted = System.Text.RegularExpressions.Regex.Replace(
+            redacted,
             @"(?i)([a-z]:\\users\\)[^\\\s]+",
             "$1***",
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
-        t = System.Text.RegularExpressions.Regex.Replace(
-            t,
+        redacted = System.Text.RegularExpressions.Regex.Replace(
+            redacted,
             @"(?i)(\\\\users\\)[^\\\s]+",
             "$1***",
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
-        return t;
+        return redacted;
     }
 
-    /// <summary>VG7/R8 — required + optional service names only (case-insensitive on wire).</summary>
+    /// <summary>Required + optional service names only (case-insensitive on wire).</summary>
     public static readonly string[] RequiredServices =
     [
         "WinDefend",
@@ -78,7 +78,7 @@ public static class MonitoringAllowlists
         "MphSvc",
     ];
 
-    /// <summary>VG8/R9 — event channel + provider + ID allowlist (max <see cref="MaxEventRules"/>).</summary>
+    /// <summary>Event channel + provider + ID allowlist (max <see cref="MaxEventRules"/>).</summary>
     public static readonly MonitoringEventRule[] EventRules =
     [
         new("System", "EventLog", 6008),

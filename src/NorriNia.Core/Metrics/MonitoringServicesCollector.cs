@@ -5,7 +5,7 @@ using NorriNia.Core.Jobs;
 namespace NorriNia.Core.Metrics;
 
 /// <summary>
-/// Reads allowlisted Windows service status (read-only). MONITORING-07 VG7/R8.
+/// Reads allowlisted Windows service status (read-only).
 /// </summary>
 public static class MonitoringServicesCollector
 {
@@ -41,17 +41,17 @@ public static class MonitoringServicesCollector
 
         // No WinDefend row, which happens off Windows, gives an unknown security health.
         if (defender == null)
-            return "unknown";
+            return MonitoringHealthStates.Unknown;
 
         if (string.Equals(defender.Status, "running", StringComparison.OrdinalIgnoreCase))
-            return "healthy";
+            return MonitoringHealthStates.Healthy;
 
         if (string.Equals(defender.Status, "stopped", StringComparison.OrdinalIgnoreCase) ||
             string.Equals(defender.Status, "paused", StringComparison.OrdinalIgnoreCase))
-            return "unhealthy";
+            return MonitoringHealthStates.Unhealthy;
 
         // Pending states and not_found or unknown fall through to degraded.
-        return "degraded";
+        return MonitoringHealthStates.Degraded;
     }
 
     private static void TryAdd(
@@ -68,7 +68,7 @@ public static class MonitoringServicesCollector
             }
             catch
             {
-                // Keep status-only row on start type read failure (R10).
+                // Keep status-only row on start type read failure.
             }
 
             // Name uses the controller's ServiceName, which may differ in casing from the

@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
@@ -8,7 +7,7 @@ namespace NorriNia.Core.Metrics;
 
 /// <summary>
 /// Windows/cross-platform sampler using GetSystemTimes (CPU), GlobalMemoryStatusEx (RAM),
-/// and DriveInfo (disks). MONITORING-05.
+/// and DriveInfo (disks).
 /// </summary>
 public sealed class SystemMetricsSampler : ISystemMetricsSampler
 {
