@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 namespace NorriNia.DesktopHost.Capture;
 
 /// <summary>
-/// Resolves and constructs the DesktopHost lab H.264 encoder (docs §24.6 / OD-18 / OD-20).
+/// Resolves and constructs the DesktopHost lab H.264 encoder.
 /// </summary>
 internal static class LabH264EncoderFactory
 {

@@ -1,7 +1,7 @@
 namespace NorriNia.DesktopHost.Capture;
 
 /// <summary>
-/// Parses and resolves the DesktopHost lab H.264 encoder selector (OD-18 / OD-20).
+/// Parses and resolves the DesktopHost lab H.264 encoder selector.
 /// </summary>
 internal static class LabH264EncoderOptions
 {

@@ -2,14 +2,14 @@ namespace NorriNia.DesktopHost.Capture;
 
 /// <summary>
 /// Pure (no FFmpeg/native dependency) H.264 level selector and
-/// constrained-baseline fmtp formatter (docs §14.16 P1).
+/// constrained-baseline fmtp formatter.
 ///
 /// WebRTC / FFmpeg fmtp uses lowercase hex on the wire: <c>42e0</c> + level hex,
 /// e.g. Level 3.1 (level_idc=31) → <c>42e01f</c>.
 /// </summary>
 internal static class LabH264LevelSelector
 {
-    /// <summary>profile-level-id prefix for constrained baseline (P1 frozen).</summary>
+    /// <summary>profile-level-id prefix for constrained baseline.</summary>
     public const string ConstrainedBaselinePrefix = "42e0";
 
     /// <summary>

@@ -3,7 +3,7 @@ using System.Threading;
 namespace NorriNia.DesktopHost.Capture;
 
 /// <summary>
-/// Rate limits keyframe recovery PLI/FIR handling (docs §14.16 P1 / impl-prompt §18).
+/// Rate limits keyframe recovery PLI/FIR handling.
 /// Inline PLI/FIR only — no background keyframe timer.
 /// </summary>
 internal static class LabKeyframeRecoveryGate

@@ -150,7 +150,7 @@ internal sealed class MediaQualityController
     internal AdaptiveRateController Adaptive => _adaptive;
 
     /// <summary>
-    /// Overload-only in this v1 encoder path. When present, caps the fps of built rates (does
+    /// Overload-only in this encoder path. When present, caps the fps of built rates (does
     /// not mutate <see cref="LabQualityTiers.TargetFps"/> tier semantics).
     /// </summary>
     public void NoteEncodeOverload(bool overloaded, int? suggestedFpsCap = null)

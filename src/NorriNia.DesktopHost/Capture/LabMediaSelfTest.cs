@@ -171,7 +171,7 @@ internal static class LabMediaSelfTest
             return ExitDecodeFailed;
         }
 
-        // OD-20: one soft MfHw-vs-FFmpeg fallback probe (non-fatal).
+        // One soft MfHw-vs-FFmpeg fallback probe (non-fatal).
         try
         {
             ProbeMfHwFallbackSoft(logger);
@@ -187,7 +187,7 @@ internal static class LabMediaSelfTest
     }
 
     /// <summary>
-    /// Emits <c>session_config</c> for the synthetic local roundtrip (RA-MEDIA-PERSIST-1).
+    /// Emits <c>session_config</c> for the synthetic local roundtrip.
     /// Visible/coded 320×180 match FFmpeg SW H.264 encode width; codec fixed to h264.
     /// </summary>
     internal static void WriteSelfTestSessionConfig(MediaJsonlWriter writer)

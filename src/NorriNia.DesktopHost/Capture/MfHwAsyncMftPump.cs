@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace NorriNia.DesktopHost.Capture;
 
 /// <summary>
-/// MF-04 pure async MFT pump: single-owner queue + phase + credits.
+/// Pure async MFT pump: single-owner queue + phase + credits.
 /// </summary>
 internal sealed class MfHwAsyncMftPump
 {

@@ -7,7 +7,7 @@ using SIPSorceryMedia.Abstractions;
 namespace NorriNia.DesktopHost.Capture;
 
 /// <summary>
-/// OD-49: hardware H.264 encoder MFT (async-first). NV12 input, Annex B output.
+/// Hardware H.264 encoder MFT (async-first). NV12 input, Annex B output.
 /// </summary>
 internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoint, IDisposable, ILabH264EncoderEndpointWithDiag
 {
@@ -784,7 +784,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
         // converted at the old size.
         var frame = new MfHwQueuedFrame(queued, _width, _height, durationMs, _pump.Generation, forceKeyFrame);
 
-        // OD-49: coalescing replaces stale INPUT only; never leaks stale OUTPUT.
+        // Coalescing replaces stale INPUT only; never leaks stale OUTPUT.
         if (_pump.TryEnqueue(frame, out var droppedOldest) && droppedOldest)
         {
             Diag?.OnAsyncDroppedOldest();
@@ -1267,7 +1267,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
 
     private bool TryRecoverOrFatalLocked(string reason)
     {
-        // OD-49: bounded at most ONE full recreate per streak, then fatal. Never switch encoder in-session.
+        // Bounded: at most ONE full recreate per streak, then fatal. Never switch encoder in-session.
         if (!_pump.TryMarkRecreateAttempt())
         {
             _logger.LogError(
@@ -1406,7 +1406,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
             // Output larger than 8 MiB is dropped rather than copied.
             if (currentLength > MaxAnnexBBytes)
             {
-                // OD-51: never allocate/copy unbounded MF output; drop the sample fail-closed instead.
+                // Never allocate/copy unbounded MF output; drop the sample fail-closed instead.
                 return null;
             }
 
