@@ -18,7 +18,7 @@ internal static class BgraFrameAnalysis
         }
 
         var stride = width * 4;
-        var darkSamples = 0;
+        var brightSamples = 0;
         var sampled = 0;
         for (var row = 0; row < SampleRows; row++)
         {
@@ -32,13 +32,12 @@ internal static class BgraFrameAnalysis
                 sampled++;
                 if (bgra[i] > DarkChannelThreshold || bgra[i + 1] > DarkChannelThreshold || bgra[i + 2] > DarkChannelThreshold)
                 {
-                    // Despite its name this counts samples that are not dark.
-                    darkSamples++;
+                    brightSamples++;
                 }
             }
         }
 
         // Nearly black when at most 0.5% of the samples have a channel above the threshold.
-        return darkSamples * 200 <= sampled;
+        return brightSamples * 200 <= sampled;
     }
 }

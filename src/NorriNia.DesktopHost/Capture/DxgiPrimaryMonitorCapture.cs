@@ -178,9 +178,9 @@ internal sealed class DxgiPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDispos
                     ClearFrameCacheUnlocked();
                     PublishGeometryUnlocked();
                 }
-                catch (Exception moveEx)
+                catch (Exception restoreEx)
                 {
-                    _logger.LogWarning(moveEx,
+                    _logger.LogWarning(restoreEx,
                         "DXGI monitor switch restore failed index={Index}; capture disarmed (fail-closed).",
                         previous);
                     DisposeDuplicationUnlocked();

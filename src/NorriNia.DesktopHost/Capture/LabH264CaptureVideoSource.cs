@@ -413,7 +413,7 @@ internal sealed class LabH264CaptureVideoSource : ILabEncodedCaptureVideoSource
                 frame.Height);
         }
 
-        (int staticWindowDelayMs, int staticWindowTimerMs, int remainingTicksPerWindow) =
+        (int initialFreezeDelayMs, int staticWindowTimerMs, int remainingTicksPerWindow) =
             RefineSchedule(CaptureSoftScale.TargetFps);
 
         lock (_submitGate)
@@ -428,7 +428,7 @@ internal sealed class LabH264CaptureVideoSource : ILabEncodedCaptureVideoSource
             // A new captured frame resets the restart budget and drops any IDR mark left from the
             // previous frame.
             Volatile.Write(ref _idrPending, 0);
-            _refineTimer.Change(staticWindowDelayMs, Timeout.Infinite);
+            _refineTimer.Change(initialFreezeDelayMs, Timeout.Infinite);
         }
     }
 

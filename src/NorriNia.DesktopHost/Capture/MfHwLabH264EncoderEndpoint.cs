@@ -18,7 +18,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
     private const int ProvisionalHeight = 1080;
     private const int DefaultTargetBitrate = 2_500_000;
     private const int FrameRateDen = 1;
-    private const int AbsoluteMaxHeight = 3840;
+    private const int AbsoluteMaxDimension = 3840;
     private const int MaxAnnexBBytes = 8 * 1024 * 1024;
 
     private const int MfENotAccepting = unchecked((int)0xC00D36B5);
@@ -436,11 +436,11 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
 
         // Both dimensions are checked against the same limit, so a portrait 2160x3840 passes while
         // anything over 3840 on either side throws.
-        if (width > AbsoluteMaxHeight || height > AbsoluteMaxHeight)
+        if (width > AbsoluteMaxDimension || height > AbsoluteMaxDimension)
         {
             throw new InvalidOperationException(
                 $"MfHw frame size out of policy: visible={visW}x{visH} coded={width}x{height} " +
-                $"(max {AbsoluteMaxHeight}x{AbsoluteMaxHeight}).");
+                $"(max {AbsoluteMaxDimension}x{AbsoluteMaxDimension}).");
         }
 
         // Codec settings are applied before the media types are set.
@@ -761,7 +761,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
             return;
         }
 
-        if (width > AbsoluteMaxHeight || height > AbsoluteMaxHeight)
+        if (width > AbsoluteMaxDimension || height > AbsoluteMaxDimension)
         {
             // Endpoint visible size should be clamped to policy coded max before reconfigure; reject in-hot-path oversize.
             OnEncodeFailureLocked();
@@ -769,8 +769,8 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
                 "MfHw enqueue rejected size={Width}x{Height} (policy max {MaxW}x{MaxH}).",
                 width,
                 height,
-                AbsoluteMaxHeight,
-                AbsoluteMaxHeight);
+                AbsoluteMaxDimension,
+                AbsoluteMaxDimension);
             return;
         }
 

@@ -83,7 +83,7 @@ internal sealed class SharpDxOutputEnumerator : IDxgiOutputEnumerator
         {
             // Closest by Manhattan distance from the origin, with ties broken by Left and then
             // Top, so the choice is stable; for example (-1920,0) scores 1920 and (0,0) scores 0.
-            var leftmost = result
+            var closestToOrigin = result
                 .OrderBy(m => Math.Abs(m.Left) + Math.Abs(m.Top))
                 .ThenBy(m => m.Left)
                 .ThenBy(m => m.Top)
@@ -93,8 +93,8 @@ internal sealed class SharpDxOutputEnumerator : IDxgiOutputEnumerator
             // duplicate bounds never yield two primaries.
             for (var i = 0; i < result.Count; i++)
             {
-                if (result[i].Left == leftmost.Left && result[i].Top == leftmost.Top
-                    && result[i].Width == leftmost.Width && result[i].Height == leftmost.Height)
+                if (result[i].Left == closestToOrigin.Left && result[i].Top == closestToOrigin.Top
+                    && result[i].Width == closestToOrigin.Width && result[i].Height == closestToOrigin.Height)
                 {
                     result[i] = result[i] with { IsPrimary = true };
                     break;
