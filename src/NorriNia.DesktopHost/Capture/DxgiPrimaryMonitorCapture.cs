@@ -16,7 +16,7 @@ namespace NorriNia.DesktopHost.Capture;
 /// </summary>
 internal sealed class DxgiPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDisposable, ILabMonitorSwitchable, ICursorFreeDesktopTap, IDesktopCaptureAccessLostSource
 {
-    public const int MaxWidth = 3840;
+    public const int MaxWidth = CaptureSoftScale.AbsoluteMaxWidth;
     public const int TargetFps = 12;
     private static TimeSpan MinFrameInterval => CaptureSoftScale.MinFrameInterval;
     private const int AcquireTimeoutMs = 80;
@@ -920,7 +920,7 @@ internal sealed class DxgiPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDispos
         using var factory = new Factory1();
         var catalog = _outputs.EnumerateAttached(factory);
         // At most four monitors are offered to clients, in the order SelectOrdered defines.
-        _monitors = LabMonitorCatalog.SelectOrdered(catalog, maxCount: 4).ToArray();
+        _monitors = LabMonitorCatalog.SelectOrdered(catalog, maxCount: LabMonitorCatalog.MaxMonitors).ToArray();
         if (_monitors.Length == 0)
         {
             if (!GdiScreenCapture.TryGetPrimaryDesktopRect(out var left, out var top, out var width, out var height))
@@ -928,7 +928,7 @@ internal sealed class DxgiPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDispos
                     "No attached DXGI outputs available for Desktop Duplication, and GDI primary bounds unavailable.");
             _monitors = LabMonitorCatalog.SelectOrdered(
                 new[] { new LabMonitorBounds(0, left, top, width, height, IsPrimary: true) },
-                maxCount: 4).ToArray();
+                maxCount: LabMonitorCatalog.MaxMonitors).ToArray();
             // With no DXGI outputs, a single primary-monitor entry is synthesized from GDI bounds,
             // and capture runs on BitBlt only.
             _dxgiCatalogEmpty = true;

@@ -298,7 +298,7 @@ internal static class FFmpegLabEncoderRates
                     || IsEncoderInitialisedField?.GetValue(encoder) is not true
                     || EncoderContextField!.GetValue(encoder) is not Pointer ptr)
                 {
-                    return (false);
+                    return false;
                 }
 
                 // The fields are written directly into the live FFmpeg codec context; this takes

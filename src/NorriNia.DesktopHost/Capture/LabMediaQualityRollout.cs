@@ -163,10 +163,9 @@ internal sealed class MediaQualityController
 
         // A suggested cap is clamped to 1..30; a missing, zero or negative suggestion falls back
         // to 8 fps.
-        var cap = suggestedFpsCap is > 0
+        _overloadFpsCap = suggestedFpsCap is > 0
             ? Math.Clamp(suggestedFpsCap.Value, 1, 30)
             : 8;
-        _overloadFpsCap = cap;
     }
 
     /// <summary>

@@ -144,7 +144,7 @@ internal static class LabMediaSelfTest
             // This fmtp is fixed at 42e01f; 320x180 fits level 3.1, and this matches what
             // BuildConstrainedBaselineFmtp gives for it.
             var fmtp = "level-asymmetry-allowed=1;packetization-mode=1;profile-level-id=42e01f";
-            if (!TryDecodeOne(encoded, VideoCodecsEnum.H264, 100, fmtp, logger, out var width, out var height))
+            if (!TryDecodeOne(encoded, VideoCodecsEnum.H264, LabH264CaptureVideoSource.H264PayloadType, fmtp, logger, out var width, out var height))
             {
                 Console.Error.WriteLine("check-media: FAIL h264 decode");
                 // Duration covers encode plus decode time so the roundtrip record reflects the

@@ -1073,8 +1073,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
         switch (mediaEvent.TypeInfo)
         {
             case MediaEventTypes.TransformNeedInput:
-                int streamId = ReadEventStreamId(mediaEvent);
-                _pump.OnNeedInput(streamId);
+                _pump.OnNeedInput(ReadEventStreamId(mediaEvent));
                 Diag?.OnAsyncNeedInput();
                 FeedInputsWhileCreditsLocked();
                 break;
@@ -1411,7 +1410,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
             }
 
             var payload = new byte[currentLength];
-            System.Runtime.InteropServices.Marshal.Copy(ptr, payload, 0, currentLength);
+            Marshal.Copy(ptr, payload, 0, currentLength);
             return LabH264AnnexB.EnsureAnnexB(payload);
         }
         finally

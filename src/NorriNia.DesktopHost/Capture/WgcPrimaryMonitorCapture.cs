@@ -31,7 +31,7 @@ internal sealed class WgcPrimaryMonitorCapture : ILabRawVideoPump, IAsyncDisposa
     private static readonly Guid GraphicsCaptureItemIid = new("79C3F95B-31F7-4EC2-A464-632EF5D30760");
 
     /// <summary>WGC long edge cap.</summary>
-    public const int MaxWidth = 3840;
+    public const int MaxWidth = CaptureSoftScale.AbsoluteMaxWidth;
 
     /// <summary>Informational / diagnostics cadence.</summary>
     public const int TargetFps = 12;
