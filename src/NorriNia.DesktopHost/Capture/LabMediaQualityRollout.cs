@@ -150,7 +150,7 @@ internal sealed class MediaQualityController
     internal AdaptiveRateController Adaptive => _adaptive;
 
     /// <summary>
-    /// Overload-only in this v1 encoder path. When present, caps the fps of built rates (does
+    /// Overload-only in this encoder path. When present, caps the fps of built rates (does
     /// not mutate <see cref="LabQualityTiers.TargetFps"/> tier semantics).
     /// </summary>
     public void NoteEncodeOverload(bool overloaded, int? suggestedFpsCap = null)
@@ -163,10 +163,9 @@ internal sealed class MediaQualityController
 
         // A suggested cap is clamped to 1..30; a missing, zero or negative suggestion falls back
         // to 8 fps.
-        var cap = suggestedFpsCap is > 0
+        _overloadFpsCap = suggestedFpsCap is > 0
             ? Math.Clamp(suggestedFpsCap.Value, 1, 30)
             : 8;
-        _overloadFpsCap = cap;
     }
 
     /// <summary>

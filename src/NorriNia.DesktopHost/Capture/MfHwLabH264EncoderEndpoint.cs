@@ -7,7 +7,7 @@ using SIPSorceryMedia.Abstractions;
 namespace NorriNia.DesktopHost.Capture;
 
 /// <summary>
-/// OD-49: hardware H.264 encoder MFT (async-first). NV12 input, Annex B output.
+/// Hardware H.264 encoder MFT (async-first). NV12 input, Annex B output.
 /// </summary>
 internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoint, IDisposable, ILabH264EncoderEndpointWithDiag
 {
@@ -18,7 +18,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
     private const int ProvisionalHeight = 1080;
     private const int DefaultTargetBitrate = 2_500_000;
     private const int FrameRateDen = 1;
-    private const int AbsoluteMaxHeight = 3840;
+    private const int AbsoluteMaxDimension = 3840;
     private const int MaxAnnexBBytes = 8 * 1024 * 1024;
 
     private const int MfENotAccepting = unchecked((int)0xC00D36B5);
@@ -436,11 +436,11 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
 
         // Both dimensions are checked against the same limit, so a portrait 2160x3840 passes while
         // anything over 3840 on either side throws.
-        if (width > AbsoluteMaxHeight || height > AbsoluteMaxHeight)
+        if (width > AbsoluteMaxDimension || height > AbsoluteMaxDimension)
         {
             throw new InvalidOperationException(
                 $"MfHw frame size out of policy: visible={visW}x{visH} coded={width}x{height} " +
-                $"(max {AbsoluteMaxHeight}x{AbsoluteMaxHeight}).");
+                $"(max {AbsoluteMaxDimension}x{AbsoluteMaxDimension}).");
         }
 
         // Codec settings are applied before the media types are set.
@@ -761,7 +761,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
             return;
         }
 
-        if (width > AbsoluteMaxHeight || height > AbsoluteMaxHeight)
+        if (width > AbsoluteMaxDimension || height > AbsoluteMaxDimension)
         {
             // Endpoint visible size should be clamped to policy coded max before reconfigure; reject in-hot-path oversize.
             OnEncodeFailureLocked();
@@ -769,8 +769,8 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
                 "MfHw enqueue rejected size={Width}x{Height} (policy max {MaxW}x{MaxH}).",
                 width,
                 height,
-                AbsoluteMaxHeight,
-                AbsoluteMaxHeight);
+                AbsoluteMaxDimension,
+                AbsoluteMaxDimension);
             return;
         }
 
@@ -784,7 +784,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
         // converted at the old size.
         var frame = new MfHwQueuedFrame(queued, _width, _height, durationMs, _pump.Generation, forceKeyFrame);
 
-        // OD-49: coalescing replaces stale INPUT only; never leaks stale OUTPUT.
+        // Coalescing replaces stale INPUT only; never leaks stale OUTPUT.
         if (_pump.TryEnqueue(frame, out var droppedOldest) && droppedOldest)
         {
             Diag?.OnAsyncDroppedOldest();
@@ -1073,8 +1073,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
         switch (mediaEvent.TypeInfo)
         {
             case MediaEventTypes.TransformNeedInput:
-                int streamId = ReadEventStreamId(mediaEvent);
-                _pump.OnNeedInput(streamId);
+                _pump.OnNeedInput(ReadEventStreamId(mediaEvent));
                 Diag?.OnAsyncNeedInput();
                 FeedInputsWhileCreditsLocked();
                 break;
@@ -1267,7 +1266,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
 
     private bool TryRecoverOrFatalLocked(string reason)
     {
-        // OD-49: bounded at most ONE full recreate per streak, then fatal. Never switch encoder in-session.
+        // Bounded: at most ONE full recreate per streak, then fatal. Never switch encoder in-session.
         if (!_pump.TryMarkRecreateAttempt())
         {
             _logger.LogError(
@@ -1406,12 +1405,12 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
             // Output larger than 8 MiB is dropped rather than copied.
             if (currentLength > MaxAnnexBBytes)
             {
-                // OD-51: never allocate/copy unbounded MF output; drop the sample fail-closed instead.
+                // Never allocate/copy unbounded MF output; drop the sample fail-closed instead.
                 return null;
             }
 
             var payload = new byte[currentLength];
-            System.Runtime.InteropServices.Marshal.Copy(ptr, payload, 0, currentLength);
+            Marshal.Copy(ptr, payload, 0, currentLength);
             return LabH264AnnexB.EnsureAnnexB(payload);
         }
         finally
