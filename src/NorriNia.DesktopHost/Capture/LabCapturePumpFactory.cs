@@ -18,7 +18,7 @@ internal static class LabCapturePumpFactory
         // DXGI with the requested monitor index and geometry.
         if (LabWgcCaptureOptions.IsEnabled(useWgcOverride))
         {
-            logger.LogInformation("Lab capture pump=WGC (opt-in; primary-only). Presence banner still required (OD-W6).");
+            logger.LogInformation("Lab capture pump=WGC (opt-in; primary-only). Presence banner still required.");
             // The WGC pump takes no monitor index or geometry, so those arguments are ignored on
             // this path.
             return new WgcPrimaryMonitorCapture(logger);

@@ -85,7 +85,7 @@ internal static class LabFFmpegBootstrap
     }
 
     private static string MissingNativesMessage() =>
-        "Lab H.264/VP9 requires FFmpeg shared libraries shipped with the Agent/Portable package (OD-11). " +
+        "Lab H.264/VP9 requires FFmpeg shared libraries shipped with the Agent/Portable package. " +
         "Reinstall the product package, or set OBVAZA_RA_FFMPEG_PATH / RemoteAssist__LabFFmpegPath only as a lab override.";
 
     /// <summary>True when the bin directory sits under the host process or app base (release package), not an arbitrary lab override.</summary>

@@ -208,7 +208,7 @@ internal sealed class LabH264CaptureVideoSource : ILabEncodedCaptureVideoSource
             if (!presenceOk)
             {
                 _logger.LogWarning(
-                    "Capture presence indicator not shown; input must stay disarmed (OD-10).");
+                    "Capture presence indicator not shown; input must stay disarmed.");
             }
 
             await _encoder.StartVideo().ConfigureAwait(false);

@@ -39,7 +39,7 @@ internal static class LabH264EncoderFactory
         // default.
         if (resolved != LabH264EncoderKind.MfHw)
         {
-            throw new InvalidOperationException($"Unsupported lab H.264 encoder kind {resolved} (OD-18).");
+            throw new InvalidOperationException($"Unsupported lab H.264 encoder kind {resolved}.");
         }
 
         try
@@ -53,7 +53,7 @@ internal static class LabH264EncoderFactory
         {
             logger.LogWarning(mfEx,
                 "Lab H.264 encoder=ffmpeg reason=mfhw-fallback " +
-                "(MF HW init failed; trying FFmpeg SW once, OD-20).");
+                "(MF HW init failed; trying FFmpeg SW once).");
 
             try
             {
@@ -70,7 +70,7 @@ internal static class LabH264EncoderFactory
                 // Both backends failed, so nothing is returned. The FFmpeg exception is the inner
                 // one; the MfHw one survives only in the warning log.
                 throw new InvalidOperationException(
-                    "Lab H.264 MfHw init failed and FFmpeg SW fallback also failed (OD-20 fail-closed).",
+                    "Lab H.264 MfHw init failed and FFmpeg SW fallback also failed (fail-closed).",
                     ffEx);
             }
         }

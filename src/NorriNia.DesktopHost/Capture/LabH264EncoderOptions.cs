@@ -41,7 +41,7 @@ internal static class LabH264EncoderOptions
         {
             throw new InvalidOperationException(
                 $"Unknown lab H.264 encoder backend '{raw.Trim()}'. " +
-                $"Use FFmpeg (default) or MfHw via {EnvObvazaRa} / {EnvRemoteAssist} (OD-18).");
+                $"Use FFmpeg (default) or MfHw via {EnvObvazaRa} / {EnvRemoteAssist}.");
         }
 
         return kind;

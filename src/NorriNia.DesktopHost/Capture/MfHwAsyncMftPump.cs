@@ -31,7 +31,7 @@ internal sealed class MfHwAsyncMftPump
         if (capacity < 1 || capacity > DefaultCapacity)
         {
             throw new ArgumentOutOfRangeException(nameof(capacity), capacity,
-                "MF-04 input queue capacity must be 1 or 2.");
+                "Input queue capacity must be 1 or 2.");
         }
         _capacity = capacity;
         _queue = new Queue<MfHwQueuedFrame>(capacity);

@@ -204,7 +204,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
             catch (Exception ex)
             {
                 OnEncodeFailureLocked();
-                _logger.LogWarning(ex, "Lab H.264 encoder=mfhw encode failure (OD-22 counters only).");
+                _logger.LogWarning(ex, "Lab H.264 encoder=mfhw encode failure (counters only).");
                 TryRecoverOrFatalLocked("encode-unhandled");
             }
         }
@@ -1260,7 +1260,7 @@ internal sealed partial class MfHwLabH264EncoderEndpoint : ILabH264EncoderEndpoi
         }
 
         OnEncodeFailureLocked();
-        _logger.LogWarning(ex, "MfHw {Where} HRESULT=0x{Hr:X8} (OD-22 counters only; no NAL/frame bytes).", where, hr);
+        _logger.LogWarning(ex, "MfHw {Where} HRESULT=0x{Hr:X8} (counters only; no NAL/frame bytes).", where, hr);
         TryRecoverOrFatalLocked(where);
     }
 
