@@ -47,7 +47,7 @@ public sealed class NativeSecureAttentionSequencePolicy : ISecureAttentionSequen
             {
                 key.SetValue(PolicyValueName, desired, RegistryValueKind.DWord);
                 _logger.LogWarning(
-                    "SoftwareSASGeneration updated {Old} -> {New} so software may send Ctrl+Alt+Del (ADR-034).",
+                    "SoftwareSASGeneration updated {Old} -> {New} so software may send Ctrl+Alt+Del.",
                     current,
                     desired);
             }
