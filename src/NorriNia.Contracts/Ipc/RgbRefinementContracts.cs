@@ -81,7 +81,7 @@ public static class RgbRefinementWire
         WriteCommonHeader(dest, TypeCaps, epoch, revision);
         dest[CommonHeaderBytes] = CapsFlagRefinementV1;
         // Offset 11 is CommonHeaderBytes + 1, just after the flags byte.
-        BinaryPrimitives.WriteUInt16LittleEndian(dest[11..], (ushort)MaxTileEdge);
+        BinaryPrimitives.WriteUInt16LittleEndian(dest[11..], MaxTileEdge);
         written = CapsMessageBytes;
         return true;
     }
@@ -96,7 +96,7 @@ public static class RgbRefinementWire
 
         WriteCommonHeader(dest, TypeCapsAck, epoch, revision);
         dest[CommonHeaderBytes] = CapsFlagRefinementV1;
-        BinaryPrimitives.WriteUInt16LittleEndian(dest[11..], (ushort)MaxTileEdge);
+        BinaryPrimitives.WriteUInt16LittleEndian(dest[11..], MaxTileEdge);
         written = CapsMessageBytes;
         return true;
     }
