@@ -237,7 +237,7 @@ internal sealed class SipSorceryLabWebRtcPeer : IAsyncDisposable
             (_geometry as MutableMonitorGeometry)?.ApplySecureHostNativeSize(nw, nh);
         }
 
-        _route.PublishSecureHostFrame(new LabRawVideoFrame(bgra, width, height, (uint)(1000 / SecureHostFrameSection.TargetFps)));
+        _route.PublishSecureHostFrame(new LabRawVideoFrame(bgra, width, height, 1000 / SecureHostFrameSection.TargetFps));
         return true;
     }
 
